@@ -1,0 +1,23 @@
+using System;
+
+namespace Resto.Front.Api.callaTix.Http.Models
+{
+    public static class UrlHelper
+    {
+        /// <summary>
+        /// Same joining as CombineUri but returns a string without checking it is a valid URI.
+        /// </summary>
+        public static string CombineUrl(string baseUrl, string realativePath)
+        {
+            if (baseUrl == null)
+                throw new ArgumentNullException(nameof(baseUrl));
+
+            string prefixUrl = baseUrl.TrimEnd('/');
+            string suffixUrl = realativePath.TrimStart('/');
+
+            var newUrl = prefixUrl + "/" + suffixUrl;
+
+            return newUrl;
+        }
+    }
+}

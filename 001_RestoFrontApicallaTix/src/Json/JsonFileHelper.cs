@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using Newtonsoft.Json;
+using Resto.Front.Api.callaTix.Json;
+using Resto.Front.Api.callaTix.Logger;
+
+namespace Resto.Front.Api.callaTix.Json
+{
+    /// <summary>
+    /// Static helpers that write and read JSON files; with throwException false every failure
+    /// except a missing path is logged and swallowed.
+    /// </summary>
+    internal static class JsonFileHelper
+    {
+        private static readonly PluginLogger _logger = new PluginLogger("JsonFileHelper");
+        /// <summary>
+        /// Built once from the shared defaults; WithFormatting returns a copy, so
+        /// JsonSettings.Default stays unindented.
+        /// </summary>
+        private static readonly JsonSerializerSettings _defaultSerializerSettings = JsonSettings.Default
+            .WithFormatting(Formatting.Indented);
+
+        /// <summary>
+        /// Сохраняет объект в файл в формате JSON
+        /// </summary>
+        /// <param name="filePath">Путь к файлу</param>
+        /// <param name="data">Данные</param>
+        /// <param name="log">Логировать</param>
+        /// <param name="serializerSettings">Настройк сериализатора</param>
+        /// <param name="throwException">Выбрасывать ошибку</param>
+        public static void SerilizeToFile(string filePath, object data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false)
+        {
+            // A missing path always throws, whatever throwException says.
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            string json = null;
+            serializerSettings ??= _defaultSerializerSettings;
+
+            try
+            {
+                // If serialization fails and is swallowed, json stays null and the write below
+                // still runs.
+                json = data.ToJson(serializerSettings);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
+                if (throwException)
+                    throw;
+            }
+
+            try
+            {
+                // File.WriteAllText overwrites an existing file in full.
+                File.WriteAllText(filePath, json);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerilizeToFile));
+                if (throwException)
+                    throw;
+            }
+
+            // The whole JSON text goes into the log, so large objects make large log entries.
+            if (log)
+                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerilizeToFile));
+        }
+
+        /// <summary>
+        /// Сохраняет объект в файл в формате JSON
+        /// </summary>
+        /// <param name="filePath">Путь к файлу</param>
+        /// <param name="data">Данные</param>
+        /// <param name="log">Логировать</param>
+        /// <param name="serializerSettings">Настройк сериализатора</param>
+        /// <param name="throwException">Выбрасывать ошибку</param>
+        public static void SerilizeToFile<T>(string filePath, T data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            string json = null;
+            serializerSettings ??= _defaultSerializerSettings;
+
+            try
+            {
+                // Same flow as the non-generic overload; the class constraint only narrows what
+                // callers may pass.
+                json = data.ToJson(serializerSettings);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
+                if (throwException)
+                    throw;
+            }
+
+            try
+            {
+                File.WriteAllText(filePath, json);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerilizeToFile));
+                if (throwException)
+                    throw;
+            }
+
+            if (log)
+                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerilizeToFile));
+        }
+
+        /// <summary>
+        /// Десериализует данные из файла в формате JSON
+        /// </summary>
+        /// <param name="filePath">Путь к файлу</param>
+        /// <param name="serializerSettings">Настройк сериализатора</param>
+        /// <param name="throwException">Выбрасывать ошибку</param>
+        public static T DeserilizeFromFile<T>(string filePath, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            // A missing file gives null, not an error, so callers can treat "no file yet" as "no
+            // data".
+            if (!File.Exists(filePath)) return null;
+
+            string json = null;
+            serializerSettings ??= _defaultSerializerSettings;
+
+            try
+            {
+                json = File.ReadAllText(filePath);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on read data from file '{filePath}'", exception, nameof(DeserilizeFromFile));
+                if (throwException)
+                    throw;
+            }
+
+            // An empty file, or a swallowed read failure, also gives null.
+            if (string.IsNullOrEmpty(json)) return null;
+
+            T result = null;
+
+            try
+            {
+                // The settings resolved above are not passed here, so JSON.NET's global defaults
+                // apply to reading.
+                result = JsonConvert.DeserializeObject<T>(json);
+            }
+            catch (Exception exception)
+            {
+                _logger.Error($"Error on deserialize data from file '{filePath}' to object '{typeof(T).Name}'", exception, nameof(DeserilizeFromFile));
+                if (throwException)
+                    throw;
+            }
+
+            return result;
+        }
+    }
+}

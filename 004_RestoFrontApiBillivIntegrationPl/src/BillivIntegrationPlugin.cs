@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows;
+using Resto.Front.Api.Attributes;
+using Resto.Front.Api.Attributes.JetBrains;
+using Resto.Front.Api.BillivIntegrationPlugin.BillivChequeTaskProcessors;
+using Resto.Front.Api.BillivIntegrationPlugin.BillivScreens;
+using Resto.Front.Api.BillivIntegrationPlugin.CustomerScreen;
+using Resto.Front.Api.BillivIntegrationPlugin.Helpers;
+using Resto.Front.Api.BillivIntegrationPlugin.Resources;
+
+namespace Resto.Front.Api.BillivIntegrationPlugin
+{
+    /// <summary>
+    /// Plugin entry point. Everything it registers is kept in _subscriptions and released in
+    /// Dispose.
+    /// </summary>
+    [PluginLicenseModuleId(21067801)]
+    sealed class BillivIntegrationPlugin : IFrontPlugin
+    {
+        /// <summary>
+        /// Milliseconds, so 60000 is one minute between second-monitor checks.
+        /// </summary>
+        private const int WAITING_SCREEN_FOUND_AGAIN = 60000;
+        private readonly CustomerScreenHelper _customerScreenPlugin;
+
+        private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
+
+        public BillivIntegrationPlugin()
+        {
+            {
+                // This blocks the constructor until a second monitor is found. It must run first
+                // because all three helpers below share this instance.
+                FoundSecondMonitor(ref _customerScreenPlugin);
+
+                BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenPlugin);
+                PluginButtonHelps pluginButtonHelptest = new PluginButtonHelps(_customerScreenPlugin);
+                BillivScreen billivScreen = new BillivScreen(_customerScreenPlugin);
+                try
+                {
+                    _subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
+                      Resource.ShowLastQrReceipt,
+                      x => pluginButtonHelptest.ShowLastQrReceipt(x.Item1, x.Item2)
+                      ));
+
+                    _subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(billivChequeTaskProcessor));
+                    _subscriptions.Add(PluginContext.Notifications.ScreenChanged.Subscribe(billivScreen));
+                    _subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+                    PluginContext.Operations.AddNotificationMessage(Resource.PluginStartedSuccessfully ?? "", "BillivIntegrationPlugin");
+
+                }
+                catch (Exception e)
+                {
+                    PluginContext.Log.Error("Plugin Started Un Successfully: ERROR : " + e.Message);
+                    PluginContext.Operations.AddWarningMessage(Resource.PluginStartedUnSuccessfully ?? "", "BillivIntegrationPlugin");
+                    // Any registration failure shuts the plugin down. Subscriptions added before
+                    // the failure stay in the list.
+                    PluginContext.Shutdown();
+                }
+
+            }
+        }
+
+        private void FoundSecondMonitor(ref CustomerScreenHelper customerScreenPlugin)
+        {
+            // The only exit is a detected monitor, so startup can wait indefinitely. A fresh
+            // helper is created on each attempt.
+            while (true)
+            {
+                customerScreenPlugin = new CustomerScreenHelper();
+                if (customerScreenPlugin.IsSecondMonitorExists == false)
+                    Thread.Sleep(WAITING_SCREEN_FOUND_AGAIN);
+                else
+                    return;
+            }
+        }
+
+        public void Dispose()
+        {
+            // Null entries are skipped.
+            if (_subscriptions != null)
+                foreach (var subscription in _subscriptions)
+                    subscription?.Dispose();
+
+        }
+
+        private void ReinitializeCultureSubscribe(System.Globalization.CultureInfo culture = null, System.Globalization.CultureInfo uiCulture = null)
+        {
+            // Terminal settings are used only when both arguments are null.
+            if (culture == null && uiCulture == null)
+            {
+                var termSettings = PluginContext.Operations.GetHostTerminalSettings();
+                culture = termSettings.Culture;
+                uiCulture = termSettings.UICulture;
+            }
+
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            System.Globalization.CultureInfo.CurrentUICulture = uiCulture;
+            // The thread defaults are set too, so threads created later start with the same
+            // cultures.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = uiCulture;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Resto.Front.Api.TinkoffSBPPlugin
+{
+    public class GetQrRequest : BaseRequest
+    {
+        /// <summary>
+        /// Marked so its value takes part in building the request Token.
+        /// </summary>
+        [TokenAttribute]
+        public string PaymentId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Resto.Front.Api.TinkoffSBPPlugin
+{
+    public class InitResponse : BaseResponse
+    {
+        public string PaymentId { get; set; }
+    }
+}
