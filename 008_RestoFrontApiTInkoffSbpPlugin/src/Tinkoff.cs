@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.TinkoffSBPPlugin;
 
 namespace Resto.Front.Api.TInkoffSbpPlugin
 {
