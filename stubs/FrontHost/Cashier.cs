@@ -1,0 +1,159 @@
+// Stand-in of the front program: what a cashier does, one method per action. The console
+// (Program.cs) and the tests call these.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Cheques;
+using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Orders;
+
+namespace FrontHost
+{
+    public static class Cashier
+    {
+        private static OperationService Ops => Host.Operations;
+
+        /// <summary>Creates an order from items written name:price[:amount[:tax%]].</summary>
+        public static Order CreateOrder(params string[] items)
+        {
+            var order = Ops.NewOrder();
+            foreach (var text in items)
+            {
+                var parts = text.Split(':');
+                order.ProductItems.Add(new ProductItem
+                {
+                    Product = new Product { Name = parts[0].Replace('_', ' ') },
+                    Price = decimal.Parse(parts[1], CultureInfo.InvariantCulture),
+                    Amount = parts.Length > 2 ? decimal.Parse(parts[2], CultureInfo.InvariantCulture) : 1,
+                    TaxPercent = parts.Length > 3 ? decimal.Parse(parts[3], CultureInfo.InvariantCulture) : (decimal?)null
+                });
+            }
+            Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Created));
+            return order;
+        }
+
+        public static Order FindOrder(string numberOrId)
+        {
+            lock (Ops.Sync)
+                return Ops.Orders.FirstOrDefault(o => o.Number.ToString() == numberOrId || o.Id.ToString() == numberOrId)
+                    ?? throw new InvalidOperationException("No order " + numberOrId);
+        }
+
+        public static PaymentType FindPaymentType(string name)
+        {
+            lock (Ops.Sync)
+                return Ops.PaymentTypes.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(t.PaymentSystemKey, name, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new InvalidOperationException("No payment type " + name);
+        }
+
+        /// <summary>Prints the bill: the plug-ins' BillChequePrinting answers go after its footer.</summary>
+        public static XElement PrintBill(Order order)
+        {
+            order.Status = OrderStatus.Bill;
+            var bill = new XElement("bill", new XAttribute("order", order.Number), new XElement("sum", order.ResultSum));
+            foreach (var cheque in Host.Notifications.BillChequePrintingHandlers.Raise(order.Id))
+                if (cheque.AfterFooter != null) bill.Add(cheque.AfterFooter);
+            Ops.ReceiptPrinter.Print(bill);
+            Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Updated));
+            return bill;
+        }
+
+        public static void CancelBill(Order order)
+        {
+            order.Status = OrderStatus.New;
+            Host.Notifications.OrderBillCancelledSubject.Raise((order, Ops.Cashier));
+            Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Updated));
+        }
+
+        /// <summary>Adds a payment as the front's payment screen does: CollectData, the item, then OnPaymentAdded.</summary>
+        public static PaymentItem AddPayment(Order order, string paymentType, decimal? sum = null)
+        {
+            var type = FindPaymentType(paymentType);
+            var processor = Ops.ProcessorOf(type);
+            processor?.CollectData(order.Id, type.Id, Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+            var item = new PaymentItem { Type = type, Sum = sum ?? order.ResultSum - order.PaymentItems.Sum(p => p.Sum) };
+            lock (Ops.Sync) order.PaymentItems.Add(item);
+            processor?.OnPaymentAdded(order, item, Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+            return item;
+        }
+
+        /// <summary>Pays the order: each plug-in payment is paid silently when its processor can, else through Pay; then the order closes.</summary>
+        public static XElement Pay(Order order)
+        {
+            foreach (var item in order.PaymentItems.Where(p => !p.IsProcessed).ToList())
+            {
+                var processor = Ops.ProcessorOf(item.Type);
+                if (processor != null)
+                {
+                    if (processor.CanPaySilently(item.Sum, order.Id, item.Type.Id, new PaymentDataContext()))
+                        processor.PaySilently(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new PaymentDataContext());
+                    else
+                        processor.Pay(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+                }
+                item.IsProcessed = true;
+            }
+            return Ops.Close(order);
+        }
+
+        /// <summary>Pays one plug-in payment of the order silently, as the front does without a cashier's screen.</summary>
+        public static void PaySilently(Order order, string paymentType)
+        {
+            var item = order.PaymentItems.First(p => p.Type == FindPaymentType(paymentType));
+            Ops.ProcessorOf(item.Type).PaySilently(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new PaymentDataContext());
+            item.IsProcessed = true;
+        }
+
+        /// <summary>Returns a plug-in payment of the order; on success the item leaves the order.</summary>
+        public static void ReturnPayment(Order order, string paymentType, bool emergency = false)
+        {
+            var type = FindPaymentType(paymentType);
+            var item = order.PaymentItems.First(p => p.Type == type);
+            var processor = Ops.ProcessorOf(type);
+            if (emergency)
+                processor.EmergencyCancelPaymentSilently(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new PaymentDataContext());
+            else
+                processor.ReturnPayment(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+            lock (Ops.Sync) order.PaymentItems.Remove(item);
+        }
+
+        /// <summary>Closes the order with cash for what is left to pay.</summary>
+        public static XElement CloseWithCash(Order order)
+        {
+            var rest = order.ResultSum - order.PaymentItems.Sum(p => p.Sum);
+            if (rest > 0)
+                lock (Ops.Sync) order.PaymentItems.Add(new PaymentItem { Type = FindPaymentType("Cash"), Sum = rest, IsProcessed = true });
+            return Pay(order);
+        }
+
+        public static void Delete(Order order)
+        {
+            order.Status = OrderStatus.Deleted;
+            Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Updated));
+        }
+
+        public static void OpenCafeSession()
+        {
+            Host.Notifications.CafeSessionOpeningSubject.Raise(new CafeSession());
+        }
+
+        /// <summary>Switches the front's screen; "pay" opens the payment screen of the given order.</summary>
+        public static void SwitchScreen(string name, Order order = null)
+        {
+            Screen screen = name == "pay" ? new OrderPayScreen { Name = name, Order = order } : new Screen { Name = name };
+            Host.Notifications.ScreenChangedSubject.Raise(screen);
+        }
+
+        /// <summary>Calls an external operation as another program on the terminal would.</summary>
+        public static object CallExternalOperation(string serviceName, string operationName, string argument)
+        {
+            Func<string, object> call;
+            lock (Ops.Sync)
+                if (!Ops.ExternalOperations.TryGetValue(serviceName + "/" + operationName, out call))
+                    throw new InvalidOperationException($"No external operation {serviceName}/{operationName}");
+            return call(argument);
+        }
+    }
+}

@@ -1,0 +1,140 @@
+// Stand-in of the front program: loads the plug-in assemblies named in its config, creates each
+// IFrontPlugin class, and starts the replacements of the outside services (stubs/Services) on loopback.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Resto.Front.Api;
+
+namespace FrontHost
+{
+    public static class Host
+    {
+        public static HostLog Log { get; private set; }
+        public static OperationService Operations { get; private set; }
+        public static NotificationService Notifications { get; private set; }
+        public static string DataFolder { get; private set; }
+        /// <summary>The plug-in objects created, by their class name.</summary>
+        public static readonly Dictionary<string, object> Plugins = new Dictionary<string, object>();
+        /// <summary>What each plug-in constructor that threw said, by the plug-in's class name.</summary>
+        public static readonly Dictionary<string, Exception> PluginErrors = new Dictionary<string, Exception>();
+        public static Services.ServiceSet Services { get; private set; }
+
+        /// <summary>Starts the services, sets PluginContext and creates the plug-ins; a second call does nothing.</summary>
+        public static void Start()
+        {
+            if (Operations != null) return;
+            var settings = ConfigurationManager.AppSettings;
+            DataFolder = Path.GetFullPath(settings["dataFolder"] ?? "data");
+            Directory.CreateDirectory(DataFolder);
+            Log = new HostLog(Path.Combine(DataFolder, "FrontHost.log"), settings["logToConsole"] == "true");
+            Operations = new OperationService();
+            Notifications = new NotificationService();
+            PluginContext.Log = Log;
+            PluginContext.Operations = Operations;
+            PluginContext.Notifications = Notifications;
+            PluginContext.Integration = new IntegrationService();
+            Services = global::Services.ServiceSet.Start(settings, Log.Info);
+            foreach (var name in (settings["plugins"] ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                LoadPlugin(name.Trim());
+        }
+
+        private static bool IsPlugin(Type type)
+        {
+            try
+            {
+                return typeof(IFrontPlugin).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface;
+            }
+            catch (TypeLoadException)
+            {
+                // A type whose fields need WPF does not load under Mono; it is no plug-in class.
+                return false;
+            }
+        }
+
+        private static void LoadPlugin(string assemblyName)
+        {
+            Assembly assembly;
+            try
+            {
+                assembly = Assembly.Load(assemblyName);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Plug-in assembly {assemblyName} not loaded: {e.Message}");
+                PluginErrors[assemblyName] = e;
+                return;
+            }
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                // Types built on WPF classes do not load under Mono; the others do.
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            foreach (var type in types.Where(IsPlugin))
+            {
+                Log.Info($"Creating plug-in {type.FullName}");
+                try
+                {
+                    Plugins[type.Name] = Activator.CreateInstance(type, true);
+                }
+                catch (Exception e)
+                {
+                    var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                    PluginErrors[type.Name] = error;
+                    Log.Error($"Plug-in {type.FullName} failed to start: {error}");
+                }
+            }
+        }
+    }
+
+    public class IntegrationService : IIntegrationService
+    {
+        /// <summary>Each plug-in gets a folder of its own, named after its assembly.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetDataStorageDirectoryPath()
+        {
+            var folder = Path.Combine(Host.DataFolder, Assembly.GetCallingAssembly().GetName().Name);
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+
+    public class HostLog : ILog
+    {
+        private readonly string file;
+        private readonly bool toConsole;
+        public readonly List<string> Lines = new List<string>();
+
+        public HostLog(string file, bool toConsole)
+        {
+            this.file = file;
+            this.toConsole = toConsole;
+        }
+
+        private void Write(string level, string message)
+        {
+            var line = $"{DateTime.Now:HH:mm:ss.fff} {level} {message}";
+            lock (Lines)
+            {
+                Lines.Add(line);
+                File.AppendAllText(file, line + Environment.NewLine);
+            }
+            if (toConsole) Console.Error.WriteLine(line);
+        }
+
+        public void Info(string message) => Write("INFO", message);
+        public void Warn(string message) => Write("WARN", message);
+        public void Error(string message) => Write("ERROR", message);
+        public void InfoFormat(string format, params object[] args) => Info(string.Format(format, args));
+        public void WarnFormat(string format, params object[] args) => Warn(string.Format(format, args));
+        public void ErrorFormat(string format, params object[] args) => Error(string.Format(format, args));
+    }
+}

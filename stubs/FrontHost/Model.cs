@@ -1,0 +1,145 @@
+// Stand-in of the front program: the in-memory orders, payment types, printers and users it keeps.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+using Resto.Front.Api.Data.Brd;
+using Resto.Front.Api.Data.Cheques;
+using Resto.Front.Api.Data.Device;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
+using Resto.Front.Api.Data.Payments;
+using Resto.Front.Api.Data.Print;
+using Resto.Front.Api.Data.Screens;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.View;
+
+namespace FrontHost
+{
+    public class Product : IProduct
+    {
+        public string Name { get; set; }
+    }
+
+    public class ModifierItem : IOrderModifierItem
+    {
+        public IProduct Product { get; set; }
+        public decimal Price { get; set; }
+        public decimal Amount { get; set; }
+        public decimal ResultSum => Price * Amount;
+        public decimal? TaxPercent { get; set; }
+    }
+
+    public class ProductItem : IOrderProductItem
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public bool Deleted { get; set; }
+        public IProduct Product { get; set; }
+        public decimal Price { get; set; }
+        public decimal Amount { get; set; }
+        public decimal ResultSum => Price * Amount + AssignedModifiers.Sum(m => m.ResultSum);
+        public decimal? TaxPercent { get; set; }
+        public List<ModifierItem> Modifiers { get; } = new List<ModifierItem>();
+        [JsonIgnore] public IEnumerable<IOrderModifierItem> AssignedModifiers => Modifiers;
+    }
+
+    public class Guests : IGuests
+    {
+        public int Count { get; set; }
+    }
+
+    public class PaymentType : IPaymentType
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public string Name { get; set; }
+        /// <summary>The key of the plug-in payment system that serves this type; null for cash.</summary>
+        public string PaymentSystemKey { get; set; }
+    }
+
+    public class PaymentItem : IPaymentItem
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public IPaymentType Type { get; set; }
+        public decimal Sum { get; set; }
+        public bool IsProcessed { get; set; }
+        public bool IsPrepay { get; set; }
+        public bool IsExternal { get; set; }
+    }
+
+    public class Order : IOrder
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public int Number { get; set; }
+        public OrderStatus Status { get; set; } = OrderStatus.New;
+        public List<ProductItem> ProductItems { get; } = new List<ProductItem>();
+        public List<PaymentItem> PaymentItems { get; } = new List<PaymentItem>();
+        public decimal ResultSum => ProductItems.Where(i => !i.Deleted).Sum(i => i.ResultSum);
+        [JsonIgnore] public IEnumerable<IOrderItem> Items => ProductItems.ToList();
+        [JsonIgnore] public IEnumerable<IPaymentItem> Payments => PaymentItems.ToList();
+        public Guests GuestsInfo { get; } = new Guests { Count = 1 };
+        [JsonIgnore] public IGuests Guests => GuestsInfo;
+    }
+
+    public class Reserve : IReserve
+    {
+        public IOrder Order { get; set; }
+        public int GuestsCount { get; set; }
+    }
+
+    public class Printer : IPrinterRef, IReceiptPrinter
+    {
+        public string Name { get; set; }
+        /// <summary>Every document this printer printed, in order.</summary>
+        public List<XElement> Printed { get; } = new List<XElement>();
+
+        public bool Print(ReceiptSlip slip)
+        {
+            lock (Printed) Printed.Add(slip.Doc);
+            return true;
+        }
+
+        public void Print(XElement document)
+        {
+            lock (Printed) Printed.Add(document);
+        }
+    }
+
+    public class User : IUser, ICredentials
+    {
+        public string Name { get; set; }
+    }
+
+    public class PointOfSale : IPointOfSale
+    {
+    }
+
+    public class CashRegister : ICashRegisterInfo
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+    }
+
+    public class CafeSession : ICafeSession
+    {
+        public DateTime Opened { get; } = DateTime.Now;
+    }
+
+    public class Screen : IScreen
+    {
+        public string Name { get; set; }
+        public override string ToString() => Name;
+    }
+
+    public class OrderPayScreen : Screen, IOrderPayScreen
+    {
+        public IOrder Order { get; set; }
+    }
+
+    public class PaymentDataContext : IPaymentDataContext
+    {
+    }
+
+    public class ViewManager : Resto.Front.Api.UI.IViewManager
+    {
+    }
+}

@@ -1,0 +1,114 @@
+// Stand-in of the front program: a console where typed commands do what a cashier does.
+using System;
+using System.Globalization;
+using System.Linq;
+
+namespace FrontHost
+{
+    public static class Program
+    {
+        private const string Help = @"Commands (an order is named by its number):
+  order NAME:PRICE[:AMOUNT[:TAX%]] ...  create an order with items (_ in a name is a space)
+  bill N                 print the bill (plug-ins add to its footer)
+  cancelbill N           cancel the bill
+  addpay N TYPE [SUM]    add a payment of TYPE (CollectData, then OnPaymentAdded)
+  pay N                  pay the order's payments (silently where the plug-in can) and close it
+  paysilent N TYPE       pay the order's TYPE payment silently
+  return N TYPE          return the order's TYPE payment (emergency: 'return N TYPE emergency')
+  cash N                 close the order, paying the rest in cash
+  delete N               delete the order
+  session                open the cafe session
+  screen NAME [N]        switch screen ('pay' is the payment screen of order N)
+  op SERVICE OPERATION ARG   call an external operation (ARG: an order number is turned into its id)
+  guestpays SERVICE N|ID     the guest pays at the service (an order number or the service's payment id)
+  orders | types | messages | printed | plugins | help | quit";
+
+        public static void Main(string[] args)
+        {
+            Host.Start();
+            // Started by tests with ExecuteAssembly (so that the plug-ins' settings are read from this exe's config): no console.
+            if (args.Contains("--no-console")) return;
+            Console.WriteLine("FrontHost started. " + Host.Plugins.Count + " plug-in(s) running, " + Host.PluginErrors.Count + " failed to start (see 'plugins'). Type 'help'.");
+            while (true)
+            {
+                Console.Write("> ");
+                var line = Console.ReadLine();
+                if (line == null) break;
+                var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                if (words[0] == "quit") break;
+                try
+                {
+                    Console.WriteLine(Run(words));
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("error: " + (e.InnerException ?? e).GetType().Name + ": " + (e.InnerException ?? e).Message);
+                }
+            }
+            Environment.Exit(0);
+        }
+
+        private static string OrderIdOf(string word) =>
+            int.TryParse(word, out _) ? Cashier.FindOrder(word).Id.ToString() : word;
+
+        public static string Run(string[] w)
+        {
+            var ops = Host.Operations;
+            switch (w[0])
+            {
+                case "order":
+                    var created = Cashier.CreateOrder(w.Skip(1).ToArray());
+                    return $"order {created.Number} ({created.Id}) sum {created.ResultSum}";
+                case "bill":
+                    return Cashier.PrintBill(Cashier.FindOrder(w[1])).ToString();
+                case "cancelbill":
+                    Cashier.CancelBill(Cashier.FindOrder(w[1]));
+                    return "bill cancelled";
+                case "addpay":
+                    var item = Cashier.AddPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 ? decimal.Parse(w[3], CultureInfo.InvariantCulture) : (decimal?)null);
+                    return $"payment {item.Type.Name} {item.Sum}";
+                case "pay":
+                    return Cashier.Pay(Cashier.FindOrder(w[1])).ToString();
+                case "paysilent":
+                    Cashier.PaySilently(Cashier.FindOrder(w[1]), w[2]);
+                    return "paid";
+                case "return":
+                    Cashier.ReturnPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 && w[3] == "emergency");
+                    return "returned";
+                case "cash":
+                    return Cashier.CloseWithCash(Cashier.FindOrder(w[1])).ToString();
+                case "delete":
+                    Cashier.Delete(Cashier.FindOrder(w[1]));
+                    return "deleted";
+                case "session":
+                    Cashier.OpenCafeSession();
+                    return "cafe session opened";
+                case "screen":
+                    Cashier.SwitchScreen(w[1], w.Length > 2 ? Cashier.FindOrder(w[2]) : null);
+                    return "screen " + w[1];
+                case "op":
+                    return "result: " + Cashier.CallExternalOperation(w[1], w[2], w.Length > 3 ? OrderIdOf(string.Join(" ", w.Skip(3))) : "");
+                case "guestpays":
+                    return Host.Services[w[1]].GuestPays(OrderIdOf(w[2]));
+                case "orders":
+                    lock (ops.Sync)
+                        return string.Join(Environment.NewLine, ops.Orders.Select(o =>
+                            $"order {o.Number} {o.Status} sum {o.ResultSum} payments: " + string.Join(", ", o.PaymentItems.Select(p => $"{p.Type.Name} {p.Sum}{(p.IsProcessed ? " processed" : "")}{(p.IsPrepay ? " prepay" : "")}"))));
+                case "types":
+                    lock (ops.Sync) return string.Join(Environment.NewLine, ops.PaymentTypes.Select(t => t.Name + (t.PaymentSystemKey != null ? " (" + t.PaymentSystemKey + ")" : "")));
+                case "messages":
+                    lock (ops.Messages) return string.Join(Environment.NewLine, ops.Messages);
+                case "printed":
+                    return string.Join(Environment.NewLine, ops.ReceiptPrinter.Printed.Concat(ops.ReportPrinter.Printed).Select(d => d.ToString()));
+                case "plugins":
+                    return string.Join(Environment.NewLine, Host.Plugins.Keys.Select(k => k + ": running")
+                        .Concat(Host.PluginErrors.Select(e => e.Key + ": constructor threw " + e.Value.GetType().Name + ": " + e.Value.Message)));
+                case "help":
+                    return Help;
+                default:
+                    return "unknown command; type 'help'";
+            }
+        }
+    }
+}

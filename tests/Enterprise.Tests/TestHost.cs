@@ -1,0 +1,37 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Threading;
+using FrontHost;
+
+namespace Enterprise.Tests
+{
+    /// <summary>
+    /// One FrontHost per test run, on a fresh data folder. It is started through ExecuteAssembly so that
+    /// FrontHost is the entry assembly: Mono reads the plug-ins' Settings from the entry assembly's config,
+    /// which the build replaces with this project's App.config.
+    /// </summary>
+    public static class TestHost
+    {
+        private static readonly Lazy<bool> started = new Lazy<bool>(() =>
+        {
+            var folder = Path.GetFullPath(ConfigurationManager.AppSettings["dataFolder"]);
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrontHost.exe"), new[] { "--no-console" });
+            return true;
+        });
+
+        public static void Start() => _ = started.Value;
+
+        /// <summary>Waits for what a plug-in's timer or another thread does; fails the test after the timeout.</summary>
+        public static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until) throw new TimeoutException("Condition not met in " + seconds + " s");
+                Thread.Sleep(100);
+            }
+        }
+    }
+}
