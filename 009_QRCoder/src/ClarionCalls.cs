@@ -10,7 +10,7 @@ using QRCoder;
 
 namespace QRCoder
 {
-    class ClarionCalls
+    public class ClarionCalls
     {
         /// <summary>
         /// The dialogs hand their result back through these statics. Nothing resets them, so a
@@ -134,10 +134,17 @@ namespace QRCoder
             {
 
                 // After the message, an empty string is returned.
-                System.Windows.MessageBox.Show(e.Message);
+                ShowMessage(e.Message);
             }
             return decodedQRdata;
         
+        }
+
+        // The WPF call stands in a method of its own, so that decodeQr still compiles where WPF is
+        // missing (Mono); only the error path needs it.
+        static void ShowMessage(string message)
+        {
+            System.Windows.MessageBox.Show(message);
         }
 
     }

@@ -1,4 +1,3 @@
-using UnityEngine;
 using System.Drawing;
 using QRCoder; // Need 'using System.Drawing;' 2nd classs!
 
