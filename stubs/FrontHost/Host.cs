@@ -133,6 +133,7 @@ namespace FrontHost
         public void Info(string message) => Write("INFO", message);
         public void Warn(string message) => Write("WARN", message);
         public void Error(string message) => Write("ERROR", message);
+        public void Error(string message, Exception exception) => Write("ERROR", message + Environment.NewLine + exception);
         public void InfoFormat(string format, params object[] args) => Info(string.Format(format, args));
         public void WarnFormat(string format, params object[] args) => Warn(string.Format(format, args));
         public void ErrorFormat(string format, params object[] args) => Error(string.Format(format, args));

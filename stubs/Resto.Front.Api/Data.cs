@@ -93,6 +93,15 @@ namespace Resto.Front.Api.Data.Orders
     }
 }
 
+namespace Resto.Front.Api.Data.Kitchen
+{
+    public interface IKitchenOrder
+    {
+        Guid Id { get; }
+        int Number { get; }
+    }
+}
+
 namespace Resto.Front.Api.Data.Payments
 {
     public interface IPaymentType

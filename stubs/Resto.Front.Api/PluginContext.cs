@@ -34,6 +34,7 @@ namespace Resto.Front.Api
         void Info(string message);
         void Warn(string message);
         void Error(string message);
+        void Error(string message, Exception exception);
         void InfoFormat(string format, params object[] args);
         void WarnFormat(string format, params object[] args);
         void ErrorFormat(string format, params object[] args);

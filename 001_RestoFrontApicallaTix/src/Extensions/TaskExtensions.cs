@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Resto.Front.Api.callaTix.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 
 namespace Resto.Front.Api.callaTix.Extensions
 {

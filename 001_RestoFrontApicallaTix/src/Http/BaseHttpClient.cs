@@ -9,7 +9,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Resto.Front.Api.callaTix.Json;
-using Resto.Front.Api.callaTix.Logger;
+using static Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json.JsonExtensions;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 
 namespace Resto.Front.Api.callaTix.Http
 {

@@ -2,7 +2,8 @@ using System;
 using System.IO;
 using Newtonsoft.Json;
 using Resto.Front.Api.callaTix.Json;
-using Resto.Front.Api.callaTix.Logger;
+using static Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json.JsonExtensions;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 
 namespace Resto.Front.Api.callaTix.Json
 {

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Extensions;
+using Resto.Front.Api.callaTix.Extensions;
 
 namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger
 {

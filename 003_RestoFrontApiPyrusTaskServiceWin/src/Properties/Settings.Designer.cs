@@ -127,5 +127,32 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Properties {
                 return ((int)(this["bottom_font_size"]));
             }
         }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string pyrus_login {
+            get {
+                return ((string)(this["pyrus_login"]));
+            }
+        }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string pyrus_security_key {
+            get {
+                return ((string)(this["pyrus_security_key"]));
+            }
+        }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string crm_id {
+            get {
+                return ((string)(this["crm_id"]));
+            }
+        }
     }
 }
