@@ -114,6 +114,11 @@ namespace FrontHost
     {
     }
 
+    public class Restaurant : IRestaurant
+    {
+        public Guid DepartmentId { get; } = Guid.NewGuid();
+    }
+
     public class CashRegister : ICashRegisterInfo
     {
         public Guid Id { get; } = Guid.NewGuid();

@@ -11,6 +11,7 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Data.Security;
@@ -34,6 +35,7 @@ namespace FrontHost
         public readonly Printer ReceiptPrinter = new Printer { Name = "Receipt printer" };
         public readonly User Cashier = new User { Name = "Cashier" };
         public readonly CashRegister CashRegister = new CashRegister();
+        public readonly Restaurant Restaurant = new Restaurant();
         private int lastNumber;
 
         public Order NewOrder()
@@ -53,7 +55,7 @@ namespace FrontHost
         }
 
         /// <summary>Keeps the processor and gives its system a payment type named as the system, as a back office would.</summary>
-        public IDisposable RegisterPaymentSystem(IPaymentProcessor processor)
+        public IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool flag = false, int order = 0)
         {
             lock (Sync)
             {
@@ -163,12 +165,12 @@ namespace FrontHost
             return cheque;
         }
 
-        public void AddNotificationMessage(string message, string source)
+        public void AddNotificationMessage(string message, string source, object extra = null)
         {
             AddMessage("notification", message, source);
         }
 
-        public void AddWarningMessage(string message, string source)
+        public void AddWarningMessage(string message, string source, object extra = null)
         {
             AddMessage("warning", message, source);
         }
@@ -183,6 +185,11 @@ namespace FrontHost
         public IPrinterRef GetReportPrinter()
         {
             return ReportPrinter;
+        }
+
+        public IRestaurant GetHostRestaurant()
+        {
+            return Restaurant;
         }
 
         public void Print(IPrinterRef printer, XElement document, bool throwOnError = false)

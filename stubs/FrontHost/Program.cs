@@ -21,6 +21,7 @@ namespace FrontHost
   screen NAME [N]        switch screen ('pay' is the payment screen of order N)
   op SERVICE OPERATION ARG   call an external operation (ARG: an order number is turned into its id)
   guestpays SERVICE N|ID     the guest pays at the service (an order number or the service's payment id)
+  guestcancels SERVICE N|ID  the guest cancels the payment at the service
   orders | types | messages | printed | plugins | help | quit";
 
         public static void Main(string[] args)
@@ -91,6 +92,8 @@ namespace FrontHost
                     return "result: " + Cashier.CallExternalOperation(w[1], w[2], w.Length > 3 ? OrderIdOf(string.Join(" ", w.Skip(3))) : "");
                 case "guestpays":
                     return Host.Services[w[1]].GuestPays(OrderIdOf(w[2]));
+                case "guestcancels":
+                    return Host.Services[w[1]].GuestCancels(OrderIdOf(w[2]));
                 case "orders":
                     lock (ops.Sync)
                         return string.Join(Environment.NewLine, ops.Orders.Select(o =>

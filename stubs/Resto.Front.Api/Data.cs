@@ -181,6 +181,11 @@ namespace Resto.Front.Api.Data.Organization
     public interface IPointOfSale
     {
     }
+
+    public interface IRestaurant
+    {
+        Guid DepartmentId { get; }
+    }
 }
 
 namespace Resto.Front.Api.Data.Brd

@@ -82,7 +82,7 @@ namespace Resto.Front.Api
     public interface IOperationService
     {
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor);
-        IDisposable RegisterPaymentSystem(IPaymentProcessor processor);
+        IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool flag = false, int order = 0);
         IDisposable RegisterExternalOperation(string serviceName, string operationName, Func<ExternalOperationContext, string> handler);
         IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<(TRequest request, IOperationService operations), TResponse> handler);
         IEnumerable<IPaymentType> GetActivePaymentTypes(string paymentSystemKey);
@@ -91,9 +91,10 @@ namespace Resto.Front.Api
         ICredentials AuthenticateByPin(string pin);
         void ProcessPrepay(IOrder order, IPaymentItem paymentItem, ICredentials credentials);
         void PayOrder(IOrder order, bool printCheque, ICredentials credentials);
-        void AddNotificationMessage(string message, string source);
-        void AddWarningMessage(string message, string source);
+        void AddNotificationMessage(string message, string source, object extra = null);
+        void AddWarningMessage(string message, string source, object extra = null);
         IPrinterRef GetReportPrinter();
+        Data.Organization.IRestaurant GetHostRestaurant();
         void Print(IPrinterRef printer, XElement document, bool throwOnError = false);
         IEditSession CreateEditSession();
         void SubmitChanges(IEditSession editSession, ICredentials credentials);
@@ -101,7 +102,7 @@ namespace Resto.Front.Api
         void ChangePaymentItemSum(decimal sum, decimal? minSum, decimal? maxSum, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
     }
 
-    public interface IPaymentProcessor : IDisposable
+    public interface IPaymentProcessor
     {
         string PaymentSystemKey { get; }
         string PaymentSystemName { get; }

@@ -94,6 +94,7 @@ namespace Resto.Front.Api.Exceptions
     public class PaymentActionCancelledException : Exception
     {
         public PaymentActionCancelledException(string message = null) : base(message) { }
+        public PaymentActionCancelledException(string message, bool canRetry) : base(message) { }
     }
 
     public class EntityModifiedException : Exception

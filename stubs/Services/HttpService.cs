@@ -88,6 +88,12 @@ namespace Services
         {
             throw new NotSupportedException(GetType().Name + " takes no payment from a guest");
         }
+
+        /// <summary>What a guest's phone does when the guest cancels the payment the reference names.</summary>
+        public virtual string GuestCancels(string reference)
+        {
+            throw new NotSupportedException(GetType().Name + " takes no cancel from a guest");
+        }
     }
 
     public class Reply

@@ -91,6 +91,7 @@ namespace Resto.Front.Api.TalviZa
             }));
 
             subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(BillCheque));
+            subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
 
             // Due time zero means the first poll runs immediately on a thread-pool thread.
             timer = new Timer(new TimerCallback(state_callback), null, TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
@@ -106,14 +107,14 @@ namespace Resto.Front.Api.TalviZa
         /// <summary>
         /// Timer callback. The timer is parked for an hour while the callback works so ticks do not
         /// overlap, and finally re-arms the normal interval even after an exception. Only
-        /// INPROGRESS pre-bill records (fastfood false) that hold a QR are checked.
+        /// NEW pre-bill records (fastfood false) that hold a QR are checked.
         /// </summary>
         private void state_callback(object s)
         {
             try
             {
                 timer.Change(TimeSpan.FromHours(1), TimeSpan.FromHours(1));
-                var requests = Storage.GetAllData().Where(a => a.status == OrderStatusEnum.INPROGRESS && a.response != null && !a.fastfood).ToList();
+                var requests = Storage.GetAllData().Where(a => a.status == OrderStatusEnum.NEW && a.response != null && !a.fastfood).ToList();
                 foreach (var item in requests)
                 {
                     PluginContext.Log.Info("Check order " + JsonConvert.SerializeObject(item));
@@ -141,9 +142,8 @@ namespace Resto.Front.Api.TalviZa
                         try
                         {
                             // Steps run in order: add the payment item, mark PAID and save, then
-                            // close the order. If any step throws, the record goes back to NEW.
-                            // NEW is outside the INPROGRESS filter, so the timer stops checking
-                            // it.
+                            // close the order. If any step throws, the record goes back to NEW,
+                            // so the next tick checks it again.
                             SetType(PaymentType, item.orderId, item.sum, item.sum, item.sum, PluginContext.Operations);
                             item.status = OrderStatusEnum.PAID;
                             item.state = state;
