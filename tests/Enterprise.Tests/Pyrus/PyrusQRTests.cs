@@ -29,7 +29,11 @@ namespace Enterprise.Tests.Pyrus
         {
             TestHost.Start();
             string line = null;
-            TestHost.WaitUntil(() => (line = Host.Log.Lines.ToArray().FirstOrDefault(l => l.Contains("[QRService:GenerateNewQR] New Qr: "))) != null);
+            TestHost.WaitUntil(() =>
+            {
+                lock (Host.Log.Lines)
+                    return (line = Host.Log.Lines.FirstOrDefault(l => l.Contains("[QRService:GenerateNewQR] New Qr: "))) != null;
+            });
             return line.Substring(line.IndexOf("New Qr: ") + "New Qr: ".Length);
         }
 
