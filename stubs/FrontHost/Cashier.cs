@@ -8,7 +8,9 @@ using System.Xml.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Devices;
 
 namespace FrontHost
 {
@@ -139,11 +141,38 @@ namespace FrontHost
             Host.Notifications.CafeSessionOpeningSubject.Raise(new CafeSession());
         }
 
-        /// <summary>Switches the front's screen; "pay" opens the payment screen of the given order.</summary>
+        /// <summary>Switches the front's screen; "pay" opens the payment screen of the given order, "order" its edit screen.</summary>
         public static void SwitchScreen(string name, Order order = null)
         {
-            Screen screen = name == "pay" ? new OrderPayScreen { Name = name, Order = order } : new Screen { Name = name };
+            Screen screen = name == "pay" ? new OrderPayScreen { Name = name, Order = order } : name == "order" ? new OrderEditScreen { Name = name, Order = order } : new Screen { Name = name };
             Host.Notifications.ScreenChangedSubject.Raise(screen);
+        }
+
+        /// <summary>Presses a plug-in's button in the plug-ins menu.</summary>
+        public static void PressPluginButton(string caption)
+        {
+            Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)> callback;
+            lock (Ops.Sync)
+                if (!Ops.PluginMenuButtons.TryGetValue(caption, out callback))
+                    throw new InvalidOperationException("No plug-in button " + caption);
+            callback((new ViewManager(), Ops.ReceiptPrinter));
+        }
+
+        /// <summary>Changes the front's culture (and UI culture); the plug-ins hear CurrentCultureChanged.</summary>
+        public static void ChangeCulture(CultureInfo culture, CultureInfo uiCulture)
+        {
+            Host.Notifications.CurrentCultureChangedSubject.Raise((culture, uiCulture));
+        }
+
+        /// <summary>Opens the cash register's session: the cheque-task processors' BeforeOpenSession, then AfterOpenSession.</summary>
+        public static void OpenCashRegisterSession()
+        {
+            List<IChequeTaskProcessor> processors;
+            lock (Ops.Sync) processors = Ops.ChequeTaskProcessors.ToList();
+            foreach (var processor in processors)
+                processor.BeforeOpenSession(Ops.CashRegister, Ops.Cashier, new ViewManager());
+            foreach (var processor in processors)
+                processor.AfterOpenSession(Ops.CashRegister, new PostResult(), new ViewManager());
         }
 
         /// <summary>Calls an external operation as another program on the terminal would.</summary>

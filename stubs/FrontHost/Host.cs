@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Resto.Front.Api;
 
 namespace FrontHost
@@ -22,6 +23,9 @@ namespace FrontHost
         /// <summary>What each plug-in constructor that threw said, by the plug-in's class name.</summary>
         public static readonly Dictionary<string, Exception> PluginErrors = new Dictionary<string, Exception>();
         public static Services.ServiceSet Services { get; private set; }
+        /// <summary>Plug-in assemblies that called PluginContext.Shutdown; their plug-ins are stopped.</summary>
+        public static readonly HashSet<Assembly> ShutDown = new HashSet<Assembly>();
+        private static TimeSpan startTimeout;
 
         /// <summary>Starts the services, sets PluginContext and creates the plug-ins; a second call does nothing.</summary>
         public static void Start()
@@ -37,6 +41,8 @@ namespace FrontHost
             PluginContext.Operations = Operations;
             PluginContext.Notifications = Notifications;
             PluginContext.Integration = new IntegrationService();
+            PluginContext.ShutdownHandler = Shutdown;
+            startTimeout = TimeSpan.FromSeconds(int.Parse(settings["pluginStartTimeout"] ?? "30"));
             Services = global::Services.ServiceSet.Start(settings, Log.Info);
             foreach (var name in (settings["plugins"] ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 LoadPlugin(name.Trim());
@@ -81,15 +87,46 @@ namespace FrontHost
             foreach (var type in types.Where(IsPlugin))
             {
                 Log.Info($"Creating plug-in {type.FullName}");
-                try
+                // Each plug-in starts apart, as in the front: one whose constructor waits (for a monitor, a device)
+                // holds up the others no longer than pluginStartTimeout, and is listed once its constructor returns.
+                var starting = new Thread(() => CreatePlugin(type)) { IsBackground = true, Name = type.Name };
+                starting.Start();
+                if (!starting.Join(startTimeout))
+                    Log.Warn($"Plug-in {type.FullName} is still starting after {startTimeout.TotalSeconds} s");
+            }
+        }
+
+        private static void CreatePlugin(Type type)
+        {
+            try
+            {
+                var plugin = Activator.CreateInstance(type, true);
+                lock (Plugins)
                 {
-                    Plugins[type.Name] = Activator.CreateInstance(type, true);
+                    Plugins[type.Name] = plugin;
+                    if (ShutDown.Contains(type.Assembly)) Shutdown(type.Assembly, "while starting");
                 }
-                catch (Exception e)
+            }
+            catch (Exception e)
+            {
+                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                lock (Plugins) PluginErrors[type.Name] = error;
+                Log.Error($"Plug-in {type.FullName} failed to start: {error}");
+            }
+        }
+
+        /// <summary>PluginContext.Shutdown: the calling assembly's plug-ins are disposed and listed as shut down.</summary>
+        private static void Shutdown(Assembly assembly, string reason)
+        {
+            Log.Warn($"Plug-in assembly {assembly.GetName().Name} shuts down: {reason}");
+            lock (Plugins)
+            {
+                ShutDown.Add(assembly);
+                foreach (var name in Plugins.Keys.Where(k => Plugins[k].GetType().Assembly == assembly).ToList())
                 {
-                    var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-                    PluginErrors[type.Name] = error;
-                    Log.Error($"Plug-in {type.FullName} failed to start: {error}");
+                    ((IDisposable)Plugins[name]).Dispose();
+                    Plugins.Remove(name);
+                    PluginErrors[name] = new OperationCanceledException("shut down: " + reason);
                 }
             }
         }

@@ -1,9 +1,11 @@
 // Stand-in of the front program: the in-memory orders, payment types, printers and users it keeps.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Newtonsoft.Json;
+using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Device;
@@ -112,16 +114,27 @@ namespace FrontHost
 
     public class PointOfSale : IPointOfSale
     {
+        public ICashRegisterInfo CashRegister => Host.Operations.CashRegister;
     }
 
     public class Restaurant : IRestaurant
     {
         public Guid DepartmentId { get; } = Guid.NewGuid();
+        public string CompanyName { get; set; } = "Restaurant";
+        public string LegalAddress { get; set; } = "1 Main Street";
+        public string TaxId { get; set; } = "FR00123456789";
     }
 
     public class CashRegister : ICashRegisterInfo
     {
         public Guid Id { get; } = Guid.NewGuid();
+        public string Name { get; set; } = "Cash register 1";
+    }
+
+    public class TerminalSettings : ITerminalSettings
+    {
+        public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
+        public CultureInfo UICulture { get; set; } = CultureInfo.CurrentUICulture;
     }
 
     public class CafeSession : ICafeSession
@@ -136,6 +149,11 @@ namespace FrontHost
     }
 
     public class OrderPayScreen : Screen, IOrderPayScreen
+    {
+        public IOrder Order { get; set; }
+    }
+
+    public class OrderEditScreen : Screen, IOrderEditScreen
     {
         public IOrder Order { get; set; }
     }

@@ -1,6 +1,7 @@
 // Stand-in of the front program: the notifications it raises to the plug-ins.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
 using Resto.Front.Api;
@@ -83,6 +84,7 @@ namespace FrontHost
         public readonly Notification<(IOrder order, IUser user)> OrderBillCancelledSubject = new Notification<(IOrder order, IUser user)>();
         public readonly Notification<IScreen> ScreenChangedSubject = new Notification<IScreen>();
         public readonly Notification<ICafeSession> CafeSessionOpeningSubject = new Notification<ICafeSession>();
+        public readonly Notification<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChangedSubject = new Notification<(CultureInfo culture, CultureInfo uiCulture)>();
 
         public IChequePrintingNotification<BillCheque> BillChequePrinting => BillChequePrintingHandlers;
         public IChequePrintingNotification<CashCheque> CashChequePrinting => CashChequePrintingHandlers;
@@ -90,5 +92,6 @@ namespace FrontHost
         public IObservable<(IOrder order, IUser user)> OrderBillCancelled => OrderBillCancelledSubject;
         public IObservable<IScreen> ScreenChanged => ScreenChangedSubject;
         public IObservable<ICafeSession> CafeSessionOpening => CafeSessionOpeningSubject;
+        public IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged => CurrentCultureChangedSubject;
     }
 }

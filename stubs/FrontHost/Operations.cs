@@ -36,6 +36,9 @@ namespace FrontHost
         public readonly User Cashier = new User { Name = "Cashier" };
         public readonly CashRegister CashRegister = new CashRegister();
         public readonly Restaurant Restaurant = new Restaurant();
+        public readonly TerminalSettings TerminalSettings = new TerminalSettings();
+        /// <summary>The plug-ins' menu buttons, by caption.</summary>
+        public readonly Dictionary<string, Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)>> PluginMenuButtons = new Dictionary<string, Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)>>();
         private int lastNumber;
 
         public Order NewOrder()
@@ -173,6 +176,27 @@ namespace FrontHost
         public void AddWarningMessage(string message, string source, object extra = null)
         {
             AddMessage("warning", message, source);
+        }
+
+        public void AddErrorMessage(string message, string source)
+        {
+            AddMessage("error", message, source);
+        }
+
+        public IDisposable AddButtonToPluginsMenu(string buttonName, Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)> callback)
+        {
+            lock (Sync) PluginMenuButtons[buttonName] = callback;
+            return Disposable.Create(() => { lock (Sync) PluginMenuButtons.Remove(buttonName); });
+        }
+
+        public ITerminalSettings GetHostTerminalSettings()
+        {
+            return TerminalSettings;
+        }
+
+        public IEnumerable<IPointOfSale> GetHostTerminalPointsOfSale()
+        {
+            return new[] { new PointOfSale() };
         }
 
         private void AddMessage(string kind, string message, string source)

@@ -18,7 +18,10 @@ namespace FrontHost
   cash N                 close the order, paying the rest in cash
   delete N               delete the order
   session                open the cafe session
-  screen NAME [N]        switch screen ('pay' is the payment screen of order N)
+  screen NAME [N]        switch screen ('pay' is the payment screen of order N, 'order' its edit screen)
+  shift                  open the cash register's session (cheque-task processors' open-session hooks)
+  button [CAPTION]       press a plug-in menu button (no caption: list them)
+  culture NAME [UINAME]  change the front's culture, e.g. 'culture fr-FR'
   op SERVICE OPERATION ARG   call an external operation (ARG: an order number is turned into its id)
   guestpays SERVICE N|ID     the guest pays at the service (an order number or the service's payment id)
   guestcancels SERVICE N|ID  the guest cancels the payment at the service
@@ -88,6 +91,17 @@ namespace FrontHost
                 case "screen":
                     Cashier.SwitchScreen(w[1], w.Length > 2 ? Cashier.FindOrder(w[2]) : null);
                     return "screen " + w[1];
+                case "shift":
+                    Cashier.OpenCashRegisterSession();
+                    return "cash register session opened";
+                case "button":
+                    if (w.Length == 1)
+                        lock (ops.Sync) return string.Join(Environment.NewLine, ops.PluginMenuButtons.Keys);
+                    Cashier.PressPluginButton(string.Join(" ", w.Skip(1)));
+                    return "pressed";
+                case "culture":
+                    Cashier.ChangeCulture(new CultureInfo(w[1]), new CultureInfo(w.Length > 2 ? w[2] : w[1]));
+                    return "culture " + CultureInfo.DefaultThreadCurrentCulture?.Name;
                 case "op":
                     return "result: " + Cashier.CallExternalOperation(w[1], w[2], w.Length > 3 ? OrderIdOf(string.Join(" ", w.Skip(3))) : "");
                 case "guestpays":

@@ -119,11 +119,6 @@ namespace Resto.Front.Api.Data.Payments
     public interface IPaymentDataContext
     {
     }
-
-    public interface IReceiptPrinter
-    {
-        bool Print(Cheques.ReceiptSlip slip);
-    }
 }
 
 namespace Resto.Front.Api.Data.Cheques
@@ -162,6 +157,10 @@ namespace Resto.Front.Api.Data.Screens
     {
         IOrder Order { get; }
     }
+
+    public interface IOrderEditScreen : IScreen
+    {
+    }
 }
 
 namespace Resto.Front.Api.Data.Security
@@ -180,11 +179,21 @@ namespace Resto.Front.Api.Data.Organization
 {
     public interface IPointOfSale
     {
+        Device.ICashRegisterInfo CashRegister { get; }
+    }
+
+    public interface ITerminalSettings
+    {
+        System.Globalization.CultureInfo Culture { get; }
+        System.Globalization.CultureInfo UICulture { get; }
     }
 
     public interface IRestaurant
     {
         Guid DepartmentId { get; }
+        string CompanyName { get; }
+        string LegalAddress { get; }
+        string TaxId { get; }
     }
 }
 
@@ -216,6 +225,7 @@ namespace Resto.Front.Api.Data.Device
     public interface ICashRegisterInfo
     {
         Guid Id { get; }
+        string Name { get; }
     }
 }
 

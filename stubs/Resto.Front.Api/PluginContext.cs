@@ -2,11 +2,15 @@
 // Only the members that the parts call; FrontHost (stubs/FrontHost) sets the services.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Data.Screens;
@@ -23,6 +27,18 @@ namespace Resto.Front.Api
         public static IOperationService Operations { get; set; }
         public static INotificationService Notifications { get; set; }
         public static IIntegrationService Integration { get; set; }
+        /// <summary>What Shutdown does with the calling plug-in's assembly and the reason; FrontHost sets it.</summary>
+        public static Action<Assembly, string> ShutdownHandler { get; set; }
+
+        /// <summary>Stops the calling plug-in.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Shutdown(string reason = null) => ShutdownHandler?.Invoke(Assembly.GetCallingAssembly(), reason);
+    }
+
+    /// <summary>The receipt printer handed to payment processors and plug-in menu buttons.</summary>
+    public interface IReceiptPrinter
+    {
+        bool Print(Data.Cheques.ReceiptSlip slip);
     }
 
     public interface IFrontPlugin : IDisposable
@@ -60,6 +76,7 @@ namespace Resto.Front.Api
         IObservable<(IOrder order, IUser user)> OrderBillCancelled { get; }
         IObservable<IScreen> ScreenChanged { get; }
         IObservable<ICafeSession> CafeSessionOpening { get; }
+        IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; }
     }
 
     /// <summary>The argument of an external operation registered without type arguments.</summary>
@@ -93,6 +110,10 @@ namespace Resto.Front.Api
         void PayOrder(IOrder order, bool printCheque, ICredentials credentials);
         void AddNotificationMessage(string message, string source, object extra = null);
         void AddWarningMessage(string message, string source, object extra = null);
+        void AddErrorMessage(string message, string source);
+        IDisposable AddButtonToPluginsMenu(string buttonName, Action<(UI.IViewManager vm, IReceiptPrinter printer)> callback);
+        ITerminalSettings GetHostTerminalSettings();
+        IEnumerable<IPointOfSale> GetHostTerminalPointsOfSale();
         IPrinterRef GetReportPrinter();
         Data.Organization.IRestaurant GetHostRestaurant();
         void Print(IPrinterRef printer, XElement document, bool throwOnError = false);

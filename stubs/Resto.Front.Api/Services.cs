@@ -106,6 +106,11 @@ namespace Resto.Front.Api.Exceptions
     {
         public EntityAlreadyInUseException(string message = null) : base(message) { }
     }
+
+    public class PluginSettingsException : Exception
+    {
+        public PluginSettingsException(string message) : base(message) { }
+    }
 }
 
 namespace Resto.Front.Api.Attributes

@@ -1,0 +1,43 @@
+using System;
+using Resto.Front.Api.BillivIntegrationPlugin.CustomerScreen;
+using Resto.Front.Api.BillivIntegrationPlugin.Properties;
+using Resto.Front.Api.Data.Screens;
+
+namespace Resto.Front.Api.BillivIntegrationPlugin.BillivScreens
+{
+    /// <summary>
+    /// Watches the front's screen: once the cashier opens an order (the next guest), the QR code
+    /// on the customer screen closes after CloseQRCodeOrderScreenTimeOut.
+    /// </summary>
+    sealed class BillivScreen : IObserver<IScreen>
+    {
+        private readonly CustomerScreenHelper _customerScreenPlugin;
+
+        internal BillivScreen(CustomerScreenHelper customerScreenPlugin)
+        {
+            _customerScreenPlugin = customerScreenPlugin;
+        }
+
+        public void OnNext(IScreen screen)
+        {
+            if (screen is IOrderEditScreen)
+                CloseQrCode();
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        private void CloseQrCode()
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                _customerScreenPlugin.CloseQrCore(Settings.Default.CloseQRCodeOrderScreenTimeOut);
+            });
+        }
+    }
+}
