@@ -59,10 +59,8 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
                 command.Add(0x02);
                 command.Add(0xF2);
                 command.Add(0x02);
-                // Shifting by 31 leaves only the sign bit, so this byte is 0 for any real length;
-                // only the low byte below carries the length, which means the length field wraps
-                // for payloads over 255 bytes.
-                command.Add((byte)(qrEncoded.Length >> 31));
+                // The length goes in two bytes, high byte first.
+                command.Add((byte)(qrEncoded.Length >> 8));
                 command.Add((byte)(qrEncoded.Length & 0xff));
                 command.AddRange(qrEncoded);
                 command.Add(0x02);
