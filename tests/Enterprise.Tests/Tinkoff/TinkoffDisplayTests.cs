@@ -40,7 +40,7 @@ namespace Enterprise.Tests.Tinkoff
             // A long path makes the QR payload longer than 255 bytes (two length bytes in Mertech's frame).
             var server = $"http://127.0.0.1:{28108 + 10 * type}/{new string('x', 240)}/v2/";
             using (var device = new SerialDevice(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "tinkoff-device" + type)))
-            using (var front = new FrontProcess("tinkoff-display" + type, Section, "service:TinkoffBank=" + server, "server=" + server,
+            using (var front = new FrontProcess("tinkoff-display" + type, Section, "plugins=Resto.Front.Api.TinkoffSBPPlugin", "service:TinkoffBank=" + server, "server=" + server,
                 "qr_display_type=" + type, "qr_display_com=" + device.Port, "print_on_precheque=" + precheque, "print_on_receipt_printer=" + reportPrinter))
             {
                 var qr = server + "qr/1001";

@@ -11,7 +11,7 @@ namespace Enterprise.Tests.Tinkoff
     {
         public sealed class Front : IDisposable
         {
-            public readonly FrontProcess Process = new FrontProcess("tinkoff-fz54", Section, "fz_54=True", "qr_display_type=2",
+            public readonly FrontProcess Process = new FrontProcess("tinkoff-fz54", Section, "plugins=Resto.Front.Api.TinkoffSBPPlugin", "fz_54=True", "qr_display_type=2",
                 "service:TinkoffBank=http://127.0.0.1:28108/v2/", "server=http://127.0.0.1:28108/v2/",
                 "service:CustomerScreen=http://127.0.0.1:29151/", "customer_qr_url=http://127.0.0.1:29151");
 
