@@ -52,8 +52,8 @@ namespace Enterprise.Tests.Tinkoff
                 var shown = Clear(type).Concat(Show(type, qr)).ToArray();
                 TestHost.WaitUntil(() => device.Received.SequenceEqual(shown), 10);
                 front.Command("guestpays TinkoffBank 1");
-                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(Clear(type))));
-                Assert.Contains("order 1 Closed", front.Command("orders"));
+                TestHost.WaitUntil(() => front.Command("orders").Contains("order 1 Closed"));
+                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(Clear(type))), 5);
             }
         }
     }

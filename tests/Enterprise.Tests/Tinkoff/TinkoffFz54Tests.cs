@@ -43,8 +43,8 @@ namespace Enterprise.Tests.Tinkoff
 
             TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed"));
             Assert.Contains(qr + "</qrcode>", front.Command("printed"));
-            var screen = Regex.Matches(front.Log(), @"CustomerScreen <- POST api/qr/(\w+)").Cast<Match>().Select(m => m.Groups[1].Value);
-            Assert.EndsWith("show show hide", string.Join(" ", screen));
+            string Screen() => string.Join(" ", Regex.Matches(front.Log(), @"CustomerScreen <- POST api/qr/(\w+)").Cast<Match>().Select(m => m.Groups[1].Value));
+            TestHost.WaitUntil(() => Screen().EndsWith("show show hide"), 5);
             Assert.Contains("\"qr\":\"data:image/gif;base64,", front.Log());
         }
 
