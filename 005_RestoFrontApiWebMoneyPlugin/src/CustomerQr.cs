@@ -15,7 +15,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
 {
     public static class CustomerQr
     {
-        private static readonly Resto.Front.Api.WebMoneyPlugin.Logger.PluginLogger _logger = new Resto.Front.Api.WebMoneyPlugin.Logger.PluginLogger("CustomerQr");
+        private static readonly Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger.PluginLogger _logger = new Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger.PluginLogger("CustomerQr");
 
         /// <summary>
         /// The qr bytes are embedded as-is after "data:image/gif;base64,", so they must already be

@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using QRCoder;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.WebMoneyPlugin.Helpers;
-using Resto.Front.Api.WebMoneyPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 using Settings = Resto.Front.Api.WebMoneyPlugin.Properties.Settings;
 
 
@@ -94,11 +94,13 @@ namespace Resto.Front.Api.WebMoneyPlugin
                         // pixels per module, then passes the GIF bytes, the sum and PrechequeText
                         // to the window.
                         var data = new QRCodeGenerator().CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
-                        var bitmap = new QRCode(data).GetGraphic(20);
-                        var ms = new MemoryStream();
-                        bitmap.Save(ms, ImageFormat.Gif);
-                        var bt = ms.ToArray();
-                        CustomerQr.Show(Settings.Default.PrechequeText, sum, bt);
+                        using (var bitmap = new QRCode(data).GetGraphic(20))
+                        using (var ms = new MemoryStream())
+                        {
+                            bitmap.Save(ms, ImageFormat.Gif);
+                            var bt = ms.ToArray();
+                            CustomerQr.Show(Settings.Default.PrechequeText, sum, bt);
+                        }
                     }
                     if (Settings.Default.qr_display_type == 3)
                         Mertech.Instance.SendQr(qr);

@@ -21,7 +21,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
         /// for the life of the instance.
         /// </summary>
         private SerialPort sp;
-        private static readonly Logger.PluginLogger _logger = new Logger.PluginLogger("Qr3");
+        private static readonly PyrusTaskServiceWindowPlugin.Logger.PluginLogger _logger = new PyrusTaskServiceWindowPlugin.Logger.PluginLogger("Qr3");
         private static Qr3 _instance;
 
         private Qr3(string com)

@@ -65,7 +65,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // The default type builds a payment link locally with no network call; every other
                 // type asks the server for the QR.
                 if (ptype == "default") {
-                    var sum = amount.ToString(CultureInfo.InvariantCulture);
+                    var sum = amount.ToString("0.00", CultureInfo.InvariantCulture);
                     // 12.00 becomes 12, while 12.50 stays 12.50; the second replace repeats this
                     // after swapping commas.
                     sum = sum.Replace(".00", "");
@@ -301,7 +301,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
 
                 var sign = Sign(message);
 
-                var sum = amount.ToString(CultureInfo.InvariantCulture);
+                var sum = amount.ToString("0.00", CultureInfo.InvariantCulture);
 
                 // Amounts are sent with a dot decimal separator and whole values lose ".00", so
                 // 150.00 becomes 150.
@@ -432,7 +432,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
 
             var sign = Sign(message);
 
-            var sum = amount.ToString(CultureInfo.InvariantCulture);
+            var sum = amount.ToString("0.00", CultureInfo.InvariantCulture);
 
             sum = sum.Replace(".00", "").Replace(",", ".").Replace(".00", "");
             var request = string.Format(@"<w3s.request>

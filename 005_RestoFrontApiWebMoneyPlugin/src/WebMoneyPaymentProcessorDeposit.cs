@@ -31,7 +31,7 @@ using System.Windows;
 using System.Xml.Serialization;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.WebMoneyPlugin.Helpers;
-using Resto.Front.Api.WebMoneyPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 using Settings = Resto.Front.Api.WebMoneyPlugin.Properties.Settings;
 
 
@@ -43,7 +43,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
     /// no state; everything that must survive between calls lives in Storage or the payment
     /// context.
     /// </summary>
-    public sealed class WebMoneyPaymentProcessorDeposit : MarshalByRefObject, IPaymentProcessor
+    public sealed class WebMoneyPaymentProcessorDeposit : MarshalByRefObject, IPaymentProcessor, IDisposable
     {
         #region Константы
 
@@ -532,7 +532,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             {
                 if (silentEmergencyCancel != null)
                 {
-                    _logger.InfoOrder("Data from context", orderId, "ReturnPayment");
+                    _logger.InfoOrder("Data from context", orderId.Value, "ReturnPayment");
                     webOrder = new WebmoneyData
                         {number = silentEmergencyCancel.Invoices.Orderid, status = OrderStatusEnum.New, sum = sum, orderId = orderId.Value};
                 }

@@ -26,11 +26,12 @@ using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.WebMoneyPlugin;
 using Resto.Front.Api.WebMoneyPlugin.Helpers;
-using Resto.Front.Api.WebMoneyPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 using Resto.Front.Api.WebMoneyPlugin.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -237,6 +238,18 @@ namespace Resto.Front.Api.WebMoneyPlugin
         {
             subscriptions = new Stack<IDisposable>();
             paymentSystem1 = new WebMoneyPaymentProcessorDeposit();
+            // Chains a handler onto any existing callback instead of replacing it. With a
+            // multicast delegate, only the last handler's return value counts.
+            var cb = ServicePointManager.ServerCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(cb, new RemoteCertificateValidationCallback(delegate (
+                    object message,
+                    X509Certificate cer,
+                    X509Chain chain,
+                    SslPolicyErrors error)
+            {
+
+            return error == SslPolicyErrors.None;
+            }));
             LogSettings();
             _logger.Info("WebMoneyPlugin Payment Type Initialization started.");
             // Registration must succeed before anything else. On a license or registration error
@@ -313,7 +326,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
             if (use_fz54)
             {
                 // Fires at once, then every interval from settings.
-                timer = new System.Threading.Timer(state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+                timer = new System.Threading.Timer(state_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+                timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
             }
 
             // Runs last, so a WPF Application exists for anything that needs Application.Current.
@@ -476,7 +490,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 WebmoneyData data = Storage.GetData(order.Id, OrderStatusEnum.New) ?? Storage.GetData(order.Id, OrderStatusEnum.Paid);
                 if (data != null && !string.IsNullOrEmpty(data.number))
                 {
-                    var sumD = WebMoney.CheckPayment(order.Id, data.number);
+                    var sumD = WebMoney.CheckPayment(order.Id, data.number, null, null);
                     if (sumD > decimal.Zero)
                     {
                         _logger.InfoOrder("Order was paid", order);

@@ -75,10 +75,11 @@ namespace FrontHost
         {
             var type = FindPaymentType(paymentType);
             var processor = Ops.ProcessorOf(type);
-            processor?.CollectData(order.Id, type.Id, Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
-            var item = new PaymentItem { Type = type, Sum = sum ?? order.ResultSum - order.PaymentItems.Sum(p => p.Sum) };
+            var context = new PaymentDataContext();
+            processor?.CollectData(order.Id, type.Id, Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), context);
+            var item = new PaymentItem { Type = type, Sum = sum ?? order.ResultSum - order.PaymentItems.Sum(p => p.Sum), Context = context };
             lock (Ops.Sync) order.PaymentItems.Add(item);
-            processor?.OnPaymentAdded(order, item, Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+            processor?.OnPaymentAdded(order, item, Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), context);
             return item;
         }
 
@@ -93,7 +94,7 @@ namespace FrontHost
                     if (processor.CanPaySilently(item.Sum, order.Id, item.Type.Id, new PaymentDataContext()))
                         processor.PaySilently(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new PaymentDataContext());
                     else
-                        processor.Pay(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+                        processor.Pay(item.Sum, order, item, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), item.Context);
                 }
                 item.IsProcessed = true;
             }
@@ -109,15 +110,17 @@ namespace FrontHost
         }
 
         /// <summary>Returns a plug-in payment of the order; on success the item leaves the order.</summary>
-        public static void ReturnPayment(Order order, string paymentType, bool emergency = false)
+        public static void ReturnPayment(Order order, string paymentType, bool emergency = false, bool silently = true)
         {
             var type = FindPaymentType(paymentType);
             var item = order.PaymentItems.First(p => p.Type == type);
             var processor = Ops.ProcessorOf(type);
-            if (emergency)
-                processor.EmergencyCancelPaymentSilently(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new PaymentDataContext());
+            if (emergency && silently)
+                processor.EmergencyCancelPaymentSilently(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, item.Context);
+            else if (emergency)
+                processor.EmergencyCancelPayment(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), item.Context);
             else
-                processor.ReturnPayment(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), new PaymentDataContext());
+                processor.ReturnPayment(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, new ViewManager(), item.Context);
             lock (Ops.Sync) order.PaymentItems.Remove(item);
         }
 
@@ -128,6 +131,21 @@ namespace FrontHost
             if (rest > 0)
                 lock (Ops.Sync) order.PaymentItems.Add(new PaymentItem { Type = FindPaymentType("Cash"), Sum = rest, IsProcessed = true });
             return Pay(order);
+        }
+
+        /// <summary>Deletes a payment of the order as the payment screen does: the processor is told first (OnPaymentDeleting).</summary>
+        public static void DeletePayment(Order order, string paymentType)
+        {
+            var type = FindPaymentType(paymentType);
+            var item = order.PaymentItems.First(p => p.Type == type);
+            Ops.ProcessorOf(type)?.OnPaymentDeleting(order, item, Ops.Cashier, Ops, Ops.ReceiptPrinter, new ViewManager(), item.Context);
+            lock (Ops.Sync) order.PaymentItems.Remove(item);
+        }
+
+        /// <summary>Closes the order with its payments as they stand (the cash cheque, the cheque tasks), as the front does once they went through.</summary>
+        public static XElement Close(Order order)
+        {
+            return Ops.Close(order);
         }
 
         public static void Delete(Order order)
@@ -141,9 +159,11 @@ namespace FrontHost
             Host.Notifications.CafeSessionOpeningSubject.Raise(new CafeSession());
         }
 
-        /// <summary>Switches the front's screen; "pay" opens the payment screen of the given order, "order" its edit screen.</summary>
+        /// <summary>Switches the front's screen; "pay" goes to the payment screen of the given order (NavigatingToPaymentScreen first), "order" to its edit screen.</summary>
         public static void SwitchScreen(string name, Order order = null)
         {
+            if (name == "pay")
+                Host.Notifications.NavigatingToPaymentScreenSubject.Raise((order, Ops.Cashier, Ops));
             Screen screen = name == "pay" ? new OrderPayScreen { Name = name, Order = order } : name == "order" ? new OrderEditScreen { Name = name, Order = order } : new Screen { Name = name };
             Host.Notifications.ScreenChangedSubject.Raise(screen);
         }

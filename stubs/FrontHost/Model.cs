@@ -67,6 +67,7 @@ namespace FrontHost
         public bool IsProcessed { get; set; }
         public bool IsPrepay { get; set; }
         public bool IsExternal { get; set; }
+        [JsonIgnore] public PaymentDataContext Context { get; set; } = new PaymentDataContext();
     }
 
     public class Order : IOrder
@@ -158,11 +159,41 @@ namespace FrontHost
         public IOrder Order { get; set; }
     }
 
-    public class PaymentDataContext : IPaymentDataContext
+    /// <summary>Kept with one payment item from CollectData to its return, as the front keeps it.</summary>
+    public class PaymentDataContext : Resto.Front.Api.IPaymentDataContext
     {
+        private object rollbackData;
+
+        public void SetRollbackData<T>(T data) => rollbackData = data;
+
+        public T GetRollbackData<T>() => rollbackData is T data ? data : default(T);
     }
 
+    /// <summary>The front's popups: each takes the cashier's next answer (command 'answer'); with none left the popup is closed.</summary>
     public class ViewManager : Resto.Front.Api.UI.IViewManager
     {
+        public static readonly Queue<string> Answers = new Queue<string>();
+
+        private static string NextAnswer(string popup)
+        {
+            string answer;
+            lock (Answers) answer = Answers.Count > 0 ? Answers.Dequeue() : null;
+            FrontHost.Host.Log.Info($"popup '{popup}': {answer ?? "closed"}");
+            return answer;
+        }
+
+        /// <summary>The answer is an index or an item's text.</summary>
+        public int ShowChooserPopup(string title, List<string> items)
+        {
+            var answer = NextAnswer(title + ": " + string.Join(" | ", items));
+            return answer == null ? -1 : int.TryParse(answer, out var index) ? index : items.IndexOf(answer);
+        }
+
+        /// <summary>What the cashier (or a scanner) types, as a card-style result.</summary>
+        public InputDialogResult ShowInputDialog(string title, InputDialogTypes type)
+        {
+            var answer = NextAnswer(title);
+            return answer == null ? null : new CardInputDialogResult(answer);
+        }
     }
 }

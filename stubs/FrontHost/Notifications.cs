@@ -85,6 +85,7 @@ namespace FrontHost
         public readonly Notification<IScreen> ScreenChangedSubject = new Notification<IScreen>();
         public readonly Notification<ICafeSession> CafeSessionOpeningSubject = new Notification<ICafeSession>();
         public readonly Notification<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChangedSubject = new Notification<(CultureInfo culture, CultureInfo uiCulture)>();
+        public readonly Notification<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreenSubject = new Notification<(IOrder order, IUser user, IOperationService operations)>();
 
         public IChequePrintingNotification<BillCheque> BillChequePrinting => BillChequePrintingHandlers;
         public IChequePrintingNotification<CashCheque> CashChequePrinting => CashChequePrintingHandlers;
@@ -93,5 +94,6 @@ namespace FrontHost
         public IObservable<IScreen> ScreenChanged => ScreenChangedSubject;
         public IObservable<ICafeSession> CafeSessionOpening => CafeSessionOpeningSubject;
         public IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged => CurrentCultureChangedSubject;
+        public IObservable<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreen => NavigatingToPaymentScreenSubject;
     }
 }

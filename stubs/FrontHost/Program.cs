@@ -14,14 +14,18 @@ namespace FrontHost
   addpay N TYPE [SUM]    add a payment of TYPE (CollectData, then OnPaymentAdded)
   pay N                  pay the order's payments (silently where the plug-in can) and close it
   paysilent N TYPE       pay the order's TYPE payment silently
-  return N TYPE          return the order's TYPE payment (emergency: 'return N TYPE emergency')
+  return N TYPE          return the order's TYPE payment (emergency cancel: 'return N TYPE emergency' silently,
+                         'return N TYPE cancel' at the cashier's screen)
   cash N                 close the order, paying the rest in cash
+  close N                close the order with its payments as they stand (cash cheque, cheque tasks)
+  delpay N TYPE          delete the order's TYPE payment (the plug-in is told first)
   delete N               delete the order
   session                open the cafe session
   screen NAME [N]        switch screen ('pay' is the payment screen of order N, 'order' its edit screen)
   shift                  open the cash register's session (cheque-task processors' open-session hooks)
   button [CAPTION]       press a plug-in menu button (no caption: list them)
   culture NAME [UINAME]  change the front's culture, e.g. 'culture fr-FR'
+  answer TEXT ...        the cashier's next answers to popups, in order (an item's index or text, or what is typed)
   op SERVICE OPERATION ARG   call an external operation (ARG: an order number is turned into its id)
   guestpays SERVICE N|ID     the guest pays at the service (an order number or the service's payment id)
   guestcancels SERVICE N|ID  the guest cancels the payment at the service
@@ -78,10 +82,15 @@ namespace FrontHost
                     Cashier.PaySilently(Cashier.FindOrder(w[1]), w[2]);
                     return "paid";
                 case "return":
-                    Cashier.ReturnPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 && w[3] == "emergency");
+                    Cashier.ReturnPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 && (w[3] == "emergency" || w[3] == "cancel"), w.Length < 4 || w[3] != "cancel");
                     return "returned";
                 case "cash":
                     return Cashier.CloseWithCash(Cashier.FindOrder(w[1])).ToString();
+                case "close":
+                    return Cashier.Close(Cashier.FindOrder(w[1])).ToString();
+                case "delpay":
+                    Cashier.DeletePayment(Cashier.FindOrder(w[1]), w[2]);
+                    return "payment deleted";
                 case "delete":
                     Cashier.Delete(Cashier.FindOrder(w[1]));
                     return "deleted";
@@ -104,6 +113,10 @@ namespace FrontHost
                     return "culture " + CultureInfo.DefaultThreadCurrentCulture?.Name;
                 case "op":
                     return "result: " + Cashier.CallExternalOperation(w[1], w[2], w.Length > 3 ? OrderIdOf(string.Join(" ", w.Skip(3))) : "");
+                case "answer":
+                    lock (ViewManager.Answers)
+                        foreach (var answer in w.Skip(1)) ViewManager.Answers.Enqueue(answer);
+                    return "answers queued";
                 case "guestpays":
                     return Host.Services[w[1]].GuestPays(OrderIdOf(w[2]));
                 case "guestcancels":

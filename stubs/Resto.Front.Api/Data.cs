@@ -115,10 +115,6 @@ namespace Resto.Front.Api.Data.Payments
         IPaymentType Type { get; }
         decimal Sum { get; }
     }
-
-    public interface IPaymentDataContext
-    {
-    }
 }
 
 namespace Resto.Front.Api.Data.Cheques
@@ -210,6 +206,19 @@ namespace Resto.Front.Api.Data.View
 {
     public interface ICafeSession
     {
+    }
+
+    public enum InputDialogTypes { Card, NumbersAndLettersOnly }
+
+    /// <summary>What an input dialog returns; null when the cashier cancels it.</summary>
+    public class InputDialogResult
+    {
+    }
+
+    public class CardInputDialogResult : InputDialogResult
+    {
+        public CardInputDialogResult(string track2) { Track2 = track2; }
+        public string Track2 { get; }
     }
 }
 

@@ -45,6 +45,13 @@ namespace Resto.Front.Api
     {
     }
 
+    /// <summary>Data a payment processor keeps with a payment between its calls (e.g. for a later return).</summary>
+    public interface IPaymentDataContext
+    {
+        void SetRollbackData<T>(T data);
+        T GetRollbackData<T>();
+    }
+
     public interface ILog
     {
         void Info(string message);
@@ -77,6 +84,7 @@ namespace Resto.Front.Api
         IObservable<IScreen> ScreenChanged { get; }
         IObservable<ICafeSession> CafeSessionOpening { get; }
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; }
+        IObservable<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreen { get; }
     }
 
     /// <summary>The argument of an external operation registered without type arguments.</summary>

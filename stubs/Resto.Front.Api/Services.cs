@@ -63,6 +63,9 @@ namespace Resto.Front.Api.UI
 {
     public interface IViewManager
     {
+        /// <summary>Index of the item the cashier picks; negative when the popup is closed.</summary>
+        int ShowChooserPopup(string title, System.Collections.Generic.List<string> items);
+        Data.View.InputDialogResult ShowInputDialog(string title, Data.View.InputDialogTypes type);
     }
 }
 
@@ -70,6 +73,14 @@ namespace Resto.Front.Api.Extensions
 {
     /// <summary>The parts import this namespace; none of its members is called.</summary>
     public static class ApiExtensions
+    {
+    }
+}
+
+namespace Resto.Front.Api.OperationContexts
+{
+    /// <summary>The parts import this namespace; none of its members is called.</summary>
+    public static class OperationContextsNamespace
     {
     }
 }
@@ -110,6 +121,16 @@ namespace Resto.Front.Api.Exceptions
     public class PluginSettingsException : Exception
     {
         public PluginSettingsException(string message) : base(message) { }
+    }
+
+    public class LicenseRestrictionException : Exception
+    {
+        public LicenseRestrictionException(string message = null) : base(message) { }
+    }
+
+    public class PaymentSystemRegistrationException : Exception
+    {
+        public PaymentSystemRegistrationException(string message = null) : base(message) { }
     }
 }
 
