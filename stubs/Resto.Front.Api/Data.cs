@@ -104,9 +104,8 @@ namespace Resto.Front.Api.Data.Kitchen
 
 namespace Resto.Front.Api.Data.Payments
 {
-    public interface IPaymentType
+    public interface IPaymentType : Common.IEntity
     {
-        Guid Id { get; }
         string Name { get; }
     }
 

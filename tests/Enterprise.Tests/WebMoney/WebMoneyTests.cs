@@ -93,6 +93,19 @@ namespace Enterprise.Tests.WebMoney
         }
 
         [Fact]
+        public void CashChequeOfAnOrderPaidOtherwiseCancelsItsOpenInvoice()
+        {
+            TestHost.Start();
+            var order = Cashier.CreateOrder("Tea:100");
+            var qr = Qr(Cashier.PrintBill(order));
+
+            Cashier.CloseWithCash(order);
+
+            Assert.Equal(3, Invoice(qr).State);
+            Assert.Equal(2, (int)Records(order).Single()["status"]);
+        }
+
+        [Fact]
         public void PaymentScreenChecksThePaidInvoiceUpToWebMoneyCheckPaymentWhichNeedsWpf()
         {
             TestHost.Start();
