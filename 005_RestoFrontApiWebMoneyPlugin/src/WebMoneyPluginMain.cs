@@ -326,8 +326,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             if (use_fz54)
             {
                 // Fires at once, then every interval from settings.
-                timer = new System.Threading.Timer(state_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
-                timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
+                timer = new System.Threading.Timer(state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
             }
 
             // Runs last, so a WPF Application exists for anything that needs Application.Current.
