@@ -193,7 +193,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         public string sbp_member_id { get; set; }
     }
 
-    public class TokenResponse
+    public partial class TokenResponse
     {
         public string access_token { get; set; }
         public int expires_in { get; set; }

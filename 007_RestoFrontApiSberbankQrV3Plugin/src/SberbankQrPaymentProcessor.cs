@@ -63,7 +63,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 }
                 // A null response means no QR could be made, and Pay then fails with "could not
                 // generate QR".
-                response = response ?? SberbankQrSbp.GenerateQR(order.Id, out request, sum, isStatic: true);
+                response = response ?? SberbankQrSbp.GenerateQR(order.Id, out request, sum, isSberPayQR: true);
                 if (response != null)
                 {
                     data = Storage.GetQrData(order.Id);
@@ -156,7 +156,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                         // Anything other than PAID, including a cancel, revokes the bank order
                         // before failing, so the guest can no longer pay a QR the POS has
                         // abandoned.
-                        SberbankQrSbp.CancelAndReturn(order.Id, isCancel: true, noReturn: true, isCancelButton: true);
+                        SberbankQrSbp.CancelAndReturn(order.Id, returnSbp: true, returnQr: true, skipReturn: true);
                         throw new PaymentActionFailedException("Операция отменена");
                     }
 
@@ -210,7 +210,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     throw new PaymentActionFailedException("Невозможно вернуть оплату");
                 }
 
-                if (SberbankQrSbp.CancelAndReturn(data.orderId, isCancel: false, noReturn: true, isCancelButton: false) == false)
+                if (SberbankQrSbp.CancelAndReturn(data.orderId, returnSbp: false, returnQr: true, skipReturn: false) == false)
                 {
                     throw new PaymentActionFailedException("Невозможно вернуть оплату");
                 }

@@ -777,9 +777,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 }
                 else if (sum == 0)
                 {
-                    // The find variable is null in this branch, so the log line dereferences null
-                    // before anything is deleted.
-                    PluginContext.Log.InfoFormat("Delete type {0}", find.Type.Name);
+                    PluginContext.Log.InfoFormat("Delete type {0}", type.Name);
                     session.DeletePaymentItem(find, resOrder);
                 }
                 else if (sum != 0)

@@ -62,12 +62,12 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         {
             // LastOrDefault returns the most recently added match, so a newer attempt takes
             // priority over older ones.
-            return data.LastOrDefault(a => a.orderId == OrderId && a.status == state);
+            return data.LastOrDefault(a => a.orderId == OrderId && a.status == state && !a.isSberPayQR);
         }
 
         internal static SberbankData GetQrData(Guid OrderId, OrderStatusEnum state)
         {
-            return data.LastOrDefault(a => a.orderId == OrderId && a.status == state);
+            return data.LastOrDefault(a => a.orderId == OrderId && a.status == state && a.isSberPayQR);
         }
 
         internal static SberbankData GetSbpData(Guid OrderId)

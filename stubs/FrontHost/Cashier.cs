@@ -46,6 +46,7 @@ namespace FrontHost
 
         public static PaymentType FindPaymentType(string name)
         {
+            name = name.Replace('_', ' ');
             lock (Ops.Sync)
                 return Ops.PaymentTypes.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(t.PaymentSystemKey, name, StringComparison.OrdinalIgnoreCase))
                     ?? throw new InvalidOperationException("No payment type " + name);
@@ -54,10 +55,11 @@ namespace FrontHost
         /// <summary>Prints the bill: the plug-ins' BillChequePrinting answers go after its footer.</summary>
         public static XElement PrintBill(Order order)
         {
-            order.Status = OrderStatus.Bill;
             var bill = new XElement("bill", new XAttribute("order", order.Number), new XElement("sum", order.ResultSum));
             foreach (var cheque in Host.Notifications.BillChequePrintingHandlers.Raise(order.Id))
                 if (cheque.AfterFooter != null) bill.Add(cheque.AfterFooter);
+            // The order is billed once its bill is printed.
+            order.Status = OrderStatus.Bill;
             Ops.ReceiptPrinter.Print(bill);
             Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Updated));
             return bill;
@@ -124,6 +126,15 @@ namespace FrontHost
             lock (Ops.Sync) order.PaymentItems.Remove(item);
         }
 
+        /// <summary>Returns a plug-in payment of the order silently, as the front does without a cashier's screen; the item leaves the order.</summary>
+        public static void ReturnPaymentSilently(Order order, string paymentType)
+        {
+            var type = FindPaymentType(paymentType);
+            var item = order.PaymentItems.First(p => p.Type == type);
+            Ops.ProcessorOf(type).ReturnPaymentSilently(item.Sum, order.Id, type.Id, Guid.NewGuid(), new PointOfSale(), Ops.Cashier, Ops.ReceiptPrinter, item.Context);
+            lock (Ops.Sync) order.PaymentItems.Remove(item);
+        }
+
         /// <summary>Closes the order with cash for what is left to pay.</summary>
         public static XElement CloseWithCash(Order order)
         {
@@ -146,6 +157,14 @@ namespace FrontHost
         public static XElement Close(Order order)
         {
             return Ops.Close(order);
+        }
+
+        /// <summary>Stornos a closed order; a plug-in that throws from OrderStorned stops it (the exception reaches the caller).</summary>
+        public static void Storno(Order order)
+        {
+            Host.Notifications.OrderStornedSubject.Raise((order, Ops.Cashier), rethrow: true);
+            order.Status = OrderStatus.Storned;
+            Host.Notifications.OrderChangedSubject.Raise(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Updated));
         }
 
         public static void Delete(Order order)

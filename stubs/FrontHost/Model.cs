@@ -22,6 +22,7 @@ namespace FrontHost
     public class Product : IProduct
     {
         public string Name { get; set; }
+        public string Description { get; set; }
     }
 
     public class ModifierItem : IOrderModifierItem
@@ -79,9 +80,12 @@ namespace FrontHost
         public List<PaymentItem> PaymentItems { get; } = new List<PaymentItem>();
         public decimal ResultSum => ProductItems.Where(i => !i.Deleted).Sum(i => i.ResultSum);
         [JsonIgnore] public IEnumerable<IOrderItem> Items => ProductItems.ToList();
-        [JsonIgnore] public IEnumerable<IPaymentItem> Payments => PaymentItems.ToList();
+        [JsonIgnore] public IReadOnlyList<IPaymentItem> Payments => PaymentItems.ToList();
         public Guests GuestsInfo { get; } = new Guests { Count = 1 };
         [JsonIgnore] public IGuests Guests => GuestsInfo;
+        public bool IsFastFoodOrder { get; set; }
+        public DateTime OpenTime { get; } = DateTime.Now;
+        public decimal ProcessedPaymentsSum => PaymentItems.Where(p => p.IsProcessed).Sum(p => p.Sum);
     }
 
     public class Reserve : IReserve
@@ -116,6 +120,7 @@ namespace FrontHost
     public class PointOfSale : IPointOfSale
     {
         public ICashRegisterInfo CashRegister => Host.Operations.CashRegister;
+        public string Name { get; set; } = "Main";
     }
 
     public class Restaurant : IRestaurant

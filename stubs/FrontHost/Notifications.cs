@@ -58,7 +58,8 @@ namespace FrontHost
             return Disposable.Create(() => { lock (observers) observers.Remove(observer); });
         }
 
-        public void Raise(T value)
+        /// <summary>Calls the observers; with rethrow, one that throws stops the rest and the caller gets its exception.</summary>
+        public void Raise(T value, bool rethrow = false)
         {
             List<IObserver<T>> copy;
             lock (observers) copy = observers.ToList();
@@ -71,6 +72,7 @@ namespace FrontHost
                 catch (Exception e)
                 {
                     Host.Log.Error("notification handler: " + e);
+                    if (rethrow) throw;
                 }
             }
         }
@@ -86,6 +88,7 @@ namespace FrontHost
         public readonly Notification<ICafeSession> CafeSessionOpeningSubject = new Notification<ICafeSession>();
         public readonly Notification<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChangedSubject = new Notification<(CultureInfo culture, CultureInfo uiCulture)>();
         public readonly Notification<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreenSubject = new Notification<(IOrder order, IUser user, IOperationService operations)>();
+        public readonly Notification<(IOrder order, IUser user)> OrderStornedSubject = new Notification<(IOrder order, IUser user)>();
 
         public IChequePrintingNotification<BillCheque> BillChequePrinting => BillChequePrintingHandlers;
         public IChequePrintingNotification<CashCheque> CashChequePrinting => CashChequePrintingHandlers;
@@ -95,5 +98,6 @@ namespace FrontHost
         public IObservable<ICafeSession> CafeSessionOpening => CafeSessionOpeningSubject;
         public IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged => CurrentCultureChangedSubject;
         public IObservable<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreen => NavigatingToPaymentScreenSubject;
+        public IObservable<(IOrder order, IUser user)> OrderStorned => OrderStornedSubject;
     }
 }

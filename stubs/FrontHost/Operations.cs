@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
@@ -242,6 +243,24 @@ namespace FrontHost
         {
             var session = new EditSession();
             session.ChangePaymentItemSum(sum, minSum, maxSum, paymentItem, order);
+            SubmitChanges(session, credentials);
+        }
+
+        /// <summary>One point of sale serves every order: no split is needed.</summary>
+        public CheckSplitResult NeedToSplitOrderBeforePayment(IOrder order)
+        {
+            return new CheckSplitResult { CheckSplitRequiredResult = CheckSplitRequiredResult.SplitNotRequired, PointOfSale = new PointOfSale() };
+        }
+
+        public IDeliveryOrder GetDeliveryOrderById(Guid orderId)
+        {
+            return TryGetOrderById(orderId) as IDeliveryOrder ?? throw new InvalidOperationException("Delivery order " + orderId + " not found");
+        }
+
+        public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
+        {
+            var session = new EditSession();
+            session.DeletePaymentItem(paymentItem, order);
             SubmitChanges(session, credentials);
         }
     }

@@ -11,14 +11,15 @@ namespace FrontHost
   order NAME:PRICE[:AMOUNT[:TAX%]] ...  create an order with items (_ in a name is a space)
   bill N                 print the bill (plug-ins add to its footer)
   cancelbill N           cancel the bill
-  addpay N TYPE [SUM]    add a payment of TYPE (CollectData, then OnPaymentAdded)
+  addpay N TYPE [SUM]    add a payment of TYPE (CollectData, then OnPaymentAdded; _ in a TYPE is a space)
   pay N                  pay the order's payments (silently where the plug-in can) and close it
   paysilent N TYPE       pay the order's TYPE payment silently
   return N TYPE          return the order's TYPE payment (emergency cancel: 'return N TYPE emergency' silently,
-                         'return N TYPE cancel' at the cashier's screen)
+                         'return N TYPE cancel' at the cashier's screen; 'return N TYPE silent' without a screen)
   cash N                 close the order, paying the rest in cash
   close N                close the order with its payments as they stand (cash cheque, cheque tasks)
   delpay N TYPE          delete the order's TYPE payment (the plug-in is told first)
+  storno N               storno the closed order (a plug-in may refuse it)
   delete N               delete the order
   session                open the cafe session
   screen NAME [N]        switch screen ('pay' is the payment screen of order N, 'order' its edit screen)
@@ -82,7 +83,10 @@ namespace FrontHost
                     Cashier.PaySilently(Cashier.FindOrder(w[1]), w[2]);
                     return "paid";
                 case "return":
-                    Cashier.ReturnPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 && (w[3] == "emergency" || w[3] == "cancel"), w.Length < 4 || w[3] != "cancel");
+                    if (w.Length > 3 && w[3] == "silent")
+                        Cashier.ReturnPaymentSilently(Cashier.FindOrder(w[1]), w[2]);
+                    else
+                        Cashier.ReturnPayment(Cashier.FindOrder(w[1]), w[2], w.Length > 3 && (w[3] == "emergency" || w[3] == "cancel"), w.Length < 4 || w[3] != "cancel");
                     return "returned";
                 case "cash":
                     return Cashier.CloseWithCash(Cashier.FindOrder(w[1])).ToString();
@@ -91,6 +95,9 @@ namespace FrontHost
                 case "delpay":
                     Cashier.DeletePayment(Cashier.FindOrder(w[1]), w[2]);
                     return "payment deleted";
+                case "storno":
+                    Cashier.Storno(Cashier.FindOrder(w[1]));
+                    return "storned";
                 case "delete":
                     Cashier.Delete(Cashier.FindOrder(w[1]));
                     return "deleted";

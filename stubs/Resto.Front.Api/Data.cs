@@ -7,7 +7,7 @@ using Resto.Front.Api.Data.Payments;
 
 namespace Resto.Front.Api.Data.Common
 {
-    public enum EntityEventType { Created, Updated, Removed }
+    public enum EntityEventType { Created, Updated, Removed, Update = Updated }
 
     public class EntityChangedEventArgs<T>
     {
@@ -24,11 +24,21 @@ namespace Resto.Front.Api.Data.Common
 
 namespace Resto.Front.Api.Data.Orders
 {
-    public enum OrderStatus { New, Bill, Closed, Deleted }
+    public enum OrderStatus { New, Bill, Closed, Deleted, Storned, Billed = Bill }
+
+    public enum CheckSplitRequiredResult { SplitNotRequired, SplitImpossible }
+
+    /// <summary>Whether the order must be split among points of sale before it is paid.</summary>
+    public class CheckSplitResult
+    {
+        public CheckSplitRequiredResult CheckSplitRequiredResult { get; set; }
+        public Organization.IPointOfSale PointOfSale { get; set; }
+    }
 
     public interface IProduct
     {
         string Name { get; }
+        string Description { get; }
     }
 
     public interface IOrderItem
@@ -84,8 +94,11 @@ namespace Resto.Front.Api.Data.Orders
         OrderStatus Status { get; }
         decimal ResultSum { get; }
         IEnumerable<IOrderItem> Items { get; }
-        IEnumerable<IPaymentItem> Payments { get; }
+        IReadOnlyList<IPaymentItem> Payments { get; }
         IGuests Guests { get; }
+        bool IsFastFoodOrder { get; }
+        DateTime OpenTime { get; }
+        decimal ProcessedPaymentsSum { get; }
     }
 
     public interface IDeliveryOrder : IOrder
@@ -175,6 +188,7 @@ namespace Resto.Front.Api.Data.Organization
     public interface IPointOfSale
     {
         Device.ICashRegisterInfo CashRegister { get; }
+        string Name { get; }
     }
 
     public interface ITerminalSettings
@@ -235,15 +249,19 @@ namespace Resto.Front.Api.Data.Device
         Guid Id { get; }
         string Name { get; }
     }
+
+    public class BeforeDoCheckActionResult
+    {
+    }
+
+    public class CashRegisterChequeExtensions
+    {
+    }
 }
 
 namespace Resto.Front.Api.Data.Device.Results
 {
     public class PostResult
-    {
-    }
-
-    public class BeforeDoCheckActionResult
     {
     }
 }
@@ -253,9 +271,5 @@ namespace Resto.Front.Api.Data.Device.Tasks
     public class ChequeTask
     {
         public Guid OrderId { get; set; }
-    }
-
-    public class CashRegisterChequeExtensions
-    {
     }
 }

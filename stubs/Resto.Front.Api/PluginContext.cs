@@ -85,6 +85,8 @@ namespace Resto.Front.Api
         IObservable<ICafeSession> CafeSessionOpening { get; }
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; }
         IObservable<(IOrder order, IUser user, IOperationService operations)> NavigatingToPaymentScreen { get; }
+        /// <summary>Raised before a closed order is storned; a handler that throws stops the storno.</summary>
+        IObservable<(IOrder order, IUser user)> OrderStorned { get; }
     }
 
     /// <summary>The argument of an external operation registered without type arguments.</summary>
@@ -129,6 +131,9 @@ namespace Resto.Front.Api
         void SubmitChanges(IEditSession editSession, ICredentials credentials);
         IEnumerable<IReserve> GetReserves();
         void ChangePaymentItemSum(decimal sum, decimal? minSum, decimal? maxSum, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
+        CheckSplitResult NeedToSplitOrderBeforePayment(IOrder order);
+        IDeliveryOrder GetDeliveryOrderById(Guid orderId);
+        void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials);
     }
 
     public interface IPaymentProcessor

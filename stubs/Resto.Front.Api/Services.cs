@@ -85,6 +85,14 @@ namespace Resto.Front.Api.OperationContexts
     }
 }
 
+namespace Resto.Front.Api.Data.Packing
+{
+    /// <summary>The parts import this namespace; none of its members is called.</summary>
+    public static class PackingNamespace
+    {
+    }
+}
+
 namespace Resto.Front.Api.XmlModel
 {
     /// <summary>The parts import this namespace; none of its members is called.</summary>
@@ -131,6 +139,11 @@ namespace Resto.Front.Api.Exceptions
     public class PaymentSystemRegistrationException : Exception
     {
         public PaymentSystemRegistrationException(string message = null) : base(message) { }
+    }
+
+    public class AuthenticationException : Exception
+    {
+        public AuthenticationException(string message = null) : base(message) { }
     }
 }
 
