@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Enterprise.Tests.SberbankQrV3
 {
-    /// <summary>fz_54 on (read once per process), the QR on a serial display (Display, qr_display_type 1).</summary>
+    /// <summary>fz_54 on (read once per process), the QR on a serial display (Display, qr_display_type 1), the bank's test-mode paths.</summary>
     public class SberbankQrV3Fz54Tests : IClassFixture<SberbankQrV3Fz54Tests.Front>
     {
         public sealed class Front : IDisposable
@@ -19,7 +19,7 @@ namespace Enterprise.Tests.SberbankQrV3
             {
                 try
                 {
-                    Process = new SberbankQrV3Front("sberbank-qr-v3-fz54", 28117, "fz_54=True", "qr_display_type=1", "qr_display_com=" + Display.Port);
+                    Process = new SberbankQrV3Front("sberbank-qr-v3-fz54", 28117, "fz_54=True", "enableTestMode=True", "qr_display_type=1", "qr_display_com=" + Display.Port);
                 }
                 catch (Exception)
                 {
@@ -55,6 +55,7 @@ namespace Enterprise.Tests.SberbankQrV3
             var cheque = front.Command("close " + n);
 
             var link = front.Links(cheque).Single();
+            Assert.Contains("SberbankQrV3Bank <- POST prod/qr/order/stub/v3/creation", front.Process.Log());
             TestHost.WaitUntil(() => Received.Contains("qr=" + link + "\n"));
         }
 
