@@ -5,7 +5,7 @@
  */
 using System.IO.Ports;
 using System.Threading.Tasks;
-using Resto.Front.Api.SberbankQrPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 using Resto.Front.Api.SberbankQrPlugin.Properties;
 
 namespace Resto.Front.Api.SberbankQrPlugin

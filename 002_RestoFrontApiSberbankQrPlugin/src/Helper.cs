@@ -7,7 +7,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using QRCoder;
-using Resto.Front.Api.SberbankQrPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
 using Resto.Front.Api.SberbankQrPlugin.Properties;
 using QRCode = QRCoder.QRCode;
 

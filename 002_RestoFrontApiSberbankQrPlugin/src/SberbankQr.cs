@@ -10,7 +10,8 @@
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Resto.Front.Api.SberbankQrPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
+using Resto.Front.Api.SberbankQrV3Plugin;
 using Resto.Front.Api.SberbankQrPlugin.Properties;
 using System;
 using System.Collections.Generic;
@@ -28,13 +29,13 @@ namespace Resto.Front.Api.SberbankQrPlugin
         /// <summary>
         /// The four order endpoints share one host path, while the pay endpoint uses a separate
         /// port and path; its token also comes from a separate token server (see the CreatePayload
-        /// branch of GetToken).
+        /// branch of GetToken). Each address is a setting whose default is the bank's address.
         /// </summary>
-        private const string OrderCreationUrl = "https://api.sberbank.ru/ru/prod/order/v1/creation";
-        private const string OrderStatusUrl = "https://api.sberbank.ru/ru/prod/order/v1/status";
-        private const string OrderRevocationUrl = "https://api.sberbank.ru/ru/prod/order/v1/revocation";
-        private const string OrderCancelUrl = "https://api.sberbank.ru/ru/prod/order/v1/cancel";
-        private const string OrderPayUrl = "https://api.sberbank.ru:8443/prod/qr/bscanc/v1/pay";
+        private static string OrderCreationUrl => Settings.Default.order_creation_url;
+        private static string OrderStatusUrl => Settings.Default.order_status_url;
+        private static string OrderRevocationUrl => Settings.Default.order_revocation_url;
+        private static string OrderCancelUrl => Settings.Default.order_cancel_url;
+        private static string OrderPayUrl => Settings.Default.order_pay_url;
 
         /// <summary>
         /// One logger serves every method; each message is tagged with the calling method's name,
@@ -186,7 +187,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                         // The payload token uses a fixed scope and a different token server,
                         // passed as the server argument, instead of the configured scope setting
                         // and server_scope.
-                        var token = GenerateToken("https://api.sberbank.ru/qr/order.pay", "https://api.sberbank.ru:8443/prod/tokens/v2/oauth");
+                        var token = GenerateToken("https://api.sberbank.ru/qr/order.pay", Settings.Default.token_payload_url);
                         if (token != null && !string.IsNullOrEmpty(token.access_token))
                         {
                             Settings.Default.token_payload = token.access_token;

@@ -24,7 +24,8 @@ using Newtonsoft.Json;
 using Resto.Front.Api.UI;
 using System.Diagnostics;
 using System.Net;
-using Resto.Front.Api.SberbankQrPlugin.Logger;
+using Resto.Front.Api.PyrusTaskServiceWindowPlugin.Logger;
+using Resto.Front.Api.SberbankQrV3Plugin;
 using Resto.Front.Api.SberbankQrPlugin.Properties;
 using System.Windows;
 

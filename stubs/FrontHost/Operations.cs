@@ -58,6 +58,11 @@ namespace FrontHost
             return Disposable.Create(() => { lock (Sync) ChequeTaskProcessors.Remove(processor); });
         }
 
+        public IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool isPrepayment, FiscalPaymentTypeGroup fiscalGroup)
+        {
+            return RegisterPaymentSystem(processor);
+        }
+
         /// <summary>Keeps the processor and gives its system a payment type named as the system, as a back office would.</summary>
         public IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool flag = false, int order = 0)
         {
@@ -116,7 +121,7 @@ namespace FrontHost
         }
 
         /// <summary>Processes a payment item as a prepayment: the plug-in that serves its type is asked to pay silently.</summary>
-        public void ProcessPrepay(IOrder order, IPaymentItem paymentItem, ICredentials credentials)
+        public void ProcessPrepay(IOrder order, IPaymentItem paymentItem, ICredentials credentials, object additionalData = null)
         {
             var item = (PaymentItem)paymentItem;
             ProcessPayment((Order)order, item);

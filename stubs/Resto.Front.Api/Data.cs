@@ -127,6 +127,12 @@ namespace Resto.Front.Api.Data.Payments
         IPaymentType Type { get; }
         decimal Sum { get; }
     }
+
+    /// <summary>The fiscal group a plug-in's payment type is registered under.</summary>
+    public enum FiscalPaymentTypeGroup
+    {
+        Default
+    }
 }
 
 namespace Resto.Front.Api.Data.Cheques
@@ -232,6 +238,8 @@ namespace Resto.Front.Api.Data.View
     {
         public CardInputDialogResult(string track2) { Track2 = track2; }
         public string Track2 { get; }
+        /// <summary>All a reader or scanner read; a scanner reads one track.</summary>
+        public string FullCardTrack => Track2;
     }
 }
 

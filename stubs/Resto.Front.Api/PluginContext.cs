@@ -110,13 +110,14 @@ namespace Resto.Front.Api
     {
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor);
         IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool flag = false, int order = 0);
+        IDisposable RegisterPaymentSystem(IPaymentProcessor processor, bool isPrepayment, FiscalPaymentTypeGroup fiscalGroup);
         IDisposable RegisterExternalOperation(string serviceName, string operationName, Func<ExternalOperationContext, string> handler);
         IDisposable RegisterExternalOperation<TRequest, TResponse>(string serviceName, string operationName, Func<(TRequest request, IOperationService operations), TResponse> handler);
         IEnumerable<IPaymentType> GetActivePaymentTypes(string paymentSystemKey);
         IOrder TryGetOrderById(Guid orderId);
         IOrder GetOrderById(Guid orderId);
         ICredentials AuthenticateByPin(string pin);
-        void ProcessPrepay(IOrder order, IPaymentItem paymentItem, ICredentials credentials);
+        void ProcessPrepay(IOrder order, IPaymentItem paymentItem, ICredentials credentials, object additionalData = null);
         void PayOrder(IOrder order, bool printCheque, ICredentials credentials);
         void AddNotificationMessage(string message, string source, object extra = null);
         void AddWarningMessage(string message, string source, object extra = null);

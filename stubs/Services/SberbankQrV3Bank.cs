@@ -34,7 +34,7 @@ namespace Services
         private int lastOperation = 100000;
         private readonly Random random = new Random();
 
-        private string ClientId => Setting("client_id");
+        protected string ClientId => Setting("client_id");
         private string Secret => Setting("client_secret");
 
         private string Sign(string payload)
@@ -50,7 +50,7 @@ namespace Services
         }
 
         /// <summary>True when the token was issued here for this scope and has not expired.</summary>
-        private bool TokenValid(string token, string scope)
+        protected bool TokenValid(string token, string scope)
         {
             var parts = (token ?? "").Split('.');
             if (parts.Length != 2) return false;
@@ -76,6 +76,12 @@ namespace Services
             var request = JObject.Parse(body);
             if ((string)request["rq_uid"] != headers["RqUID"] || ((string)request["rq_uid"] ?? "").Length != 32)
                 return Error(400, "rq_uid does not match RqUID");
+            return Operate(operation, request);
+        }
+
+        /// <summary>Creates, or answers about, revokes or refunds the order the request names.</summary>
+        protected Reply Operate(string operation, JObject request)
+        {
             if (operation == "creation") return Create(request);
             var order = Find((string)request["order_id"]);
             if (order == null) return Answer(request, null, "000010", "order not found");
@@ -97,11 +103,11 @@ namespace Services
             }
         }
 
-        private static Dictionary<string, string> Form(string body) =>
+        protected static Dictionary<string, string> Form(string body) =>
             body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2))
                 .ToDictionary(p => Uri.UnescapeDataString(p[0].Replace('+', ' ')), p => p.Length > 1 ? Uri.UnescapeDataString(p[1].Replace('+', ' ')) : "");
 
-        private Reply Token(NameValueCollection headers, Dictionary<string, string> form)
+        protected Reply Token(NameValueCollection headers, Dictionary<string, string> form)
         {
             var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(ClientId + ":" + Secret));
             if (headers["Authorization"] != basic || !form.TryGetValue("grant_type", out var grant) || grant != "client_credentials")
@@ -125,7 +131,7 @@ namespace Services
             return Answer(request, order);
         }
 
-        private Reply Answer(JObject request, Order order, string errorCode = "000000", string description = null)
+        protected Reply Answer(JObject request, Order order, string errorCode = "000000", string description = null)
         {
             var answer = new JObject { ["rq_uid"] = request["rq_uid"], ["rq_tm"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["error_code"] = errorCode };
             if (description != null) answer["error_description"] = description;
@@ -143,9 +149,9 @@ namespace Services
             return new Reply { Body = answer.ToString(Newtonsoft.Json.Formatting.None) };
         }
 
-        private Reply Error(int status, string message) => Reply.Json(new { httpCode = status, httpMessage = message }, status);
+        protected Reply Error(int status, string message) => Reply.Json(new { httpCode = status, httpMessage = message }, status);
 
-        private Order Find(string orderId)
+        protected Order Find(string orderId)
         {
             lock (Orders) return Orders.FirstOrDefault(o => o.OrderId == orderId);
         }
@@ -166,10 +172,16 @@ namespace Services
             var order = Find(reference.Split('/').Last());
             if (order == null || order.State != "CREATED")
                 throw new InvalidOperationException("No order waiting for " + reference);
+            Paid(order);
+            return $"order {order.OrderId} of {order.Sum / 100m} paid";
+        }
+
+        /// <summary>The order is paid: one operation, with its id and authorization code.</summary>
+        protected void Paid(Order order)
+        {
             order.OperationId = (++lastOperation).ToString();
             order.AuthCode = random.Next(100000, 1000000).ToString();
             order.State = "PAID";
-            return $"order {order.OrderId} of {order.Sum / 100m} paid";
         }
     }
 }

@@ -1,0 +1,89 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Enterprise.Tests.SberbankQr
+{
+    /// <summary>002 with settings read once per process (display type, poll interval): a FrontHost process each.</summary>
+    public class SberbankQrProcessTests
+    {
+        /// <summary>FrontHost loading 002 alone, its bank replacement at the port given.</summary>
+        private static FrontProcess Front(string name, int port, params string[] settings)
+        {
+            var bank = $"http://127.0.0.1:{port}/";
+            return new FrontProcess("sberbank-" + name, "Resto.Front.Api.SberbankQrPlugin.Properties.Settings", new[]
+            {
+                "plugins=Resto.Front.Api.SberbankQrPlugin", "service:SberbankQrV1Bank=" + bank,
+                "server_scope=" + bank + "prod/tokens/v2/oauth", "token_payload_url=" + bank + "prod/tokens/v2/oauth",
+                "order_creation_url=" + bank + "ru/prod/order/v1/creation", "order_status_url=" + bank + "ru/prod/order/v1/status",
+                "order_revocation_url=" + bank + "ru/prod/order/v1/revocation", "order_cancel_url=" + bank + "ru/prod/order/v1/cancel",
+                "certificate_path=" + Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SberbankQrV3", "client.p12")
+            }.Concat(settings).ToArray());
+        }
+
+        /// <summary>The link of the bank's QR in what FrontHost printed or answered.</summary>
+        private static string Qr(string text) => Regex.Match(text, @"<qrcode[^>]*>(http://127\.0\.0\.1:\d+/qr/\w+)</qrcode>").Groups[1].Value;
+
+        private static byte[] Show(int type, string qr)
+        {
+            var data = Encoding.UTF8.GetBytes(qr);
+            switch (type)
+            {
+                case 1: return Encoding.UTF8.GetBytes("qr=" + qr + "\n");
+                case 3: return new byte[] { 0x02, 0xF2, 0x02, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).Concat(new byte[] { 0x02, 0xF2, 0x03 }).ToArray();
+                default: return Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n");
+            }
+        }
+
+        private static byte[] Clear(int type)
+        {
+            switch (type)
+            {
+                case 1: return Encoding.UTF8.GetBytes("img=\n\n");
+                case 3: return new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
+                default: return Encoding.UTF8.GetBytes("[CQ]\r\n[OFF]\r\n");
+            }
+        }
+
+        // 1 Display, 3 Mertech, 4 Qr3 on a serial port.
+        [Theory]
+        [InlineData(1)]
+        [InlineData(3)]
+        [InlineData(4)]
+        public void TheDisplayShowsTheBillsQrUntilTheCashChequeClearsIt(int type)
+        {
+            using (var device = new SerialDevice(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "sberbank-device" + type)))
+            using (var front = Front("display" + type, 28102 + 10 * type, "qr_display_type=" + type, "qr_display_com=" + device.Port))
+            {
+                front.Command("order Tea:100");
+                var shown = Clear(type).Concat(Show(type, Qr(front.Command("bill 1")))).ToArray();
+
+                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown), 10);
+                front.Command("cash 1");
+
+                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(Clear(type))), 10);
+            }
+        }
+
+        [Fact]
+        public void AQrPaidAfterTheLastPollIsRefundedWhenTheCashChequeFindsItNotRevoked()
+        {
+            // The timer polls once, at the start: nothing marks the QR paid before the cash cheque.
+            using (var front = Front("refund", 28102, "interval=01:00:00"))
+            {
+                front.Command("order Tea:100");
+                front.Command("guestpays SberbankQrV1Bank " + Qr(front.Command("bill 1")));
+
+                front.Command("cash 1");
+
+                var log = front.Log();
+                var revoke = log.IndexOf("<- POST ru/prod/order/v1/revocation");
+                var refund = log.IndexOf("<- POST ru/prod/order/v1/cancel", revoke + 1);
+                Assert.True(revoke > 0 && refund > revoke, "revocation, then refund");
+                Assert.Contains("\"cancel_operation_sum\": 10000", log.Substring(refund));
+            }
+        }
+    }
+}
