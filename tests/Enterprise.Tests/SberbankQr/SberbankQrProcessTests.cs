@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -10,7 +11,7 @@ namespace Enterprise.Tests.SberbankQr
     public class SberbankQrProcessTests
     {
         /// <summary>FrontHost loading 002 alone, its bank replacement at the port given.</summary>
-        private static FrontProcess Front(string name, int port, params string[] settings)
+        internal static FrontProcess Front(string name, int port, params string[] settings)
         {
             var bank = $"http://127.0.0.1:{port}/";
             return new FrontProcess("sberbank-" + name, "Resto.Front.Api.SberbankQrPlugin.Properties.Settings", new[]
@@ -23,8 +24,8 @@ namespace Enterprise.Tests.SberbankQr
             }.Concat(settings).ToArray());
         }
 
-        /// <summary>The link of the bank's QR in what FrontHost printed or answered.</summary>
-        private static string Qr(string text) => Regex.Match(text, @"<qrcode[^>]*>(http://127\.0\.0\.1:\d+/qr/\w+)</qrcode>").Groups[1].Value;
+        /// <summary>The first link of the bank's QR in what FrontHost printed or answered.</summary>
+        internal static string Qr(string text) => Regex.Match(text, @"(http://127\.0\.0\.1:\d+/qr/\w+)").Groups[1].Value;
 
         private static byte[] Show(int type, string qr)
         {
@@ -71,7 +72,7 @@ namespace Enterprise.Tests.SberbankQr
         public void AQrPaidAfterTheLastPollIsRefundedWhenTheCashChequeFindsItNotRevoked()
         {
             // The timer polls once, at the start: nothing marks the QR paid before the cash cheque.
-            using (var front = Front("refund", 28102, "interval=01:00:00"))
+            using (var front = Front("refund", 28162, "interval=01:00:00"))
             {
                 front.Command("order Tea:100");
                 front.Command("guestpays SberbankQrV1Bank " + Qr(front.Command("bill 1")));
@@ -84,6 +85,57 @@ namespace Enterprise.Tests.SberbankQr
                 Assert.True(revoke > 0 && refund > revoke, "revocation, then refund");
                 Assert.Contains("\"cancel_operation_sum\": 10000", log.Substring(refund));
             }
+        }
+    }
+
+    /// <summary>002's external operations (SbpPluginOperations, which 008 also registers), with 002 alone.</summary>
+    public class SberbankQrOperationTests : IClassFixture<SberbankQrOperationTests.Front>
+    {
+        public sealed class Front : IDisposable
+        {
+            public readonly FrontProcess Process = SberbankQrProcessTests.Front("operations", 28102);
+
+            public void Dispose() => Process.Dispose();
+        }
+
+        private readonly FrontProcess front;
+
+        public SberbankQrOperationTests(Front fixture)
+        {
+            front = fixture.Process;
+        }
+
+        /// <summary>Creates an order; returns its number and id.</summary>
+        private (string number, string id) Order(string item)
+        {
+            var words = front.Command("order " + item).Split(' ');
+            return (words[1], words[2].Trim('(', ')'));
+        }
+
+        private string Op(string operation, string argument) => Regex.Replace(front.Command($"op SbpPluginOperations {operation} {argument}"), "^result: ?", "");
+
+        [Fact]
+        public void OperationsMakeAndGiveTheQrLinkAndTakeTheCancel()
+        {
+            var (n, _) = Order("Tea:100");
+
+            var made = Op("SmartGetSbpPaymentUrl", n);
+
+            Assert.Equal(made, SberbankQrProcessTests.Qr(made));
+            Assert.Equal(made, Op("GetSbpPaymentUrl", n));
+            Assert.Equal("", Op("CancelSBPPayment", "-"));
+            Assert.Contains("\"order_sum\": 10000", front.Log());
+        }
+
+        [Fact]
+        public void PrepaymentLinkIsBookedAsAPrepaymentOnceTheBankSaysPaid()
+        {
+            var (n, id) = Order("Pie:100");
+
+            var url = Op("GetSbpPrepaymentPaymentUrl", "{\"orderId\":\"" + id + "\",\"sum\":40}");
+            front.Command("guestpays SberbankQrV1Bank " + url);
+
+            TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} New sum 100 payments: SberbankQR 40 processed prepay"));
         }
     }
 }

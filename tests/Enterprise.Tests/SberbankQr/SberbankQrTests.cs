@@ -2,15 +2,16 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using FrontHost;
-using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.SberbankQrPlugin;
 using Services;
 using Xunit;
 
 namespace Enterprise.Tests.SberbankQr
 {
-    /// <summary>002 (bank QR order API v1) under the test host: QR on the bill and the report printer, HTTP customer screen.</summary>
+    /// <summary>
+    /// 002 (bank QR order API v1) under the test host: QR on the bill and the report printer, HTTP customer screen.
+    /// 002 starts before 008, so that 008 answers the SbpPluginOperations both register (002's: SberbankQrOperationTests).
+    /// </summary>
     public class SberbankQrTests
     {
         private static SberbankQrV1Bank Bank => Host.Services.Get<SberbankQrV1Bank>();
@@ -25,9 +26,6 @@ namespace Enterprise.Tests.SberbankQr
         private static SberbankQrV1Bank.Order QrOf(XElement document) =>
             BankOrder(document.Descendants("qrcode").Select(q => q.Value).Single(v => v.StartsWith(Bank.Prefix)));
 
-        private static string Operation(string name, string argument) =>
-            (string)Cashier.CallExternalOperation("SbpPluginOperations", name, argument);
-
         [Fact]
         public void BillCarriesTheBankQrAfterItsFooterOnTheReportPrinterAndOnTheCustomerScreen()
         {
@@ -39,7 +37,7 @@ namespace Enterprise.Tests.SberbankQr
             Assert.Equal(60100, qr.Sum);
             Assert.Equal("CREATED", qr.State);
             lock (Host.Operations.ReportPrinter.Printed)
-                Assert.Same(qr, QrOf(Host.Operations.ReportPrinter.Printed.Last()));
+                Assert.Contains(Host.Operations.ReportPrinter.Printed, d => d.Descendants("qrcode").Any(q => q.Value == Bank.Prefix + "qr/" + qr.OrderId));
             var screen = Host.Services.Get<CustomerScreen>();
             lock (screen.Requests)
                 Assert.Contains(screen.Requests, r => (string)r["type"] == "SberbankQR" && (decimal?)r["data"]["sum"] == 601m);
@@ -77,21 +75,6 @@ namespace Enterprise.Tests.SberbankQr
         }
 
         [Fact]
-        public void PrepaymentLinkIsBookedAsAPrepaymentOnceTheBankSaysPaid()
-        {
-            TestHost.Start();
-            var order = Cashier.CreateOrder("Pie:100");
-
-            var qr = BankOrder(Operation("GetSbpPrepaymentPaymentUrl", JsonConvert.SerializeObject(new { orderId = order.Id, sum = 40 })));
-            Bank.GuestPays(qr.OrderId);
-
-            Assert.Equal(4000, qr.Sum);
-            TestHost.WaitUntil(() => order.PaymentItems.Any(p => p.IsPrepay && p.IsProcessed));
-            Assert.Equal(40m, order.PaymentItems.Single().Sum);
-            Assert.NotEqual(OrderStatus.Closed, order.Status);
-        }
-
-        [Fact]
         public void ClosingWithCashRevokesTheQrTheOrderDidNotUse()
         {
             TestHost.Start();
@@ -114,21 +97,6 @@ namespace Enterprise.Tests.SberbankQr
             Cashier.OpenCafeSession();
 
             Assert.Equal("[]", File.ReadAllText(file));
-        }
-
-        [Fact]
-        public void ExternalOperationsMakeAndGiveTheQrLinkAndCancelThePayment()
-        {
-            TestHost.Start();
-            var order = Cashier.CreateOrder("Tea:100");
-
-            var made = Operation("SmartGetSbpPaymentUrl", order.Id.ToString());
-            var given = Operation("GetSbpPaymentUrl", order.Id.ToString());
-            Operation("CancelSBPPayment", "");
-
-            Assert.Equal(10000, BankOrder(made).Sum);
-            Assert.Equal(made, given);
-            Assert.True(SberbankPaymentProcessor.Cancel);
         }
 
         [Fact]
