@@ -69,6 +69,8 @@ namespace Services
                 Log($"{GetType().Name} -> {reply.Status} {reply.Body}");
                 var bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
                 context.Response.StatusCode = reply.Status;
+                // One request a connection: a kept-alive connection that the listener drops can reach a client mid-request.
+                context.Response.KeepAlive = false;
                 context.Response.ContentType = reply.ContentType;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -9,7 +9,7 @@ namespace Enterprise.Tests
     /// <summary>
     /// One FrontHost per test run, on a fresh data folder. It is started through ExecuteAssembly so that
     /// FrontHost is the entry assembly: Mono reads the plug-ins' Settings from the entry assembly's config,
-    /// which the build replaces with this project's App.config.
+    /// which the build replaces with this project's App.config; their user settings are kept under the run's data folder.
     /// </summary>
     public static class TestHost
     {
@@ -17,6 +17,8 @@ namespace Enterprise.Tests
         {
             var folder = Path.GetFullPath(ConfigurationManager.AppSettings["dataFolder"]);
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            // The plug-ins' user settings (token caches) go to a folder of this run, not to one an earlier run left.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "user-data"));
             AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrontHost.exe"), new[] { "--no-console" });
             return true;
         });
