@@ -173,6 +173,29 @@ namespace Enterprise.Tests
             }) { IsBackground = true }.Start();
         }
 
+        /// <summary>What a display of this type (1 Display, 3 Mertech, 4 Qr3) gets to show the QR.</summary>
+        public static byte[] ShowFrame(int type, string qr)
+        {
+            var data = Encoding.UTF8.GetBytes(qr);
+            switch (type)
+            {
+                case 1: return Encoding.UTF8.GetBytes("qr=" + qr + "\n");
+                case 3: return new byte[] { 0x02, 0xF2, 0x02, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).Concat(new byte[] { 0x02, 0xF2, 0x03 }).ToArray();
+                default: return Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n");
+            }
+        }
+
+        /// <summary>What clears a display of this type (Qr3 is also switched off).</summary>
+        public static byte[] ClearFrame(int type)
+        {
+            switch (type)
+            {
+                case 1: return Encoding.UTF8.GetBytes("img=\n\n");
+                case 3: return new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
+                default: return Encoding.UTF8.GetBytes("[CQ]\r\n[OFF]\r\n");
+            }
+        }
+
         /// <summary>Every byte the display got so far.</summary>
         public byte[] Received
         {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -27,27 +26,6 @@ namespace Enterprise.Tests.SberbankQr
         /// <summary>The first link of the bank's QR in what FrontHost printed or answered.</summary>
         internal static string Qr(string text) => Regex.Match(text, @"(http://127\.0\.0\.1:\d+/qr/\w+)").Groups[1].Value;
 
-        private static byte[] Show(int type, string qr)
-        {
-            var data = Encoding.UTF8.GetBytes(qr);
-            switch (type)
-            {
-                case 1: return Encoding.UTF8.GetBytes("qr=" + qr + "\n");
-                case 3: return new byte[] { 0x02, 0xF2, 0x02, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).Concat(new byte[] { 0x02, 0xF2, 0x03 }).ToArray();
-                default: return Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n");
-            }
-        }
-
-        private static byte[] Clear(int type)
-        {
-            switch (type)
-            {
-                case 1: return Encoding.UTF8.GetBytes("img=\n\n");
-                case 3: return new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
-                default: return Encoding.UTF8.GetBytes("[CQ]\r\n[OFF]\r\n");
-            }
-        }
-
         // 1 Display, 3 Mertech, 4 Qr3 on a serial port.
         [Theory]
         [InlineData(1)]
@@ -59,12 +37,12 @@ namespace Enterprise.Tests.SberbankQr
             using (var front = Front("display" + type, 28102 + 10 * type, "qr_display_type=" + type, "qr_display_com=" + device.Port))
             {
                 front.Command("order Tea:100");
-                var shown = Clear(type).Concat(Show(type, Qr(front.Command("bill 1")))).ToArray();
+                var shown = SerialDevice.ClearFrame(type).Concat(SerialDevice.ShowFrame(type, Qr(front.Command("bill 1")))).ToArray();
 
                 TestHost.WaitUntil(() => device.Received.SequenceEqual(shown), 10);
                 front.Command("cash 1");
 
-                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(Clear(type))), 10);
+                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(SerialDevice.ClearFrame(type))), 10);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -14,28 +13,6 @@ namespace Enterprise.Tests.TalviZa
 
         private static string[] Settings(int port, params string[] more) =>
             new[] { "plugins=Resto.Front.Api.TalviZa", $"service:Alronor=http://127.0.0.1:{port}/", $"server=http://127.0.0.1:{port}/" }.Concat(more).ToArray();
-
-        private static byte[] Show(int type, string qr)
-        {
-            var data = Encoding.UTF8.GetBytes(qr);
-            switch (type)
-            {
-                case 1: return Encoding.ASCII.GetBytes("qr=" + qr + "\n");
-                case 3: return new byte[] { 0x02, 0xF2, 0x02, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).Concat(new byte[] { 0x02, 0xF2, 0x03 }).ToArray();
-                default: return Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n");
-            }
-        }
-
-        /// <summary>What the plug-in's start sends: the display cleared (Qr3 also switched off).</summary>
-        private static byte[] Cleared(int type)
-        {
-            switch (type)
-            {
-                case 1: return Encoding.ASCII.GetBytes("img=\n\n");
-                case 3: return new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
-                default: return Encoding.UTF8.GetBytes("[CQ]\r\n[OFF]\r\n");
-            }
-        }
 
         // 1 Display, the QR on the report printer; 3 Mertech, printed nowhere; 4 Qr3, in the bill's footer.
         [Theory]
@@ -56,7 +33,7 @@ namespace Enterprise.Tests.TalviZa
                 var qr = Regex.Match(front.Log(), @"Show on display qr (i1k0_\S+),").Groups[1].Value;
                 Assert.Equal(precheque, bill.Contains(qr));
                 Assert.Equal(precheque || reportPrinter ? 1 : 0, Regex.Matches(front.Command("printed"), Regex.Escape(qr)).Count);
-                var shown = Cleared(type).Concat(Show(type, qr)).ToArray();
+                var shown = SerialDevice.ClearFrame(type).Concat(SerialDevice.ShowFrame(type, qr)).ToArray();
                 TestHost.WaitUntil(() => device.Received.SequenceEqual(shown), 10);
             }
         }

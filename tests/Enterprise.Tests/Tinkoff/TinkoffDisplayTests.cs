@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 using static Enterprise.Tests.Tinkoff.TinkoffTestData;
@@ -9,27 +8,6 @@ namespace Enterprise.Tests.Tinkoff
     /// <summary>The serial customer displays (qr_display_type, read once per process): a FrontHost process each.</summary>
     public class TinkoffDisplayTests
     {
-        private static byte[] Show(int type, string qr)
-        {
-            var data = Encoding.UTF8.GetBytes(qr);
-            switch (type)
-            {
-                case 1: return Encoding.UTF8.GetBytes("qr=" + qr + "\n");
-                case 3: return new byte[] { 0x02, 0xF2, 0x02, (byte)(data.Length >> 8), (byte)data.Length }.Concat(data).Concat(new byte[] { 0x02, 0xF2, 0x03 }).ToArray();
-                default: return Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n");
-            }
-        }
-
-        private static byte[] Clear(int type)
-        {
-            switch (type)
-            {
-                case 1: return Encoding.UTF8.GetBytes("img=\n\n");
-                case 3: return new byte[] { 0x02, 0xF0, 0x03, 0x43, 0x4C, 0x53, 0x03 };
-                default: return Encoding.UTF8.GetBytes("[CQ]\r\n[OFF]\r\n");
-            }
-        }
-
         // 1 Display, the QR printed on the report printer; 3 Mertech, printed nowhere; 4 Qr3, in the bill's footer.
         [Theory]
         [InlineData(1, false, true)]
@@ -49,11 +27,11 @@ namespace Enterprise.Tests.Tinkoff
                 Assert.Equal(precheque, front.Command("bill 1").Contains(qr));
 
                 Assert.Equal(precheque || reportPrinter ? 1 : 0, Regex.Matches(front.Command("printed"), Regex.Escape(qr)).Count);
-                var shown = Clear(type).Concat(Show(type, qr)).ToArray();
+                var shown = SerialDevice.ClearFrame(type).Concat(SerialDevice.ShowFrame(type, qr)).ToArray();
                 TestHost.WaitUntil(() => device.Received.SequenceEqual(shown), 10);
                 front.Command("guestpays TinkoffBank 1");
                 TestHost.WaitUntil(() => front.Command("orders").Contains("order 1 Closed"));
-                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(Clear(type))), 5);
+                TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(SerialDevice.ClearFrame(type))), 5);
             }
         }
     }
