@@ -3,6 +3,8 @@ using System.Configuration;
 using System.IO;
 using System.Threading;
 using FrontHost;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Enterprise.Tests
 {
@@ -24,6 +26,26 @@ namespace Enterprise.Tests
         });
 
         public static void Start() => _ = started.Value;
+
+        /// <summary>
+        /// A plug-in's stored records (its data.json) as last saved. The plug-ins rewrite the whole file, so a read
+        /// that meets it half-written is made again; one that still fails after a second gives no records.
+        /// </summary>
+        public static JArray ReadRecords(string file)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return JArray.Parse(File.ReadAllText(file));
+                }
+                catch (Exception e) when (e is IOException || e is JsonException)
+                {
+                    if (attempt == 50) return new JArray();
+                    Thread.Sleep(20);
+                }
+            }
+        }
 
         /// <summary>Waits for what a plug-in's timer or another thread does; fails the test after the timeout.</summary>
         public static void WaitUntil(Func<bool> condition, int seconds = 20)

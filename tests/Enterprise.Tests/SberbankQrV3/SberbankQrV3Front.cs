@@ -72,17 +72,8 @@ namespace Enterprise.Tests.SberbankQrV3
         public int TokenRequests(string scope) => Regex.Matches(Process.Log(), @"SberbankQrV3Bank <- POST prod/tokens/v3/oauth .*order\." + scope).Count;
 
         /// <summary>007's data.json as last saved (status 0 NEW, 1 PAID, 2 CANCELED).</summary>
-        public JArray Records()
-        {
-            try
-            {
-                return JArray.Parse(File.ReadAllText(Path.Combine(Process.Folder, "test-data", "Resto.Front.Api.SberbankQrV3Plugin", "data.json")));
-            }
-            catch (Exception e) when (e is IOException || e is JsonException)
-            {
-                return new JArray(); // being written
-            }
-        }
+        public JArray Records() =>
+            TestHost.ReadRecords(Path.Combine(Process.Folder, "test-data", "Resto.Front.Api.SberbankQrV3Plugin", "data.json"));
 
         public void Dispose() => Process.Dispose();
     }

@@ -26,18 +26,8 @@ namespace Enterprise.Tests.TalviZa
         }
 
         /// <summary>The plug-in's record of the order in its data.json.</summary>
-        private static JObject Record(Order order)
-        {
-            try
-            {
-                var file = Path.Combine(Host.DataFolder, "Resto.Front.Api.TalviZa", "data.json");
-                return JArray.Parse(File.ReadAllText(file)).Cast<JObject>().LastOrDefault(r => (Guid)r["orderId"] == order.Id);
-            }
-            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
-            {
-                return null; // written at this moment
-            }
-        }
+        private static JObject Record(Order order) =>
+            TestHost.ReadRecords(Path.Combine(Host.DataFolder, "Resto.Front.Api.TalviZa", "data.json")).Cast<JObject>().LastOrDefault(r => (Guid)r["orderId"] == order.Id);
 
         [Fact]
         public void BillFooterCarriesTheQrBuiltFromTheSettingsAndTheCustomerScreenShowsIt()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using FrontHost;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
@@ -25,20 +24,8 @@ namespace Enterprise.Tests.Tinkoff
         }
 
         /// <summary>The plug-in's stored records of the order, as last saved (status 0 NEW, 1 PAID, 2 CANCELED).</summary>
-        public static List<JToken> Records(Order order)
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    return JArray.Parse(File.ReadAllText(Path.Combine(Host.DataFolder, "Resto.Front.Api.TinkoffSBPPlugin", "data.json")))
-                        .Where(r => (string)r["orderId"] == order.Id.ToString()).ToList();
-                }
-                catch (Exception e) when ((e is IOException || e is Newtonsoft.Json.JsonException) && attempt < 50)
-                {
-                    Thread.Sleep(20); // the plug-in's timer is writing the file at this moment
-                }
-            }
-        }
+        public static List<JToken> Records(Order order) =>
+            TestHost.ReadRecords(Path.Combine(Host.DataFolder, "Resto.Front.Api.TinkoffSBPPlugin", "data.json"))
+                .Where(r => (string)r["orderId"] == order.Id.ToString()).ToList();
     }
 }

@@ -32,18 +32,8 @@ namespace Enterprise.Tests.WebMoney
         }
 
         /// <summary>The plug-in's requests of the order in its data.json, oldest first.</summary>
-        private static JObject[] Records(Order order)
-        {
-            try
-            {
-                var file = Path.Combine(Host.DataFolder, "Resto.Front.Api.WebMoneyPlugin", "data.json");
-                return JArray.Parse(File.ReadAllText(file)).Cast<JObject>().Where(r => (Guid)r["orderId"] == order.Id).ToArray();
-            }
-            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
-            {
-                return new JObject[0]; // written at this moment
-            }
-        }
+        private static JObject[] Records(Order order) =>
+            TestHost.ReadRecords(Path.Combine(Host.DataFolder, "Resto.Front.Api.WebMoneyPlugin", "data.json")).Cast<JObject>().Where(r => (Guid)r["orderId"] == order.Id).ToArray();
 
         private static void Answer(params string[] answers)
         {
