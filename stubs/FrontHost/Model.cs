@@ -67,7 +67,6 @@ namespace FrontHost
         public decimal Sum { get; set; }
         public bool IsProcessed { get; set; }
         public bool IsPrepay { get; set; }
-        public bool IsExternal { get; set; }
         [JsonIgnore] public PaymentDataContext Context { get; set; } = new PaymentDataContext();
     }
 
@@ -145,7 +144,6 @@ namespace FrontHost
 
     public class CafeSession : ICafeSession
     {
-        public DateTime Opened { get; } = DateTime.Now;
     }
 
     public class Screen : IScreen

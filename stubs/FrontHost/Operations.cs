@@ -313,7 +313,7 @@ namespace FrontHost
 
         public IPaymentItemStub AddExternalPaymentItem(decimal sum, bool isProcessed, object paymentAdditionalData, object paymentItemAdditionalData, IPaymentType paymentType, IOrderStub order, object extra = null)
         {
-            var item = new PaymentItem { Type = paymentType, Sum = sum, IsProcessed = isProcessed, IsExternal = true };
+            var item = new PaymentItem { Type = paymentType, Sum = sum, IsProcessed = isProcessed };
             Change(order, o => o.PaymentItems.Add(item));
             return item;
         }
