@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
@@ -101,6 +102,8 @@ namespace Resto.Front.Api.SberbankQrPlugin
 
         public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
+            if (PluginContext.Operations.GetOrderById(orderId).Payments.Any(x => x.Type.Id == paymentTypeId))
+                throw new PaymentActionCancelledException("Нельзя добавлять больше одной оплаты");
         }
 
         public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)

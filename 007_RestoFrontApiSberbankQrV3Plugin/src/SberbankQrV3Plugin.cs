@@ -35,11 +35,11 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
         public static IPaymentType PaymentType
             =>
-                PluginContext.Operations.GetActivePaymentTypes(paymentProcessor.PaymentSystemKey)?.FirstOrDefault();
+                paymentProcessor == null ? null : PluginContext.Operations.GetActivePaymentTypes(paymentProcessor.PaymentSystemKey)?.FirstOrDefault();
 
         public static IPaymentType QrPaymentType
             =>
-                PluginContext.Operations.GetActivePaymentTypes(paymentQrProcessor.PaymentSystemKey)?.FirstOrDefault();
+                paymentQrProcessor == null ? null : PluginContext.Operations.GetActivePaymentTypes(paymentQrProcessor.PaymentSystemKey)?.FirstOrDefault();
 
         public void Dispose()
         {
@@ -166,10 +166,10 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     SetType(PaymentType ?? QrPaymentType, request.orderId, request.sum, request.sum, request.sum, PluginContext.Operations);
                     BillCheque(request.orderId);
                     SberbankData sbpData = null;
-                    if (Properties.Settings.Default.SBPQR)
-                        sbpData = Storage.GetSbpData(request.orderId);
                     if (Properties.Settings.Default.SberPayQR)
                         sbpData = Storage.GetQrData(request.orderId);
+                    if (Properties.Settings.Default.SBPQR)
+                        sbpData = Storage.GetSbpData(request.orderId);
                     // The prepayment flag is stored on the record, so the poller uses
                     // ProcessPrepay instead of closing the order.
                     if (sbpData != null)
@@ -179,9 +179,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     throw new Exception("NOT FOUND");
                 }));
 
-            // The payment processors are created only here. Until this point PaymentType and
-            // QrPaymentType would dereference a null processor, and they stay null-unsafe for a
-            // disabled system.
+            // The payment processors are created only here. Until this point, and for a disabled
+            // system, PaymentType and QrPaymentType give null.
             if (Properties.Settings.Default.SBPQR)
             {
                 paymentProcessor = new SberbankSbpPaymentProcessor();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml.Linq;
 using FrontHost;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Exceptions;
 using Services;
 using Xunit;
 
@@ -100,12 +101,13 @@ namespace Enterprise.Tests.SberbankQr
         }
 
         [Fact]
-        public void PayingWithTheCodeTheGuestShowsChargesItAndReturningThePaymentRefundsIt()
+        public void PayingWithTheCodeTheGuestShowsChargesItOnceAndReturningThePaymentRefundsIt()
         {
             TestHost.Start();
             var order = Cashier.CreateOrder("Soup:300");
             lock (ViewManager.Answers) ViewManager.Answers.Enqueue("guest-code-1");
             Cashier.AddPayment(order, "SberbankQR");
+            Assert.Throws<PaymentActionCancelledException>(() => Cashier.AddPayment(order, "SberbankQR", 100));
 
             Cashier.Pay(order);
             SberbankQrV1Bank.Order paid;

@@ -69,17 +69,24 @@ namespace Enterprise.Tests.SberbankQrV3
             TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed sum 100 payments: Sberbank QR V3 100 processed"));
         }
 
-        [Fact]
-        public void PrepaymentUrlIsBookedAsAPrepaymentOnceTheGuestPays()
+        /// <summary>Both systems on: the SBP link, placeholder and prepayment; SberPay alone (a process of its own): SberPay's.</summary>
+        [Theory]
+        [InlineData(true, "Sberbank QR V3")]
+        [InlineData(false, "Sberbank PayQR")]
+        public void PrepaymentUrlIsBookedAsAPrepaymentOfItsOwnSystemOnceTheGuestPays(bool sbp, string type)
         {
-            var answer = front.Command("order Tea:100 Cake:250.50:2");
-            var id = answer.Split(' ')[2].Trim('(', ')');
+            using (var sberPayAlone = sbp ? null : new SberbankQrV3Front("sberbank-qr-v3-sberpay", 28127, "SBPQR=False"))
+            {
+                var front = sberPayAlone ?? this.front;
+                var answer = front.Command("order Tea:100 Cake:250.50:2");
+                var id = answer.Split(' ')[2].Trim('(', ')');
 
-            var link = front.Op("GetSbpPrepaymentPaymentUrl", "{\"orderId\":\"" + id + "\",\"sum\":50}");
+                var link = front.Op("GetSbpPrepaymentPaymentUrl", "{\"orderId\":\"" + id + "\",\"sum\":50}");
 
-            Assert.Equal(5000, (int)front.Creations().Last()["order_sum"]);
-            front.Command("guestpays SberbankQrV3Bank " + link);
-            TestHost.WaitUntil(() => front.Command("orders").Contains("Sberbank PayQR 50 processed prepay"));
+                Assert.Equal(5000, (int)front.Creations().Last()["order_sum"]);
+                front.Command("guestpays SberbankQrV3Bank " + link);
+                TestHost.WaitUntil(() => Regex.IsMatch(front.Command("orders"), $"^order {answer.Split(' ')[1]} New sum 601.00 payments: {type} 50 processed prepay\r?$", RegexOptions.Multiline));
+            }
         }
 
         [Fact]
