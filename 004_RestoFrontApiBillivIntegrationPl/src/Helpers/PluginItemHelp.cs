@@ -8,7 +8,8 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
 {
     /// <summary>
     /// The ticket's items from an order: each product that is not deleted, with its modifiers.
-    /// Quantities are rounded to whole units and prices sent in cents.
+    /// Quantities and prices are integers (prices in cents): a whole amount is sent as it is, any
+    /// other (a weighed item) as one unit at the line's price, price × amount.
     /// </summary>
     static class PluginItemHelp
     {
@@ -16,13 +17,18 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
         {
             return order.Items.OfType<IOrderProductItem>().Where(i => !i.Deleted)
                 .Select(i => new Item(i.AssignedModifiers.Select(m => new Modifier(m.Product.Name, ToQuantity(m.Amount), null,
-                                                                                   PluginPriceHelp.ToCents(m.Price), (float?)m.TaxPercent)).ToList(),
-                                      i.Product.Name, ToQuantity(i.Amount), null, PluginPriceHelp.ToCents(i.Price), (float?)i.TaxPercent));
+                                                                                   ToUnitPrice(m.Price, m.Amount), (float?)m.TaxPercent)).ToList(),
+                                      i.Product.Name, ToQuantity(i.Amount), null, ToUnitPrice(i.Price, i.Amount), (float?)i.TaxPercent));
         }
 
         private static int ToQuantity(decimal amount)
         {
-            return (int)Math.Round(amount, MidpointRounding.AwayFromZero);
+            return amount == Math.Truncate(amount) ? (int)amount : 1;
+        }
+
+        private static int ToUnitPrice(decimal price, decimal amount)
+        {
+            return PluginPriceHelp.ToCents(amount == Math.Truncate(amount) ? price : price * amount);
         }
     }
 }

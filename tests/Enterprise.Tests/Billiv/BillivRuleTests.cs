@@ -26,12 +26,12 @@ namespace Enterprise.Tests.Billiv
         }
 
         [Fact]
-        public void TicketItemsAreTheLiveProductsWithModifiersInCentsAndWholeUnits()
+        public void TicketItemsAreTheLiveProductsWithModifiersInCentsAWeighedOneAsOneUnitAtItsLinePrice()
         {
             var items = PluginItemHelp.GetOrderItems(SampleOrder()).ToList();
 
             Assert.Equal(new[] { "Pizza", "Water" }, items.Select(i => i.Label));
-            Assert.Equal(new[] { 1001, 200 }, items.Select(i => i.UnitPrice));
+            Assert.Equal(new[] { 1001, 280 }, items.Select(i => i.UnitPrice));
             Assert.Equal(new[] { 2, 1 }, items.Select(i => i.Quantity));
             Assert.Equal(new float?[] { 10, null }, items.Select(i => i.TaxPercentage));
             var cheese = items[0].Modifiers.Single();
