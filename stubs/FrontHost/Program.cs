@@ -2,6 +2,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace FrontHost
 {
@@ -55,11 +56,23 @@ namespace FrontHost
                     Console.WriteLine("error: " + (e.InnerException ?? e).GetType().Name + ": " + (e.InnerException ?? e).Message);
                 }
             }
-            Environment.Exit(0);
+            // Not Environment.Exit: Mono's waits for every thread to stop, and a plug-in's serial display reader
+            // never returns from SerialPort.ReadLine while its port is open. The log is written line by line.
+            _exit(0);
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
 
         private static string OrderIdOf(string word) =>
             int.TryParse(word, out _) ? Cashier.FindOrder(word).Id.ToString() : word;
+
+        /// <summary>An order's number is turned into its id; any other word (a service's payment id, a number too) is handed on.</summary>
+        private static string GuestReferenceOf(string word)
+        {
+            lock (Host.Operations.Sync)
+                return Host.Operations.Orders.Any(o => o.Number.ToString() == word) ? OrderIdOf(word) : word;
+        }
 
         public static string Run(string[] w)
         {
@@ -125,9 +138,9 @@ namespace FrontHost
                         foreach (var answer in w.Skip(1)) ViewManager.Answers.Enqueue(answer);
                     return "answers queued";
                 case "guestpays":
-                    return Host.Services[w[1]].GuestPays(OrderIdOf(w[2]));
+                    return Host.Services[w[1]].GuestPays(GuestReferenceOf(w[2]));
                 case "guestcancels":
-                    return Host.Services[w[1]].GuestCancels(OrderIdOf(w[2]));
+                    return Host.Services[w[1]].GuestCancels(GuestReferenceOf(w[2]));
                 case "orders":
                     lock (ops.Sync)
                         return string.Join(Environment.NewLine, ops.Orders.Select(o =>

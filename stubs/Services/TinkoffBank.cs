@@ -78,8 +78,8 @@ namespace Services
 
         private Reply Error(string code, string message) => Reply.Json(new { Success = false, ErrorCode = code, Message = message });
 
-        /// <summary>The guest pays the payment with this id, or the newest NEW payment of this order.</summary>
-        public override string GuestPays(string reference)
+        /// <summary>The payment with this id, or the newest NEW payment of this order, while it is NEW.</summary>
+        private Payment Waiting(string reference)
         {
             Payment payment;
             lock (Payments)
@@ -87,8 +87,23 @@ namespace Services
                     ?? Payments.LastOrDefault(p => string.Equals(p.OrderId, reference, StringComparison.OrdinalIgnoreCase) && p.Status == "NEW");
             if (payment == null || payment.Status != "NEW")
                 throw new InvalidOperationException("No payment waiting for " + reference);
+            return payment;
+        }
+
+        /// <summary>The guest pays the waiting payment.</summary>
+        public override string GuestPays(string reference)
+        {
+            var payment = Waiting(reference);
             payment.Status = "CONFIRMED";
             return $"payment {payment.PaymentId} of {payment.Amount / 100m} confirmed";
+        }
+
+        /// <summary>The guest declines the waiting payment: the bank rejects it.</summary>
+        public override string GuestCancels(string reference)
+        {
+            var payment = Waiting(reference);
+            payment.Status = "REJECTED";
+            return $"payment {payment.PaymentId} rejected";
         }
     }
 }

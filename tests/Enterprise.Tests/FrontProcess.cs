@@ -118,13 +118,16 @@ namespace Enterprise.Tests
         /// <summary>FrontHost's log so far: the plug-ins' lines and every request the services got.</summary>
         public string Log() => File.ReadAllText(Path.Combine(Folder, "test-data", "FrontHost.log"));
 
+        /// <summary>Types quit; whether FrontHost ended within 5 s.</summary>
+        public bool Quit()
+        {
+            process.StandardInput.WriteLine("quit");
+            return process.WaitForExit(5000);
+        }
+
         public void Dispose()
         {
-            if (!process.HasExited)
-            {
-                process.StandardInput.WriteLine("quit");
-                if (!process.WaitForExit(5000)) process.Kill();
-            }
+            if (!process.HasExited && !Quit()) process.Kill();
             process.Dispose();
         }
     }

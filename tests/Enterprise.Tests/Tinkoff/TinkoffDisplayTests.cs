@@ -13,7 +13,7 @@ namespace Enterprise.Tests.Tinkoff
         [InlineData(1, false, true)]
         [InlineData(3, false, false)]
         [InlineData(4, true, false)]
-        public void TheBillShowsTheQrOnTheDisplayAndPrintsItWhereSetAndPayingTheOrderClearsTheDisplay(int type, bool precheque, bool reportPrinter)
+        public void TheBillShowsTheQrOnTheDisplayAndPrintsItWhereSetAndPayingTheOrderClearsTheDisplayAndQuitEndsTheFront(int type, bool precheque, bool reportPrinter)
         {
             // A long path makes the QR payload longer than 255 bytes (two length bytes in Mertech's frame).
             var server = $"http://127.0.0.1:{28108 + 10 * type}/{new string('x', 240)}/v2/";
@@ -32,6 +32,7 @@ namespace Enterprise.Tests.Tinkoff
                 front.Command("guestpays TinkoffBank 1");
                 TestHost.WaitUntil(() => front.Command("orders").Contains("order 1 Closed"));
                 TestHost.WaitUntil(() => device.Received.SequenceEqual(shown.Concat(SerialDevice.ClearFrame(type))), 5);
+                Assert.True(front.Quit(), "quit ends FrontHost while the display's port is open");
             }
         }
     }

@@ -18,7 +18,7 @@ namespace Enterprise.Tests.Tinkoff
             Cashier.PrintBill(rejected);
             Cashier.PrintBill(canceled);
 
-            Payments(rejected).Single().Status = "REJECTED";
+            Program.Run(new[] { "guestcancels", "TinkoffBank", Payments(rejected).Single().PaymentId });
             Payments(canceled).Single().Status = "CANCELED";
 
             TestHost.WaitUntil(() => Records(rejected).Single().Value<int>("status") == 2 && Records(canceled).Single().Value<int>("status") == 2);
