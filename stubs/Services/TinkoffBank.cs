@@ -1,6 +1,6 @@
 // Replacement of the bank's acquiring API used by 008 (Init, GetQr, GetState, Cancel), served on loopback.
-// It checks each request's Token, keeps the payments, answers NEW until the guest pays, CONFIRMED after,
-// CANCELED after Cancel.
+// It checks each request's Token, keeps the payments, answers NEW until the guest pays (CONFIRMED) or declines
+// (REJECTED), CANCELED after Cancel.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
