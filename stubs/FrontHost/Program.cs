@@ -71,7 +71,7 @@ namespace FrontHost
         private static string GuestReferenceOf(string word)
         {
             lock (Host.Operations.Sync)
-                return Host.Operations.Orders.Any(o => o.Number.ToString() == word) ? OrderIdOf(word) : word;
+                return Host.Operations.Orders.FirstOrDefault(o => o.Number.ToString() == word)?.Id.ToString() ?? word;
         }
 
         public static string Run(string[] w)
