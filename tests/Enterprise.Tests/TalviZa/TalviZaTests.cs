@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -37,7 +38,7 @@ namespace Enterprise.Tests.TalviZa
 
             var doc = QrDoc(Cashier.PrintBill(order));
 
-            Assert.Matches($@"^i1k0_M1;350[.,]50;{order.Id};1;\d{{13}}$", doc.Element("qrcode").Value);
+            Assert.Matches($@"^i1k0_M1;350\.50;{order.Id};1;\d{{13}}$", doc.Element("qrcode").Value);
             Assert.Equal("small", (string)doc.Element("qrcode").Attribute("size"));
             Assert.Equal(new[] { "QR для оплаты счёта", "ALRONOR" }, doc.Elements("f0").Select(f => f.Element("center").Value));
             var shown = Host.Services.Get<CustomerScreen>().Shown;
@@ -47,15 +48,24 @@ namespace Enterprise.Tests.TalviZa
         }
 
         [Fact]
-        public void QrIsForTheOrderTotalWhileItsSumIsWhatIsLeftToPayAndThePaymentItemTakesItOnce()
+        public void QrIsForWhatIsLeftToPayWithADotOnACommaCultureTerminalAndThePaymentItemTakesItOnce()
         {
             TestHost.Start();
             var order = Cashier.CreateOrder("Tea:1500", "Cake:500");
             Cashier.AddPayment(order, "Cash", 500);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            string qr;
+            try
+            {
+                qr = QrDoc(Cashier.PrintBill(order)).Element("qrcode").Value;
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
-            var qr = QrDoc(Cashier.PrintBill(order)).Element("qrcode").Value;
-
-            Assert.Matches($@"^i1k0_M1;2000[.,]00;{order.Id};", qr);
+            Assert.Matches($@"^i1k0_M1;1500\.00;{order.Id};", qr);
             Assert.Equal(1500m, PolledCheck(order).Sum);
             Assert.Equal(1500m, Cashier.AddPayment(order, "Alronor", 100).Sum);
             Assert.Throws<PaymentActionCancelledException>(() => Cashier.AddPayment(order, "Alronor", 100));

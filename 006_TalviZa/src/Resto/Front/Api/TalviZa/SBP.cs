@@ -17,12 +17,12 @@ namespace Resto.Front.Api.TalviZa
             // The millisecond timestamp is stored with the QR, and GetState later sends it back
             // together with checkId.
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            // Example with the default format: merchant M1, total 150.5, tips off gives
-            // "i1k0_M1;150.50;<order id>;0;<ms>". The amount is order.ResultSum, not the sum
-            // argument; the sum argument is only stored in the response.
+            // Example with the default format: merchant M1, sum 150.5, tips off gives
+            // "i1k0_M1;150.50;<order id>;0;<ms>". The amount is the sum argument, the one stored
+            // in the response, written with a dot in any culture.
             var qr = Properties.Settings.Default.qrFormat
                 .Replace("{merchantCode}", Properties.Settings.Default.merchantCode)
-                .Replace("{amount}", order.ResultSum.ToString("0.00"))
+                .Replace("{amount}", sum.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture))
                 .Replace("{checkID}", order.Id.ToString())
                 .Replace("{tip_available}", Properties.Settings.Default.tipsEnabled ? "1" : "0")
                 .Replace("{timestamp}", timestamp.ToString());
