@@ -118,6 +118,24 @@ namespace Enterprise.Tests.TalviZa
         }
 
         [Fact]
+        public void ABillPrintedAgainKeepsAQrPaidForAnOrderThatGrewSinceAndTheTimerClosesTheOrderOnceItIsCovered()
+        {
+            TestHost.Start();
+            var order = Cashier.CreateOrder("Tea:100");
+            Cashier.PrintBill(order);
+            var check = PolledCheck(order);
+            lock (Host.Operations.Sync) order.ProductItems.Add(new ProductItem { Product = new Product { Name = "Cake" }, Price = 50, Amount = 1 });
+            Service.GuestPays(check.CheckId);
+            TestHost.WaitUntil(() => (int?)Record(order)?["status"] == 0 && Record(order)["state"].Type == JTokenType.Object); // NEW: closing failed
+
+            Assert.DoesNotContain(Cashier.PrintBill(order).Elements("doc"), d => d.Element("qrcode")?.Value.StartsWith("i1k0_") == true);
+            Cashier.AddPayment(order, "Cash", 50);
+
+            TestHost.WaitUntil(() => order.Status == OrderStatus.Closed);
+            Assert.DoesNotContain(Service.Refunds, r => r.CheckId == order.Id.ToString());
+        }
+
+        [Fact]
         public void OnThePayScreenThePaymentIsNotSilentAndPaySilentlyNeedsAPaidQr()
         {
             TestHost.Start();

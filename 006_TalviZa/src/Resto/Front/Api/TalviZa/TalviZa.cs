@@ -187,8 +187,9 @@ namespace Resto.Front.Api.TalviZa
         }
 
         /// <summary>
-        /// Pre-bill hook. Returns null when this plugin already recorded the order as PAID or when
-        /// the sum is zero. Any earlier unpaid QR is cancelled first, so every pre-bill print
+        /// Pre-bill hook. Returns null when this plugin already recorded the order as PAID (or the
+        /// service reported its QR paid while the timer retries closing the order) or when the sum
+        /// is zero. Any earlier unpaid QR is cancelled first, so every pre-bill print
         /// issues a code for the current amount. Errors are logged and swallowed, and null is
         /// returned.
         /// </summary>
@@ -200,7 +201,7 @@ namespace Resto.Front.Api.TalviZa
                 var data = Storage.GetData(orderId);
                 if (data != null)
                 {
-                    if (data.status == OrderStatusEnum.PAID)
+                    if (data.status == OrderStatusEnum.PAID || (data.status == OrderStatusEnum.NEW && data.state?.data?.state == 6))
                     {
                         return null;
                     }
