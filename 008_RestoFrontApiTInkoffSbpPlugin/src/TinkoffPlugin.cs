@@ -89,9 +89,11 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 }));
                 subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe((x) => CashCheque(x)));
                 subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
-                // The first poll runs right away, then repeats at the configured interval.
+                // Created stopped, as its callback changes the field and reads PaymentType: it starts
+                // once the payment system is registered (below), then the first poll runs right away
+                // and repeats at the configured interval.
                 timer = new System.Threading.Timer(state_callback, null
-                    , TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
+                    , Timeout.InfiniteTimeSpan, Properties.Settings.Default.interval);
 
                 subscriptions.Push(PluginContext.Operations.RegisterExternalOperation("SbpPluginOperations", "GetSbpPaymentUrl", (context) =>
                 {
@@ -179,6 +181,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 paymentProcessor = new TinkoffSbpPaymentProcessor();
                 subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
+                timer.Change(TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
                 Helper.Hide();
                 
                 

@@ -93,11 +93,14 @@ namespace Resto.Front.Api.TalviZa
             subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(BillCheque));
             subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
 
-            // Due time zero means the first poll runs immediately on a thread-pool thread.
-            timer = new Timer(new TimerCallback(state_callback), null, TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
+            // Created stopped, as its callback changes the field: it starts once the payment system
+            // is registered, and due time zero then means the first poll runs immediately on a
+            // thread-pool thread.
+            timer = new Timer(new TimerCallback(state_callback), null, Timeout.InfiniteTimeSpan, Properties.Settings.Default.interval);
 
             paymentProcessor = new AlronorPaymentProcessor();
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor, false, 0));
+            timer.Change(TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
 
             Helper.Hide();
 
