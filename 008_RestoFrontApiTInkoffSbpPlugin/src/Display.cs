@@ -36,11 +36,13 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
 
         /// <summary>
         /// Waits until the device's pending output has been drained by the reader loop before
-        /// writing.
+        /// writing, for at most a second, so a device that keeps talking or sends a line with no end
+        /// does not hold the send.
         /// </summary>
         private void Send(in string command)
         {
-            while (sp.BytesToRead > 0) Thread.Sleep(100);
+            var until = System.DateTime.Now.AddSeconds(1);
+            while (sp.BytesToRead > 0 && System.DateTime.Now < until) Thread.Sleep(100);
             PluginContext.Log.Info("Com write: " + command);
             sp.Write(command + "\n");
         }

@@ -36,9 +36,11 @@ namespace Resto.Front.Api.TalviZa
 
         private void Send(string command)
         {
-            // Waits until the background reader has drained the incoming data before writing, so a
-            // send can block for as long as the device keeps talking.
-            while (sp.BytesToRead > 0)
+            // Waits until the background reader has drained the incoming data before writing, for
+            // at most a second, so a device that keeps talking or sends a line with no end does not
+            // hold the send.
+            var until = System.DateTime.Now.AddSeconds(1);
+            while (sp.BytesToRead > 0 && System.DateTime.Now < until)
             {
                 System.Threading.Thread.Sleep(100);
             }
