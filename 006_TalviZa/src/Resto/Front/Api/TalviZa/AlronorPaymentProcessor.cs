@@ -83,7 +83,7 @@ namespace Resto.Front.Api.TalviZa
                     {
                         // Re-reads the order because the passed instance may predate a concurrent
                         // edit.
-                        operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("<PIN>"));
+                        operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     }
                 }
                 catch (EntityModifiedException)

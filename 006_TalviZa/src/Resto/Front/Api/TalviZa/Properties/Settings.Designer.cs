@@ -183,5 +183,14 @@ namespace Resto.Front.Api.TalviZa.Properties {
                 return ((bool)(this["allowReturnPayments"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<PIN>")]
+        public string default_pin {
+            get {
+                return ((string)(this["default_pin"]));
+            }
+        }
     }
 }
