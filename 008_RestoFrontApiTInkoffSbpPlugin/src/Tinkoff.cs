@@ -68,9 +68,8 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
 
         private static string hash(string text)
         {
-            // Encoding.Default is the machine's ANSI code page, so non-ASCII values can hash
-            // differently than as UTF-8.
-            var bytes = Encoding.Default.GetBytes(text);
+            // UTF-8, as the bank hashes, whatever the machine's ANSI code page.
+            var bytes = Encoding.UTF8.GetBytes(text);
             return BitConverter.ToString(new SHA256Managed().ComputeHash(bytes)).Replace("-", "").ToLower();
         }
 

@@ -83,5 +83,29 @@ namespace Enterprise.Tests.Tinkoff
             Assert.Equal("ddfcff610a02b08c12b06ecf9c1829774eda994ea0cb91e4968186deafa17647",
                 Token("StateRequest", ("TerminalKey", "TestTerminal"), ("PaymentId", "123")));
         }
+
+        [Fact]
+        public void OnAMachineWhoseCodePageIsNotUtf8ACyrillicPasswordStillGivesTheBankTheTokenItExpects()
+        {
+            // LC_ALL=C: Mono's default encoding is then US-ASCII, as a Russian Windows' is its ANSI code page.
+            var locale = Environment.GetEnvironmentVariable("LC_ALL");
+            Environment.SetEnvironmentVariable("LC_ALL", "C");
+            FrontProcess process;
+            try
+            {
+                process = new FrontProcess("tinkoff-ascii", Section, "plugins=Resto.Front.Api.TinkoffSBPPlugin", "service:TinkoffBank=http://127.0.0.1:28158/v2/",
+                    "server=http://127.0.0.1:28158/v2/", "password=пароль", "TinkoffBank.password=пароль");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LC_ALL", locale);
+            }
+            using (var front = process)
+            {
+                front.Command("order Tea:100");
+
+                Assert.Contains("<qrcode size=\"small\">http://127.0.0.1:28158/v2/qr/1001</qrcode>", front.Command("bill 1"));
+            }
+        }
     }
 }
