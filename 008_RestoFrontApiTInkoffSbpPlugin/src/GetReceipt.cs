@@ -32,6 +32,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
          vat10,
          vat18,
          vat110,
-         vat118
+         vat118,
+         vat20
     }
 }

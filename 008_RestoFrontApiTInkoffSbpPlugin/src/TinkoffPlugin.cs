@@ -637,7 +637,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 case 10:
                     return Tax.vat10;
                 case 20:
-                    return Tax.vat18;
+                    return Tax.vat20;
                 default:
                     return Tax.none;
             }

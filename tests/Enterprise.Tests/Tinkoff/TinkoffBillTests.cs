@@ -56,7 +56,7 @@ namespace Enterprise.Tests.Tinkoff
 
             var payment = Payments(order).Single();
             Assert.Equal(65067, payment.Amount);
-            Assert.Equal(new[] { 1, 2, 3, 0, 0 }, payment.Receipt["Items"].Select(i => (int)i["Tax"]));
+            Assert.Equal(new[] { 1, 2, 6, 0, 0 }, payment.Receipt["Items"].Select(i => (int)i["Tax"])); // vat0, vat10, vat20
             Assert.Equal(new[] { 6841, 13683, 34278, 6841, 3424 }, payment.Receipt["Items"].Select(i => (int)i["Amount"]));
 
             var paid = Cashier.CreateOrder("Tea:100");
