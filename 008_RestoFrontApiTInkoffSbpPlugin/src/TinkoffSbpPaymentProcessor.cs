@@ -142,8 +142,9 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
 
                 if (response != null)
                 {
-                    // A reused entry is kept as is; only a first attempt adds a new one.
-                    if (qr == null)
+                    // A reused entry is kept as is; a new payment gets an entry of its own, with its
+                    // sum and its slip still to print.
+                    if (qr == null || qr.response != response)
                     {
                         qr = new TinkoffData
                         {
