@@ -27,7 +27,7 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
                 PluginContext.Log.Info(json);
                 // UTF-8 is set here so the info text survives the upload; Hide sends no text and
                 // leaves the default encoding.
-                var wc = new WebClient { Encoding = Encoding.UTF8, Headers = { { "Content-Type", "application/json" } } };
+                using var wc = new WebClient { Encoding = Encoding.UTF8, Headers = { { "Content-Type", "application/json" } } };
                 wc.UploadString(
                     $"{TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_url}/api/qr/show",
                     json
@@ -54,7 +54,7 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
                     }
                 );
                 PluginContext.Log.Info(json);
-                var wc = new WebClient { Headers = { { "Content-Type", "application/json" } } };
+                using var wc = new WebClient { Headers = { { "Content-Type", "application/json" } } };
                 wc.UploadString(
                     $"{TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_url}/api/qr/hide",
                     json

@@ -72,13 +72,13 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 }
                 if (Properties.Settings.Default.qr_display_type == 2)
                 {
-                    var gen = new QRCoder.QRCodeGenerator();
+                    using var gen = new QRCoder.QRCodeGenerator();
                     // ECC level Q and 20 pixels per module; the GIF bytes go to the customer
                     // screen.
-                    var Qrc = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
-                    var qrCode = new QRCoder.QRCode(Qrc);
-                    var qrCodeImage = qrCode.GetGraphic(20);
-                    var ms = new System.IO.MemoryStream();
+                    using var Qrc = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
+                    using var qrCode = new QRCoder.QRCode(Qrc);
+                    using var qrCodeImage = qrCode.GetGraphic(20);
+                    using var ms = new System.IO.MemoryStream();
                     qrCodeImage.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
                     byte[] bitmapData = ms.ToArray();
                     CustomerQr.Show(Properties.Settings.Default.text, sum, bitmapData);

@@ -86,7 +86,7 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
                 // method name.
                 var url = TinkoffSBPPlugin.Properties.Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
 
-                var wc = new WebClient();
+                using var wc = new WebClient();
                 wc.Headers.Add("Content-Type", "application/json");
                 wc.Encoding = Encoding.UTF8;
                 PluginContext.Log.Info(url);
@@ -100,7 +100,8 @@ namespace Resto.Front.Api.TInkoffSbpPlugin
                 PluginContext.Log.Error(webException.ToString());
                 // Error responses from the server still carry a JSON body; it is returned so
                 // callers can deserialize it and read the failure.
-                var stream = webException.Response?.GetResponseStream();
+                using var response = webException.Response;
+                var stream = response?.GetResponseStream();
                 if (stream != null)
                 {
                     var responseString = new StreamReader(stream).ReadToEnd();

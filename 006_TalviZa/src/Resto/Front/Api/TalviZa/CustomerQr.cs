@@ -26,7 +26,7 @@ namespace Resto.Front.Api.TalviZa
                     }
                 });
                 PluginContext.Log.Info(req);
-                WebClient client = new WebClient();
+                using WebClient client = new WebClient();
                 client.Encoding = System.Text.Encoding.UTF8;
                 client.Headers.Add("Content-Type", "application/json");
                 // The response is not checked; network and HTTP errors are only logged.
@@ -50,7 +50,7 @@ namespace Resto.Front.Api.TalviZa
                     }
                 });
                 PluginContext.Log.Info(req);
-                WebClient client = new WebClient();
+                using WebClient client = new WebClient();
                 // Unlike Show, no UTF-8 encoding is set on this client.
                 client.Headers.Add("Content-Type", "application/json");
                 string resp = client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/hide", req);

@@ -81,12 +81,12 @@ namespace Resto.Front.Api.TalviZa
                 {
                     // The web screen gets a rendered image instead of the raw QR text; it is
                     // encoded as GIF with error correction level Q at 20 pixels per module.
-                    QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                    QRCodeData qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
-                    QRCode qrCode = new QRCode(qrCodeData);
-                    System.Drawing.Bitmap bitmap = qrCode.GetGraphic(20);
+                    using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                    using QRCodeData qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
+                    using QRCode qrCode = new QRCode(qrCodeData);
+                    using System.Drawing.Bitmap bitmap = qrCode.GetGraphic(20);
 
-                    MemoryStream ms = new MemoryStream();
+                    using MemoryStream ms = new MemoryStream();
                     bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
 
                     byte[] img = ms.ToArray();
