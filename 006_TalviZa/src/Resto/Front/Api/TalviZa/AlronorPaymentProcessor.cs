@@ -70,7 +70,8 @@ namespace Resto.Front.Api.TalviZa
         /// <summary>
         /// For pre-bill records, this forces the new item's sum to the amount the QR was issued
         /// for, within 0..order.ResultSum. EntityModifiedException means the order changed
-        /// meanwhile. Each one costs a 100 ms wait, with three attempts in total.
+        /// meanwhile. Each one costs a 100 ms wait, with three attempts in total; the third is
+        /// passed on.
         /// </summary>
         public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
@@ -85,8 +86,9 @@ namespace Resto.Front.Api.TalviZa
                         // edit.
                         operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     }
+                    break;
                 }
-                catch (EntityModifiedException)
+                catch (EntityModifiedException) when (i < 2)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
@@ -209,7 +211,7 @@ namespace Resto.Front.Api.TalviZa
                                 break;
                             }
                         }
-                        if (!state.isSuccess)
+                        if (state != null && !state.isSuccess)
                         {
                             // Unescape turns escape sequences in the description into characters.
                             // Control character 16 then becomes a space before the text is shown.
@@ -229,7 +231,7 @@ namespace Resto.Front.Api.TalviZa
                     // payment is still recorded as PAID. Any other state ends as "Операция
                     // отменена".
                     state = SBP.GetState(data.response);
-                    if (state.data.state == 6)
+                    if (state?.data?.state == 6)
                     {
                         data.status = OrderStatusEnum.PAID;
                         data.state = state;
