@@ -33,6 +33,7 @@ namespace Resto.Front.Api.TalviZa
         private readonly Stack<IDisposable> subscriptions;
         private System.Threading.Timer timer;
         private AlronorPaymentProcessor paymentProcessor;
+        private static bool ownApplication;
 
         public void Dispose()
         {
@@ -341,6 +342,7 @@ namespace Resto.Front.Api.TalviZa
                     {
                         ShutdownMode = ShutdownMode.OnExplicitShutdown
                     };
+                    ownApplication = true;
 
                     StartupEventHandler startupHandler = null;
                     startupHandler = (s, e) =>
@@ -363,7 +365,9 @@ namespace Resto.Front.Api.TalviZa
 
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            // Only the Application this plug-in started is shut down; the host's own is left alone.
+            if (ownApplication)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }
 }
