@@ -40,8 +40,8 @@ namespace Resto.Front.Api.callaTix.Json
 
             try
             {
-                // If serialization fails and is swallowed, json stays null and the write below
-                // still runs.
+                // If serialization fails and is swallowed, nothing is written, so the file keeps
+                // its data.
                 json = data.ToJson(serializerSettings);
             }
             catch (Exception exception)
@@ -49,6 +49,7 @@ namespace Resto.Front.Api.callaTix.Json
                 _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
                 if (throwException)
                     throw;
+                return;
             }
 
             try
@@ -95,6 +96,7 @@ namespace Resto.Front.Api.callaTix.Json
                 _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
                 if (throwException)
                     throw;
+                return;
             }
 
             try
@@ -148,9 +150,8 @@ namespace Resto.Front.Api.callaTix.Json
 
             try
             {
-                // The settings resolved above are not passed here, so JSON.NET's global defaults
-                // apply to reading.
-                result = JsonConvert.DeserializeObject<T>(json);
+                // Read with the settings resolved above, the same as the file was written with.
+                result = JsonConvert.DeserializeObject<T>(json, serializerSettings);
             }
             catch (Exception exception)
             {

@@ -54,9 +54,11 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
                 {
                     throw;
                 }
+
+                return;
             }
 
-            // If serializing failed and throwException is false, this write still runs with null.
+            // Reached only when serializing succeeded, so a failure never empties the file.
             try
             {
                 File.WriteAllText(filePath, serializedData);
@@ -114,6 +116,8 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
                 {
                     throw;
                 }
+
+                return;
             }
 
             try
@@ -189,9 +193,8 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
 
             try
             {
-                // Only the content is passed here; serializerSettings is not given to
-                // DeserializeObject.
-                result = JsonConvert.DeserializeObject<T>(fileContent);
+                // Read with the same settings as the file was written with.
+                result = JsonConvert.DeserializeObject<T>(fileContent, serializerSettings);
             }
             catch (Exception ex)
             {
