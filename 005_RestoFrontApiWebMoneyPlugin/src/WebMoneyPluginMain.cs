@@ -374,13 +374,15 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     foreach (var item in Storage.GetAllData().Where(a => a.status == OrderStatusEnum.New && a.qr != null).ToList())
                     {
                         var order = PluginContext.Operations.TryGetOrderById(item.orderId);
-                        // An order that is gone, closed or deleted is not polled again. Setting
-                        // Rejected excludes the record from later passes.
+                        // An order that is gone, closed or deleted is not polled again: its open
+                        // requests are rejected or refunded, and Rejected excludes the record from
+                        // later passes even if that failed.
                         if (order == null || order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted)
                         {
                             _logger.InfoOrder("Order was closed or deleted!", item.orderId);
-                            item.status = OrderStatusEnum.Rejected;
                             Storage.RejectData(item.orderId);
+                            if (item.status == OrderStatusEnum.New)
+                                item.status = OrderStatusEnum.Rejected;
                             continue;
                         }
 

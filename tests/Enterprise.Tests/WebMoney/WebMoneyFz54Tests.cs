@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Enterprise.Tests.WebMoney
@@ -36,7 +37,7 @@ namespace Enterprise.Tests.WebMoney
         }
 
         [Fact]
-        public void ClosingPutsTheLinkOnTheCashChequeOnTheScreenAndKeepsTheRequestUntilTheTimerDropsIt()
+        public void ClosingPutsTheLinkOnTheCashChequeOnTheScreenAndKeepsTheRequestUntilTheTimerDropsAndCancelsIt()
         {
             var order = front.Command("order Tea:100.00:1.5").Split(' ');
             var n = order[1];
@@ -47,8 +48,12 @@ namespace Enterprise.Tests.WebMoney
             Assert.Matches($@"<qrcode>wmk:pay-at-pos\?a=7&amp;p=101&amp;order_id=\d{{11,12}}{n}&amp;s=150&amp;c=\d+</qrcode>", cheque);
             TestHost.WaitUntil(() => front.Log().Contains("CustomerScreen <- POST api/qr/show {\"qrType\":\"SampleQR\",\"parameters\":{\"bottomSign\":"), 5);
             Assert.Contains("\"qr\":\"data:image/gif;base64,", front.Log());
-            Assert.DoesNotContain("cancel_order", front.Log());
-            TestHost.WaitUntil(() => front.Log().Contains("[WebMoneyPlugin:state_callback] Order was closed or deleted! (Order '" + order[2].Substring(1, 8)), 10);
+            var dropped = "[WebMoneyPlugin:state_callback] Order was closed or deleted! (Order '" + order[2].Substring(1, 8);
+            TestHost.WaitUntil(() => front.Log().Contains(dropped), 10);
+            var number = Regex.Match(cheque, @"order_id=(\d+)").Groups[1].Value;
+            string Cancel(string log) => Regex.Match(log, @"WebMoney <- POST cancel_order .*?</w3s\.request>", RegexOptions.Singleline).Value;
+            TestHost.WaitUntil(() => Cancel(front.Log()).Contains("<orderid>" + number + "</orderid>"), 10);
+            Assert.True(front.Log().IndexOf(dropped) < front.Log().IndexOf("cancel_order"));
         }
     }
 }
