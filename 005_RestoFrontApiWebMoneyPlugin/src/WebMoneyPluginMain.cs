@@ -566,7 +566,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
 
                 Storage.RejectData(order_id);
 
-                if (GetSum(order) == 0)
+                decimal sum = GetSum(order);
+                if (sum == 0)
                 {
                     return null;
                 }
@@ -579,8 +580,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // with leading zeros trimmed. On the 5th day of a month, "05…" becomes "5…".
                 string str = DateTime.Now.ToString("ddMMyyyyHHmm") + order.Number.ToString();
                 str = str.TrimStart(new char[] { '0' });
-                // The QR is built for the order's full ResultSum, not for the GetSum result.
-                var qrString = GenerateQrString(order.Id, order.ResultSum, str);
+                // The QR is built for the GetSum result, what is left to pay.
+                var qrString = GenerateQrString(order.Id, sum, str);
                 _logger.InfoOrder($"QR string is {qrString}", order);
                 doc.Add((object)new XElement("qrcode", qrString));
 
@@ -588,7 +589,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 {
                     orderId = order_id,
                     status = OrderStatusEnum.New,
-                    sum = order.ResultSum,
+                    sum = sum,
                     type = Settings.Default.PtypeDefault,
                     number = str,
                     qr = qrString
@@ -600,7 +601,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // The display shows the code only in non-fz54 mode and never for delivery orders.
                 if (!use_fz54 && !(order is IDeliveryOrder))
                 {
-                    Helper.Show(qrString, order.ResultSum);
+                    Helper.Show(qrString, sum);
                 }
 
                 // Slip printing and pre-bill footer printing are independent, so both can happen

@@ -41,17 +41,20 @@ namespace Enterprise.Tests.WebMoney
                 foreach (var answer in answers) ViewManager.Answers.Enqueue(answer);
         }
 
-        [Fact]
-        public void BillCarriesTheServiceQrForTheOrderSumAndTheReportPrinterPrintsIt()
+        [Theory]
+        [InlineData(0, 601)]
+        [InlineData(300, 301)] // part paid in cash: the QR asks for the rest
+        public void BillCarriesTheServiceQrForWhatIsLeftToPayAndTheReportPrinterPrintsIt(int cash, int amount)
         {
             TestHost.Start();
             var order = Cashier.CreateOrder("Tea:100", "Cake:250.50:2");
+            if (cash > 0) Cashier.AddPayment(order, "Cash", cash);
 
             var qr = Qr(Cashier.PrintBill(order));
 
             var invoice = Invoice(qr);
             Assert.Matches($@"^\d{{11,12}}{order.Number}$", invoice.OrderId);
-            Assert.Equal(601m, invoice.Amount);
+            Assert.Equal(amount, invoice.Amount);
             Assert.Equal("wm", invoice.Ptype);
             Assert.Equal(0, invoice.State);
             Assert.Contains(Host.Operations.ReportPrinter.Printed, d => d.Element("qrcode")?.Value == qr);
@@ -59,6 +62,7 @@ namespace Enterprise.Tests.WebMoney
             Assert.Equal(0, (int)record["status"]);
             Assert.Equal(invoice.OrderId, (string)record["number"]);
             Assert.Equal(qr, (string)record["qr"]);
+            Assert.Equal(amount, (decimal)record["sum"]);
         }
 
         [Fact]
