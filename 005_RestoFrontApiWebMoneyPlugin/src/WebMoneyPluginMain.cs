@@ -212,6 +212,10 @@ namespace Resto.Front.Api.WebMoneyPlugin
         /// </summary>
         private static WebMoneyPaymentProcessorDeposit paymentSystem1;
         private System.Threading.Timer timer;
+        /// <summary>
+        /// Set when InitializeUiDispatcher started the WPF Application, the only one Dispose may shut down.
+        /// </summary>
+        private static bool ownsUiDispatcher;
 
         /// <summary>
         /// Looked up on every access. It is the first active payment type for this system's key, or
@@ -325,8 +329,10 @@ namespace Resto.Front.Api.WebMoneyPlugin
 
             if (use_fz54)
             {
-                // Fires at once, then every interval from settings.
-                timer = new System.Threading.Timer(state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+                // Started once the field holds it (state_callback uses it), then fires at once and
+                // every interval from settings.
+                timer = new System.Threading.Timer(state_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+                timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
             }
 
             // Runs last, so a WPF Application exists for anything that needs Application.Current.
@@ -689,14 +695,18 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         /// <summary>
-        /// Stops the dispatcher of Application.Current and waits for its thread to end.
+        /// Stops the dispatcher of the Application that InitializeUiDispatcher started, if it
+        /// started one, and waits for its thread to end.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
+            if (!ownsUiDispatcher)
+                return;
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }
