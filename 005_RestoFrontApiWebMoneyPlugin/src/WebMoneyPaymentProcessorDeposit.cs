@@ -347,9 +347,10 @@ namespace Resto.Front.Api.WebMoneyPlugin
                         paymentType];
                     Storage.RejectData(order.Id);
                     var dataQr = WebMoney.GetQrCode(order.Id, sum, type, qr);
-                    // Without a record, a new one is created. Otherwise qr, sum and type are
-                    // overwritten on the object Storage returned. Either way Storage.Save runs
-                    // before the code is printed or shown.
+                    // Without a record, a new one is created. Otherwise it is made the new code's
+                    // open request: number, qr, sum, type and status are overwritten on the object
+                    // Storage returned. Either way Storage.Save runs before the code is printed or
+                    // shown.
                     if (data == null)
                     {
                         data = new WebmoneyData
@@ -365,6 +366,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     }
                     else
                     {
+                        data.number = qr;
+                        data.status = OrderStatusEnum.New;
                         data.qr = dataQr;
                         data.sum = sum;
                         data.type = type;
@@ -407,8 +410,9 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     Storage.RejectData(order.Id);
                     // The provider's order id from the token_payment response becomes the record's
                     // number, which the polling below checks. If the response or that element is
-                    // missing, the number is null.
-                    qr = WebMoney.TokenPayment(track, sum)?.TokenPayment?.Orderid;
+                    // missing, the payment fails at once.
+                    qr = WebMoney.TokenPayment(track, sum)?.TokenPayment?.Orderid
+                         ?? throw new PaymentActionFailedException("Не удалось разобрать ответ");
                     data = new WebmoneyData
                     {
                         number = qr,
