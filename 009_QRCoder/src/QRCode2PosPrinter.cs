@@ -80,9 +80,9 @@ public class QRCode2PosPrinter
         writer.Flush();
 
         byte[] bytes = stream.ToArray();
-        // Encoding.Default maps bytes through the system code page; a multi-byte page may not give
-        // back the same bytes.
-        return resultString + Encoding.Default.GetString(bytes);
+        // One char a byte: through the system code page where it is single-byte, else (UTF-8 on
+        // Mono) through Latin-1, each char the byte's own value, so no byte is lost.
+        return resultString + (Encoding.Default.IsSingleByte ? Encoding.Default : Encoding.GetEncoding(28591)).GetString(bytes);
     }
 
 		//图像数据加载

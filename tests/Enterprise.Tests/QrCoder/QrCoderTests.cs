@@ -83,7 +83,7 @@ namespace Enterprise.Tests.QrCoder
             Assert.Equal(5 + 10 * (5 + 570 * 3 + 1) + 3, logo.Length);
             Assert.Equal("\x1b@\x1b" + "3\x18\x1b*\x21\x3a\x02", logo.Substring(0, 10));
             Assert.Equal("\n\x1b" + "3\x1e", logo.Substring(logo.Length - 4));
-            Assert.NotEqual('\0', logo[10]);             // first column, black
+            Assert.Equal('\xff', logo[10]);              // first column, black: each byte one char of its value
             Assert.Equal('\0', logo[10 + 3 * 300]);      // column 300, white
             Assert.Null(printer.GetLogo(Path.Combine(dir, "missing.png")));
         }
