@@ -38,23 +38,24 @@ namespace QRCoder
                 }
                 Color colordark = ColorTranslator.FromHtml(pColordark);
                 Color colorwhite = ColorTranslator.FromHtml(pColorwhite );
-                // Pixels per module. Text that is not an integer throws here, and the catch then
-                // leaves no file written.
-                int pixelse = int.Parse(pPixel);
-                QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                // Pixels per module, 20 when omitted. Text that is not an integer throws here, and
+                // the caller gets the exception: no file is written.
+                int pixelse = pPixel == null ? 20 : int.Parse(pPixel);
+                using QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 // Level Q recovers roughly a quarter of damaged codewords.
-                QRCodeData qrCodeData = qrGenerator.CreateQrCode(pText, QRCodeGenerator.ECCLevel.Q);
-                QRCode qrCode = new QRCode(qrCodeData);
+                using QRCodeData qrCodeData = qrGenerator.CreateQrCode(pText, QRCodeGenerator.ECCLevel.Q);
+                using QRCode qrCode = new QRCode(qrCodeData);
           
                 
                 // With the quiet zone drawn, a 21-module code plus 4 modules on each side at 10
                 // pixels gives 290×290.
-                Bitmap qrCodeImage = qrCode.GetGraphic(pixelse, colordark, colorwhite, true);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(pixelse, colordark, colorwhite, true);
                 qrCodeImage.Save(pFilePath,imgformat);
             }
             catch (Exception ex)
             {
                 string _error = ex.Message;
+                throw;
             }
           
 
@@ -65,7 +66,7 @@ namespace QRCoder
             string asciicode = "";
             try
             {
-                int pixelse = int.Parse(pixel);
+                int pixelse = pixel == null ? 1 : int.Parse(pixel);
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 QRCodeData qrCodeData = qrGenerator.CreateQrCode(Text, QRCodeGenerator.ECCLevel.Q);
                 AsciiQRCode qrCode = new AsciiQRCode(qrCodeData);

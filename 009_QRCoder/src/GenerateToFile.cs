@@ -20,7 +20,10 @@ namespace QRCoder
                     using (QRCode qrCode = new QRCode(qrCodeData))
                     {
                         // Each module is drawn 20 pixels wide.
-                        qrCode.GetGraphic(20, Color.Black, Color.White, null, 0, 6).Save(_fileName);
+                        using (Bitmap qrCodeImage = qrCode.GetGraphic(20, Color.Black, Color.White, null, 0, 6))
+                        {
+                            qrCodeImage.Save(_fileName);
+                        }
                     }
                 }
             }

@@ -40,11 +40,18 @@ namespace Enterprise.Tests.QrCoder
                 Assert.Equal(Color.FromArgb(0, 0, 128), image.GetPixel(40, 40)); // finder pattern corner
             }
 
-            // A pixel size that is no integer is swallowed: nothing written, nothing thrown.
+            // A pixel size that is no integer: nothing written, and the caller is told.
             string none = Path.Combine(dir, "none.png");
             File.Delete(none);
-            ClarionCalls.GenerateQrCode(Text, none, "ten", "png", "#000000", "#FFFFFF");
+            Assert.Throws<FormatException>(() => ClarionCalls.GenerateQrCode(Text, none, "ten", "png", "#000000", "#FFFFFF"));
             Assert.False(File.Exists(none));
+
+            // The pixel size omitted: 20 pixels a module.
+            string omitted = Path.Combine(dir, "omitted.png");
+            File.Delete(omitted);
+            ClarionCalls.GenerateQrCode(Text, omitted, pImgformat: "png", pColordark: "#000000", pColorwhite: "#FFFFFF");
+            using (var image = new Bitmap(omitted))
+                Assert.Equal(new Size(660, 660), image.Size);
         }
 
         [Fact]
@@ -63,6 +70,7 @@ namespace Enterprise.Tests.QrCoder
             Assert.All(rows, r => Assert.Equal(33 * 2, r.Length));
             Assert.StartsWith("        ██████████████  ", rows[0]); // 4 quiet modules, then the finder's top row
             Assert.Equal("Input string was not in a correct format.", ClarionCalls.GenerateQrCodeAsci(Text, null, "x"));
+            Assert.Equal(string.Join("\n", rows), ClarionCalls.GenerateQrCodeAsci(Text, null)); // pixel omitted
         }
 
         [Fact]
