@@ -41,6 +41,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
         private Timer timer;
         public static bool use_fz54 = Properties.Settings.Default.fz_54;
         private static TinkoffSbpPaymentProcessor paymentProcessor;
+        private static bool ownsUiDispatcher;
 
 
         public static IPaymentType PaymentType
@@ -785,13 +786,15 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 uiThread.Start();
 
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
-            // Application.Current is assumed here to be non-null.
-            Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
+            // Only the Application this plug-in started is shut down; the host's own is left alone.
+            if (ownsUiDispatcher)
+                Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }
 
     }

@@ -33,7 +33,7 @@ namespace Resto.Front.Api.TalviZa
         private readonly Stack<IDisposable> subscriptions;
         private System.Threading.Timer timer;
         private AlronorPaymentProcessor paymentProcessor;
-        private static bool ownApplication;
+        private static bool ownsUiDispatcher;
 
         public void Dispose()
         {
@@ -342,7 +342,6 @@ namespace Resto.Front.Api.TalviZa
                     {
                         ShutdownMode = ShutdownMode.OnExplicitShutdown
                     };
-                    ownApplication = true;
 
                     StartupEventHandler startupHandler = null;
                     startupHandler = (s, e) =>
@@ -360,13 +359,14 @@ namespace Resto.Front.Api.TalviZa
                 uiThread.Start();
 
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
             // Only the Application this plug-in started is shut down; the host's own is left alone.
-            if (ownApplication)
+            if (ownsUiDispatcher)
                 Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }
