@@ -369,7 +369,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                             {
                                 position_name = productItem.Product.Name,
                                 position_count = (int)productItem.Amount,
-                                position_sum = ((int)productItem.ResultSum) * 100,
+                                position_sum = (int)(productItem.ResultSum * 100),
                                 position_description = ""
                             });
 
@@ -379,7 +379,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                 {
                                     position_name = modifier.Product.Name,
                                     position_count = (int)modifier.Amount,
-                                    position_sum = ((int)modifier.ResultSum) * 100,
+                                    position_sum = (int)(modifier.ResultSum * 100),
                                     position_description = ""
                                 });
                             }
@@ -398,7 +398,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                 {
                                     position_name = pc.Product.Name,
                                     position_count = (int)compundItem.Amount,
-                                    position_sum = ((int)pc.Price) * 100,
+                                    position_sum = (int)(pc.Price * 100),
                                     position_description = ""
                                 });
 
@@ -408,7 +408,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                     {
                                         position_name = modifier.Product.Name,
                                         position_count = (int)modifier.Amount,
-                                        position_sum = ((int)modifier.ResultSum) * 100,
+                                        position_sum = (int)(modifier.ResultSum * 100),
                                         position_description = ""
                                     });
                                 }
@@ -421,7 +421,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                 {
                                     position_name = pc.Product.Name,
                                     position_count = (int)compundItem.Amount,
-                                    position_sum = ((int)pc.Price) * 100,
+                                    position_sum = (int)(pc.Price * 100),
                                     position_description = ""
                                 });
 
@@ -431,7 +431,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                     {
                                         position_name = modifier.Product.Name,
                                         position_count = (int)modifier.Amount,
-                                        position_sum = ((int)modifier.ResultSum) * 100,
+                                        position_sum = (int)(modifier.ResultSum * 100),
                                         position_description = ""
                                     });
                                 }

@@ -31,17 +31,18 @@ namespace Enterprise.Tests.SberbankQr
         public void BillCarriesTheBankQrAfterItsFooterOnTheReportPrinterAndOnTheCustomerScreen()
         {
             TestHost.Start();
-            var order = Cashier.CreateOrder("Tea:100", "Cake:250.50:2");
+            var order = Cashier.CreateOrder("Tea:100", "Cake:250.25:2");
 
             var qr = QrOf(Cashier.PrintBill(order));
 
-            Assert.Equal(60100, qr.Sum);
+            Assert.Equal(60050, qr.Sum);
+            Assert.Equal(new[] { 10000, 50050 }, qr.Request["order_params_type"].Select(p => (int)p["position_sum"]));
             Assert.Equal("CREATED", qr.State);
             lock (Host.Operations.ReportPrinter.Printed)
                 Assert.Contains(Host.Operations.ReportPrinter.Printed, d => d.Descendants("qrcode").Any(q => q.Value == Bank.Prefix + "qr/" + qr.OrderId));
             var screen = Host.Services.Get<CustomerScreen>();
             lock (screen.Requests)
-                Assert.Contains(screen.Requests, r => (string)r["type"] == "SberbankQR" && (decimal?)r["data"]["sum"] == 601m);
+                Assert.Contains(screen.Requests, r => (string)r["type"] == "SberbankQR" && (decimal?)r["data"]["sum"] == 600.50m);
         }
 
         [Fact]
