@@ -52,6 +52,11 @@ namespace Resto.Front.Api.SberbankQrPlugin
       private static SberbankPaymentProcessor paymentProcessor;
 
       /// <summary>
+      /// Set once this plugin has started its own WPF Application; only that one is shut down.
+      /// </summary>
+      private static bool ownsUiDispatcher;
+
+      /// <summary>
       /// Resolved on every read: the first active type under the processor's key, or null when the
       /// processor does not exist yet or the lookup returns nothing.
       /// </summary>
@@ -574,15 +579,18 @@ namespace Resto.Front.Api.SberbankQrPlugin
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             uiThreadStartedSignal.WaitOne();
+            ownsUiDispatcher = true;
          }
       }
 
       /// <summary>
-      /// Queues the shutdown on the UI dispatcher and returns without waiting for it.
+      /// Queues the shutdown on the UI dispatcher the plugin started and returns without waiting
+      /// for it; a host's own Application is left running.
       /// </summary>
       private static void ShutdownUiDispatcher()
       {
-         Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
+         if (ownsUiDispatcher)
+            Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
       }
    }
 }

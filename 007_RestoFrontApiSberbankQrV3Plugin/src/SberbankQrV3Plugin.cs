@@ -32,6 +32,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         private static SberbankSbpPaymentProcessor paymentProcessor;
         private static SberbankQrPaymentProcessor paymentQrProcessor;
         public static bool use_fz54 = Properties.Settings.Default.fz_54;
+        private static bool ownsUiDispatcher;
 
         public static IPaymentType PaymentType
             =>
@@ -874,14 +875,15 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 // The call blocks until Startup fires, so the dispatcher is running before the
                 // constructor returns.
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
-            // This assumes an Application exists. It shuts down the host's dispatcher as well if
-            // the host created one.
-            System.Windows.Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
+            // Only the Application this plugin started is shut down; a host's own is left running.
+            if (ownsUiDispatcher)
+                System.Windows.Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }
     }
 }
