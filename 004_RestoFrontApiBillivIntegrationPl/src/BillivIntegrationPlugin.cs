@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Windows;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Attributes.JetBrains;
@@ -19,10 +18,6 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
     [PluginLicenseModuleId(21067801)]
     sealed class BillivIntegrationPlugin : IFrontPlugin
     {
-        /// <summary>
-        /// Milliseconds, so 60000 is one minute between second-monitor checks.
-        /// </summary>
-        private const int WAITING_SCREEN_FOUND_AGAIN = 60000;
         private readonly CustomerScreenHelper _customerScreenPlugin;
 
         private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
@@ -30,8 +25,8 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
         public BillivIntegrationPlugin()
         {
             {
-                // This blocks the constructor until a second monitor is found. It must run first
-                // because all three helpers below share this instance.
+                // The second monitor is looked for first, because all three helpers below share
+                // this instance.
                 FoundSecondMonitor(ref _customerScreenPlugin);
 
                 BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenPlugin);
@@ -64,16 +59,9 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
 
         private void FoundSecondMonitor(ref CustomerScreenHelper customerScreenPlugin)
         {
-            // The only exit is a detected monitor, so startup can wait indefinitely. A fresh
-            // helper is created on each attempt.
-            while (true)
-            {
-                customerScreenPlugin = new CustomerScreenHelper();
-                if (customerScreenPlugin.IsSecondMonitorExists == false)
-                    Thread.Sleep(WAITING_SCREEN_FOUND_AGAIN);
-                else
-                    return;
-            }
+            // Looked for once, so that the plugin also starts with one monitor: the cheques still
+            // go to Billiv, and the menu button tells the cashier that no second monitor is there.
+            customerScreenPlugin = new CustomerScreenHelper();
         }
 
         public void Dispose()

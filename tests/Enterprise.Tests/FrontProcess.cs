@@ -27,7 +27,7 @@ namespace Enterprise.Tests
         private readonly StringBuilder output = new StringBuilder();
         public string Folder { get; }
 
-        /// <param name="settings">"key=value": a key of appSettings, else a setting in the config section named.</param>
+        /// <param name="settings">"key=value": a key of appSettings, else a setting in the config section named; "env:NAME=value" sets the process's environment.</param>
         public FrontProcess(string name, string section, params string[] settings)
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -41,7 +41,7 @@ namespace Enterprise.Tests
             var appSettings = config.Root.Element("appSettings").Elements("add").ToList();
             appSettings.Where(a => ((string)a.Attribute("key")).StartsWith("service:") && !given.ContainsKey((string)a.Attribute("key"))).Remove();
             var plugin = config.Root.Element("applicationSettings").Element(section);
-            foreach (var pair in given)
+            foreach (var pair in given.Where(p => !p.Key.StartsWith("env:")))
             {
                 var add = appSettings.FirstOrDefault(a => (string)a.Attribute("key") == pair.Key);
                 if (add != null)
@@ -65,6 +65,8 @@ namespace Enterprise.Tests
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["LD_PRELOAD"] = modemLines.Value;
+            foreach (var pair in given.Where(p => p.Key.StartsWith("env:")))
+                start.EnvironmentVariables[pair.Key.Substring(4)] = pair.Value;
             process = Process.Start(start);
             process.ErrorDataReceived += (s, e) => { };
             process.BeginErrorReadLine();

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -27,6 +28,28 @@ namespace Enterprise.Tests.Billiv
             Assert.True(Host.Plugins.ContainsKey("BillivIntegrationPlugin"));
             Assert.Contains("notification [BillivIntegrationPlugin] Billiv plugin started successfully", Host.Operations.Messages);
             Assert.Contains("Show last QR receipt", Host.Operations.PluginMenuButtons.Keys);
+        }
+
+        /// <summary>004 alone in a FrontHost of its own on a display of one screen.</summary>
+        [Fact]
+        public void WithOneMonitorThePluginStartsAndRegistersItsButton()
+        {
+            using (var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    using (var front = new FrontProcess("billiv-one-monitor", "Resto.Front.Api.BillivIntegrationPlugin.Properties.Settings",
+                        "plugins=Resto.Front.Api.BillivIntegrationPlugin", "env:DISPLAY=:" + xvfb.StandardOutput.ReadLine()))
+                    {
+                        Assert.Equal("BillivIntegrationPlugin: running", front.Command("plugins"));
+                        Assert.Equal("Show last QR receipt", front.Command("button"));
+                    }
+                }
+                finally
+                {
+                    xvfb.Kill();
+                }
+            }
         }
 
         [Fact]
