@@ -49,6 +49,11 @@ namespace Resto.Front.Api.SberbankQrPlugin
       private volatile bool disposed = false;
 
       private Timer timer;
+
+      /// <summary>
+      /// 1 while a polling pass runs; a tick that comes meanwhile returns at once.
+      /// </summary>
+      private int polling;
       private static SberbankPaymentProcessor paymentProcessor;
 
       /// <summary>
@@ -326,11 +331,11 @@ namespace Resto.Front.Api.SberbankQrPlugin
       /// One polling pass over the stored NEW records. The state is requested first, then the order
       /// is checked. A record with no response or no order_id, or whose order no longer exists,
       /// becomes CANCELED. A closed order goes to CancelAndReturn. A null state waits for the next
-      /// tick.
+      /// tick. A tick that comes while the previous pass still runs is skipped.
       /// </summary>
       private void state_callback(object? s)
       {
-         if (disposed)
+         if (disposed || Interlocked.Exchange(ref polling, 1) == 1)
             return;
          try
          {
@@ -412,6 +417,10 @@ namespace Resto.Front.Api.SberbankQrPlugin
          catch (Exception ex)
          {
             _logger.Error("Error on check orders state", ex);
+         }
+         finally
+         {
+            polling = 0;
          }
       }
 

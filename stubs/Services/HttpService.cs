@@ -63,6 +63,7 @@ namespace Services
                     body = reader.ReadToEnd();
                 var path = context.Request.Url.AbsolutePath.Substring(new Uri(Prefix).AbsolutePath.Length);
                 Log($"{GetType().Name} <- {context.Request.HttpMethod} {path} {body}");
+                Thread.Sleep(DelayOf(path));
                 Reply reply;
                 lock (this)
                     reply = Handle(context.Request.HttpMethod, path, context.Request.QueryString, context.Request.Headers, body);
@@ -82,6 +83,9 @@ namespace Services
                 try { context.Response.StatusCode = 500; context.Response.Close(); } catch (Exception) { }
             }
         }
+
+        /// <summary>How many milliseconds the answer to a request at the path takes (a slow service); none by default.</summary>
+        protected virtual int DelayOf(string path) => 0;
 
         protected abstract Reply Handle(string method, string path, NameValueCollection query, NameValueCollection headers, string body);
 

@@ -4,6 +4,7 @@
 // A token carries its scope and expiry, signed with the client secret, so one that the plug-in cached in its user
 // settings stays good after a restart until it expires. Orders: CREATED until the guest pays, then PAID with
 // order_operation_params; REVOKED after revocation; REFUNDED after cancel. Over http no client certificate is seen.
+// A status answer takes status_delay ms (default 0), as a slow bank's does.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -60,6 +61,8 @@ namespace Services
             var fields = payload.Split('|');
             return Sign(payload) == parts[1] && fields.Length == 3 && fields[0] == scope && long.Parse(fields[1]) > DateTime.UtcNow.Ticks;
         }
+
+        protected override int DelayOf(string path) => path.EndsWith("/status") ? int.Parse(Setting("status_delay", "0")) : 0;
 
         protected override Reply Handle(string method, string path, NameValueCollection query, NameValueCollection headers, string body)
         {

@@ -66,6 +66,26 @@ namespace Enterprise.Tests.SberbankQr
         }
     }
 
+    /// <summary>002's timer ticking faster than the bank answers a status call.</summary>
+    public class SberbankQrOverlapTests
+    {
+        [Fact]
+        public void AQrPaidWhileTicksOverlapPaysTheOrderOnceAndIsNotRefunded()
+        {
+            using (var front = SberbankQrProcessTests.Front("overlap", 28172, "interval=00:00:00.200", "SberbankQrV1Bank.status_delay=500"))
+            {
+                front.Command("order Tea:100");
+                front.Command("guestpays SberbankQrV1Bank " + SberbankQrProcessTests.Qr(front.Command("bill 1")));
+
+                TestHost.WaitUntil(() => front.Command("orders").Contains("order 1 Closed"));
+                System.Threading.Thread.Sleep(1000);
+
+                Assert.Single(Regex.Matches(front.Command("messages"), "Order 1 was paid"));
+                Assert.DoesNotContain("<- POST ru/prod/order/v1/cancel", front.Log());
+            }
+        }
+    }
+
     /// <summary>002's external operations (SbpPluginOperations, which 008 also registers), with 002 alone.</summary>
     public class SberbankQrOperationTests : IClassFixture<SberbankQrOperationTests.Front>
     {
