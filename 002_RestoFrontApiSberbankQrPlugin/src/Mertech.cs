@@ -82,6 +82,8 @@ namespace Resto.Front.Api.SberbankQrPlugin
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+                // Helper.Hide warns the cashier.
+                throw;
             }
         }
     }
