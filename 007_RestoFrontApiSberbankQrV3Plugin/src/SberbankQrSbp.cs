@@ -631,8 +631,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         /// <summary>
         /// Refunds paid data or revokes unpaid data for the fast-payment transfer and the QR
         /// payment of one order. A PAID record is refunded. Otherwise the NEW record is revoked.
-        /// When both kinds are processed, the result reflects only the QR step, because it is
-        /// assigned last. Storage is saved in finally, so status changes persist even when an
+        /// When both kinds are processed, the result reflects the QR step, because it is assigned
+        /// last, unless the order has no QR record to revoke. Storage is saved in finally, so status changes persist even when an
         /// exception makes the method return false.
         /// </summary>
         public static bool CancelAndReturn(Guid orderId, bool returnSbp = true, bool returnQr = true, bool skipReturn = false)
@@ -693,7 +693,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                         data = Storage.GetQrData(orderId, OrderStatusEnum.NEW);
 
                         PluginContext.Log.Info($"Running CancelAndReturn for order {orderId} (returnSbp: {returnSbp}, returnQr: {returnQr})");
-                        result = Revoke(data, skipReturn);
+                        if (data != null || !returnSbp)
+                            result = Revoke(data, skipReturn);
                     }
                 }
             }
@@ -756,7 +757,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     // Request values are preferred and payment values are the fallback. The sum
                     // falls back to 0 when both are missing.
                     response = Return(data.response, data.request?.currency ?? data.payment?.currency, data.request?.order_sum ?? data.payment?.amount ?? 0, data.request?.id_qr ?? data.payment?.id_qr, data.auth_code, data.operation_id);
-                    data.processed = (response != null);
+                    // A reply counts only with a code the bank gives for a cancel it took.
+                    data.processed = (response != null && (response.error_code == "000000" || response.error_code == "990000"));
 
                     if (data.processed.Value)
                     {
@@ -771,9 +773,9 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         }
 
         /// <summary>
-        /// Refunds a paid order, then polls the status once a second. The loop keeps going while
-        /// the state is PAID and leaves only on REFUNDED. Any other state, or a failed poll, is
-        /// simply polled again.
+        /// Refunds a paid order, then polls the status once a second while the bank, having taken
+        /// the cancel, still says PAID. A failed or refused cancel, a failed poll or any other state
+        /// ends the wait.
         /// </summary>
         internal static bool Return(SberbankData data)
         {
@@ -788,7 +790,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
 
             Status state = null;
-            while (true)
+            while (response != null && (response.error_code == "000000" || response.error_code == "990000"))
             {
                 Thread.Sleep(1000);
                 state = GetState(data.orderId, data.response);
@@ -796,15 +798,12 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 {
                     continue;
                 }
-                if (state?.order_state == "REFUNDED")
-                {
-                    break;
-                }
+                break;
             }
 
             // Success means the state is REFUNDED, or the cancel returned the expected code, which
             // is "000000" for SberPay QR and "990000" otherwise.
-            data.processed = (state?.order_state == "REFUNDED" || (data.isSberPayQR ? response.error_code == "000000" : response.error_code == "990000"));
+            data.processed = (state?.order_state == "REFUNDED" || (data.isSberPayQR ? response?.error_code == "000000" : response?.error_code == "990000"));
             
             if (data.processed.Value)
             {
