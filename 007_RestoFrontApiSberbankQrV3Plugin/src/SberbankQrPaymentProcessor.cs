@@ -84,8 +84,12 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     }
                     else
                     {
+                        // A record of another sum takes the new QR with its sum, and its slip is
+                        // printed again.
                         data.response = response;
                         data.request = request;
+                        data.sum = sum;
+                        data.printed = false;
                     }
                     Storage.Save();
 

@@ -64,7 +64,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 if (status != null)
                 {
                     // Lookup again because the reused record was just removed. A record for a
-                    // different sum updates in place, and its sum field keeps the old value.
+                    // different sum updates in place with the new sum, and its slip is printed
+                    // again.
                     existData = Storage.GetSbpData(order.Id);
                     if (existData == null)
                     {
@@ -82,6 +83,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     {
                         existData.response = status;
                         existData.request = qr;
+                        existData.sum = sum;
+                        existData.printed = false;
                     }
 
                     // Saved before showing the QR, so a restart during polling can still reuse
