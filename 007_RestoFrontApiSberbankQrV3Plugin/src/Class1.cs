@@ -153,7 +153,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 }
                 // The SBP record wins over the QR record for both the URL and the sum. If only an
                 // SBP record exists but its response is null, a null URL is passed.
-                Helper.Show(sbpData?.response?.order_form_url ?? qrData.response.order_form_url, sbpData?.sum ?? qrData.sum);
+                Helper.Show(sbpData?.response?.order_form_url ?? qrData?.response?.order_form_url, sbpData?.sum ?? qrData.sum);
             }
             catch(Exception ex)
             {

@@ -81,11 +81,13 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     var qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
                     // ECC level Q and 20 pixels per module. The image is sent as a GIF because
                     // CustomerQr labels the data URI as image/gif.
-                    Bitmap bitmap = new QRCode(qrCodeData).GetGraphic(20);
-                    var ms = new MemoryStream();
-                    bitmap.Save(ms, ImageFormat.Gif);
-                    var bytes = ms.ToArray();
-                    CustomerQr.Show("СБП", sum, bytes);
+                    using (Bitmap bitmap = new QRCode(qrCodeData).GetGraphic(20))
+                    using (var ms = new MemoryStream())
+                    {
+                        bitmap.Save(ms, ImageFormat.Gif);
+                        var bytes = ms.ToArray();
+                        CustomerQr.Show("СБП", sum, bytes);
+                    }
                 }
                 
                 if (Settings.Default.qr_display_type == 3)
