@@ -29,6 +29,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         private readonly Stack<IDisposable> subscriptions;
 
         private System.Threading.Timer timer;
+        private int polling;
         private static SberbankSbpPaymentProcessor paymentProcessor;
         private static SberbankQrPaymentProcessor paymentQrProcessor;
         public static bool use_fz54 = Properties.Settings.Default.fz_54;
@@ -86,7 +87,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
             // Polling starts immediately (zero due time) and repeats every configured interval;
             // the callback runs on a thread-pool thread, so it can overlap UI-triggered work on
-            // the same stored data.
+            // the same stored data. A tick that comes while the previous pass still runs is skipped.
             timer = new System.Threading.Timer(state_callback, null, TimeSpan.FromSeconds(0), Properties.Settings.Default.interval);
 
             // The handler accepts a server certificate only when there are no policy errors. It is
@@ -167,12 +168,14 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     SetType(PaymentType ?? QrPaymentType, request.orderId, request.sum, request.sum, request.sum, PluginContext.Operations);
                     BillCheque(request.orderId);
                     SberbankData sbpData = null;
+                    // The prepayment flag is stored on each record, so the poller uses
+                    // ProcessPrepay instead of closing the order, whichever code the guest pays.
                     if (Properties.Settings.Default.SberPayQR)
                         sbpData = Storage.GetQrData(request.orderId);
+                    if (sbpData != null)
+                        sbpData.prepayment = true;
                     if (Properties.Settings.Default.SBPQR)
                         sbpData = Storage.GetSbpData(request.orderId);
-                    // The prepayment flag is stored on the record, so the poller uses
-                    // ProcessPrepay instead of closing the order.
                     if (sbpData != null)
                         sbpData.prepayment = true;
                     Storage.Save();
@@ -221,10 +224,9 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
             PluginContext.Log.Info(
                 $"Running OnBeforeDeleteOrder for order {order.Id} (sbpData: {sbpData?.status}, qrData: {qrData?.status})");
 
-            // If any stored record is not PAID, the storno is allowed without a refund, because
-            // there is nothing to return.
-            if (sbpData != null && sbpData.status != OrderStatusEnum.PAID
-                || qrData != null && qrData.status != OrderStatusEnum.PAID)
+            // If no stored record is PAID, the storno is allowed without a refund, because there
+            // is nothing to return.
+            if (sbpData?.status != OrderStatusEnum.PAID && qrData?.status != OrderStatusEnum.PAID)
             {
                 PluginContext.Log.Warn($"Order {order.Id} was not billed, skipping OnBeforeDeleteOrder");
                 return;
@@ -297,10 +299,10 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
                 var order = PluginContext.Operations.GetOrderById(orderId);
 
-                // A SberPay-flagged record under SBP is refunded when the order no longer carries
-                // the SBP payment type, which means the cashier paid it another way.
+                // The SBP record is cancelled at the bank when the order no longer carries the SBP
+                // payment type, which means the cashier paid it another way; likewise SberPay's.
                 if(Properties.Settings.Default.SBPQR)
-                    if (Storage.GetSbpData(orderId)?.isSberPayQR == true)
+                    if (Storage.GetSbpData(orderId)?.isSberPayQR == false)
                     {
                         PluginContext.Log.Info("CheckOrderAndReturn " + orderId.ToString());
                         // PaymentType is dereferenced without a null check here. This works only
@@ -312,7 +314,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     }
 
                 if (Properties.Settings.Default.SberPayQR)
-                    if (Storage.GetQrData(orderId)?.isSberPayQR == false)
+                    if (Storage.GetQrData(orderId)?.isSberPayQR == true)
                     {
                         PluginContext.Log.Info("CheckOrderAndReturn " + orderId.ToString());
                         if (order.Payments.FirstOrDefault(a => a.Type.Id == QrPaymentType.Id) == null)
@@ -336,6 +338,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         /// <param name="s"></param>
         private void state_callback(object s)
         {
+            if (Interlocked.Exchange(ref polling, 1) == 1)
+                return;
             try
             {
                 // Only NEW, non-fastfood records are polled. Fastfood records are left to other
@@ -432,10 +436,11 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                                 
                                 if (order.prepayment)
                                 {
-                                    // For prepayment, the earlier placeholder payment is removed
-                                    // and then re-added as an external prepayment item, so
+                                    // For prepayment, the earlier placeholder payment (of the type
+                                    // GetSbpPrepaymentPaymentUrl gave it) is removed and the paid
+                                    // code's type is added as an external prepayment item, so
                                     // ProcessPrepay can find it by type.
-                                    SetType(paymentType, order.orderId, 0M, 0M, 0M, PluginContext.Operations, false);
+                                    SetType(PaymentType ?? QrPaymentType, order.orderId, 0M, 0M, 0M, PluginContext.Operations, false);
                                     SetType(paymentType, order.orderId, order.sum, order.sum, order.sum, PluginContext.Operations, true);
                                     order.status = OrderStatusEnum.PAID;
                                     order.auth_code = status.order_operation_params.FirstOrDefault()?.auth_code;
@@ -471,10 +476,15 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                             {
                                 PluginContext.Log.Info("Payment is temporarily impossible because the order is blocked");
                                 PluginContext.Operations.AddWarningMessage("Заказ заблокирован, для добавления оплаты сбербанк QR необходимо выйти из режима заказа", "SberbankQR");
+                                // As above: the next tick tries again.
+                                order.status = OrderStatusEnum.NEW;
+                                Storage.Save();
                             }
                             catch (Exception e)
                             {
                                 PluginContext.Log.Error(e.ToString());
+                                order.status = OrderStatusEnum.NEW;
+                                Storage.Save();
                             }
                         }
 
@@ -491,6 +501,10 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+            }
+            finally
+            {
+                polling = 0;
             }
         }
 
@@ -777,8 +791,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 }
                 else if (sum == 0)
                 {
-                    PluginContext.Log.InfoFormat("Delete type {0}", type.Name);
-                    session.DeletePaymentItem(find, resOrder);
+                    // No payment of this type: there is nothing to delete.
+                    PluginContext.Log.InfoFormat("No type {0} to delete", type.Name);
                 }
                 else if (sum != 0)
                 {

@@ -178,9 +178,10 @@ namespace FrontHost
             Host.Notifications.CafeSessionOpeningSubject.Raise(new CafeSession());
         }
 
-        /// <summary>Switches the front's screen; "pay" goes to the payment screen of the given order (NavigatingToPaymentScreen first), "order" to its edit screen.</summary>
+        /// <summary>Switches the front's screen; "pay" goes to the payment screen of the given order (NavigatingToPaymentScreen first), "order" to its edit screen (the order is locked until the next switch).</summary>
         public static void SwitchScreen(string name, Order order = null)
         {
+            Ops.EditedOrder = name == "order" ? order : null;
             if (name == "pay")
                 Host.Notifications.NavigatingToPaymentScreenSubject.Raise((order, Ops.Cashier, Ops));
             Screen screen = name == "pay" ? new OrderPayScreen { Name = name, Order = order } : name == "order" ? new OrderEditScreen { Name = name, Order = order } : new Screen { Name = name };

@@ -19,6 +19,7 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Editors.Stubs;
+using Resto.Front.Api.Exceptions;
 
 namespace FrontHost
 {
@@ -40,6 +41,8 @@ namespace FrontHost
         public readonly TerminalSettings TerminalSettings = new TerminalSettings();
         /// <summary>The plug-ins' menu buttons, by caption.</summary>
         public readonly Dictionary<string, Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)>> PluginMenuButtons = new Dictionary<string, Action<(Resto.Front.Api.UI.IViewManager vm, IReceiptPrinter printer)>>();
+        /// <summary>The order open on the edit screen: it is locked, a plug-in's change or payment of it throws EntityAlreadyInUseException.</summary>
+        public Order EditedOrder;
         private int lastNumber;
 
         public Order NewOrder()
@@ -133,6 +136,7 @@ namespace FrontHost
         public void PayOrder(IOrder order, bool printCheque, ICredentials credentials)
         {
             var o = (Order)order;
+            if (o == EditedOrder) throw new EntityAlreadyInUseException($"Order {o.Number} is open on the terminal");
             foreach (var item in o.PaymentItems.Where(p => !p.IsProcessed).ToList())
                 ProcessPayment(o, item);
             if (o.PaymentItems.Sum(p => p.Sum) < o.ResultSum)
@@ -286,6 +290,7 @@ namespace FrontHost
             changes.Add(() =>
             {
                 var o = OrderOf(order);
+                if (o == Host.Operations.EditedOrder) throw new EntityAlreadyInUseException($"Order {o.Number} is open on the terminal");
                 change(o);
                 orders.Add(o);
             });
@@ -293,6 +298,7 @@ namespace FrontHost
 
         public void DeletePaymentItem(IPaymentItemStub paymentItem, IOrderStub order)
         {
+            if (paymentItem == null) throw new ArgumentNullException(nameof(paymentItem));
             Change(order, o => o.PaymentItems.Remove(ItemOf(o, paymentItem)));
         }
 

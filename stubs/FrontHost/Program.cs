@@ -23,7 +23,7 @@ namespace FrontHost
   storno N               storno the closed order (a plug-in may refuse it)
   delete N               delete the order
   session                open the cafe session
-  screen NAME [N]        switch screen ('pay' is the payment screen of order N, 'order' its edit screen)
+  screen NAME [N]        switch screen ('pay' is the payment screen of order N, 'order' its edit screen, locked till the next)
   shift                  open the cash register's session (cheque-task processors' open-session hooks)
   button [CAPTION]       press a plug-in menu button (no caption: list them)
   culture NAME [UINAME]  change the front's culture, e.g. 'culture fr-FR'

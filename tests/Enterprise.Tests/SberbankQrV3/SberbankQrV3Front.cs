@@ -68,6 +68,13 @@ namespace Enterprise.Tests.SberbankQrV3
         /// <summary>The bodies of the creation requests the bank got, in order.</summary>
         public JObject[] Creations() => Json(@"SberbankQrV3Bank <- POST prod/qr/order/v3/creation (\{.*?\n\})", RegexOptions.Singleline).ToArray();
 
+        /// <summary>The link the bank answered the last creation request with.</summary>
+        public string LastCreated()
+        {
+            var rqUid = (string)Creations().Last()["rq_uid"];
+            return (string)Json(@"SberbankQrV3Bank -> 200 (\{.*\})").Last(a => (string)a["rq_uid"] == rqUid)["order_form_url"];
+        }
+
         /// <summary>How many tokens were asked for the scope (create, status, revoke, cancel).</summary>
         public int TokenRequests(string scope) => Regex.Matches(Process.Log(), @"SberbankQrV3Bank <- POST prod/tokens/v3/oauth .*order\." + scope).Count;
 

@@ -69,11 +69,17 @@ namespace Enterprise.Tests.SberbankQrV3
             TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed sum 100 payments: Sberbank QR V3 100 processed"));
         }
 
-        /// <summary>Both systems on: the SBP link, placeholder and prepayment; SberPay alone (a process of its own): SberPay's.</summary>
+        /// <summary>
+        /// Both systems on: the SBP link, placeholder and prepayment, SberPay's prepayment when the guest pays the SberPay
+        /// code (the customer screen shows it last), also when the cashier deleted the placeholder; SberPay alone (a
+        /// process of its own): SberPay's.
+        /// </summary>
         [Theory]
-        [InlineData(true, "Sberbank QR V3")]
-        [InlineData(false, "Sberbank PayQR")]
-        public void PrepaymentUrlIsBookedAsAPrepaymentOfItsOwnSystemOnceTheGuestPays(bool sbp, string type)
+        [InlineData(true, false, false, "Sberbank QR V3")]
+        [InlineData(true, true, false, "Sberbank PayQR")]
+        [InlineData(true, false, true, "Sberbank QR V3")]
+        [InlineData(false, false, false, "Sberbank PayQR")]
+        public void PrepaymentUrlIsBookedAsAPrepaymentOfItsOwnSystemOnceTheGuestPays(bool sbp, bool sberPayCode, bool placeholderDeleted, string type)
         {
             using (var sberPayAlone = sbp ? null : new SberbankQrV3Front("sberbank-qr-v3-sberpay", 28127, "SBPQR=False"))
             {
@@ -84,8 +90,26 @@ namespace Enterprise.Tests.SberbankQrV3
                 var link = front.Op("GetSbpPrepaymentPaymentUrl", "{\"orderId\":\"" + id + "\",\"sum\":50}");
 
                 Assert.Equal(5000, (int)front.Creations().Last()["order_sum"]);
+                if (sberPayCode) link = front.LastCreated();
+                if (placeholderDeleted) front.Command($"delpay {answer.Split(' ')[1]} Sberbank_QR_V3");
                 front.Command("guestpays SberbankQrV3Bank " + link);
                 TestHost.WaitUntil(() => Regex.IsMatch(front.Command("orders"), $"^order {answer.Split(' ')[1]} New sum 601.00 payments: {type} 50 processed prepay\r?$", RegexOptions.Multiline));
+            }
+        }
+
+        /// <summary>The timer ticking faster than the bank answers a status call (a process of its own).</summary>
+        [Fact]
+        public void ACodePaidWhileTicksOverlapPaysTheOrderOnce()
+        {
+            using (var front = new SberbankQrV3Front("sberbank-qr-v3-overlap", 28137, "interval=00:00:00.200", "SberbankQrV3Bank.status_delay=500"))
+            {
+                var n = front.Order("Tea:100");
+                front.Command("guestpays SberbankQrV3Bank " + front.Op("SmartGetSbpPaymentUrl", n));
+
+                TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed"));
+                Thread.Sleep(1000);
+
+                Assert.Single(Regex.Matches(front.Command("messages"), $"Order {n} was paid"));
             }
         }
 
@@ -98,6 +122,26 @@ namespace Enterprise.Tests.SberbankQrV3
             foreach (var link in links) front.Command("guestcancels SberbankQrV3Bank " + link);
 
             TestHost.WaitUntil(() => links.All(l => front.Records().Any(r => (string)r["response"]["order_form_url"] == l && (int)r["status"] == 2)));
+        }
+
+        /// <summary>The guest pays while the order is open on the terminal (locked): the timer pays it once the cashier leaves it.</summary>
+        [Fact]
+        public void ACodePaidWhileTheOrderIsOpenOnTheTerminalIsPaidOnceTheCashierLeavesIt()
+        {
+            var n = front.Order("Tea:100");
+            var link = front.Op("SmartGetSbpPaymentUrl", n);
+            front.Command("screen order " + n);
+            try
+            {
+                front.Command("guestpays SberbankQrV3Bank " + link);
+                TestHost.WaitUntil(() => front.Command("messages").Contains("warning [SberbankQR] Заказ заблокирован"));
+            }
+            finally
+            {
+                front.Command("screen main");
+            }
+
+            TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed sum 100 payments: Sberbank PayQR 100 processed"));
         }
 
         [Fact]
@@ -125,6 +169,33 @@ namespace Enterprise.Tests.SberbankQrV3
             front.Command("cancelbill " + n);
 
             Assert.Equal(new[] { "REVOKED", "REVOKED" }, links.Select(front.State));
+        }
+
+        /// <summary>The guest paid the bill's SberPay code before the timer saw it: the refund cancelling the bill asks for is refused, so the timer pays the order with it.</summary>
+        [Fact]
+        public void CancellingTheBillAfterTheGuestPaidKeepsThePaidCodeForTheTimer()
+        {
+            var n = front.Order("Tea:100");
+            var link = front.Links(front.Command("bill " + n)).Last();
+            front.Command("guestpays SberbankQrV3Bank " + link);
+
+            front.Command("cancelbill " + n);
+
+            TestHost.WaitUntil(() => front.Command("orders").Contains($"order {n} Closed sum 100 payments: Sberbank PayQR 100 processed"));
+        }
+
+        /// <summary>The order is closed with the SberPay payment: its SBP code, which it did not use, is revoked.</summary>
+        [Fact]
+        public void ClosingWithTheSberPayPaymentRevokesTheSbpCode()
+        {
+            var n = front.Order("Tea:100");
+            front.Op("SmartGetSbpPaymentUrl", n);
+            var sbp = front.Op("GetSbpPaymentUrl", n);
+            front.Command($"addpay {n} Sberbank_PayQR");
+
+            front.Command("close " + n);
+
+            Assert.Equal("REVOKED", front.State(sbp));
         }
 
         [Fact]
