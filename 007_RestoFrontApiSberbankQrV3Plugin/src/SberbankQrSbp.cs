@@ -632,8 +632,8 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         /// Refunds paid data or revokes unpaid data for the fast-payment transfer and the QR
         /// payment of one order. A PAID record is refunded. Otherwise the NEW record is revoked.
         /// When both kinds are processed, the result reflects the QR step, because it is assigned
-        /// last, unless the order has no QR record to revoke. Storage is saved in finally, so status changes persist even when an
-        /// exception makes the method return false.
+        /// last, unless the order has no QR record to revoke. Storage is saved in finally, so status
+        /// changes persist even when an exception makes the method return false.
         /// </summary>
         public static bool CancelAndReturn(Guid orderId, bool returnSbp = true, bool returnQr = true, bool skipReturn = false)
         {
