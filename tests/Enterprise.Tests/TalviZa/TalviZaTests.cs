@@ -26,6 +26,21 @@ namespace Enterprise.Tests.TalviZa
             lock (Service.Checks) return Service.Checks.Last(c => c.CheckId == order.Id.ToString());
         }
 
+        /// <summary>
+        /// An order billed at 100 that grows by 50 before the guest pays its QR: the timer cannot close it, so the
+        /// record goes back to NEW with the paid state.
+        /// </summary>
+        private static (Order order, Alronor.Check check) QrPaidForAnOrderThatGrewSince()
+        {
+            var order = Cashier.CreateOrder("Tea:100");
+            Cashier.PrintBill(order);
+            var check = PolledCheck(order);
+            lock (Host.Operations.Sync) order.ProductItems.Add(new ProductItem { Product = new Product { Name = "Cake" }, Price = 50, Amount = 1 });
+            Service.GuestPays(check.CheckId);
+            TestHost.WaitUntil(() => (int?)Record(order)?["status"] == 0 && Record(order)["state"].Type == JTokenType.Object); // NEW: closing failed
+            return (order, check);
+        }
+
         /// <summary>The plug-in's record of the order in its data.json.</summary>
         private static JObject Record(Order order) =>
             TestHost.ReadRecords(Path.Combine(Host.DataFolder, "Resto.Front.Api.TalviZa", "data.json")).Cast<JObject>().LastOrDefault(r => (Guid)r["orderId"] == order.Id);
@@ -104,12 +119,7 @@ namespace Enterprise.Tests.TalviZa
         public void CancellingTheBillRefundsAQrPaidForAnOrderThatGrewSince()
         {
             TestHost.Start();
-            var order = Cashier.CreateOrder("Tea:100");
-            Cashier.PrintBill(order);
-            var check = PolledCheck(order);
-            lock (Host.Operations.Sync) order.ProductItems.Add(new ProductItem { Product = new Product { Name = "Cake" }, Price = 50, Amount = 1 });
-            Service.GuestPays(check.CheckId);
-            TestHost.WaitUntil(() => Record(order)?["state"]?.Type == JTokenType.Object);
+            var (order, check) = QrPaidForAnOrderThatGrewSince();
 
             Cashier.CancelBill(order);
 
@@ -121,12 +131,7 @@ namespace Enterprise.Tests.TalviZa
         public void ABillPrintedAgainKeepsAQrPaidForAnOrderThatGrewSinceAndTheTimerClosesTheOrderOnceItIsCovered()
         {
             TestHost.Start();
-            var order = Cashier.CreateOrder("Tea:100");
-            Cashier.PrintBill(order);
-            var check = PolledCheck(order);
-            lock (Host.Operations.Sync) order.ProductItems.Add(new ProductItem { Product = new Product { Name = "Cake" }, Price = 50, Amount = 1 });
-            Service.GuestPays(check.CheckId);
-            TestHost.WaitUntil(() => (int?)Record(order)?["status"] == 0 && Record(order)["state"].Type == JTokenType.Object); // NEW: closing failed
+            var (order, _) = QrPaidForAnOrderThatGrewSince();
 
             Assert.DoesNotContain(Cashier.PrintBill(order).Elements("doc"), d => d.Element("qrcode")?.Value.StartsWith("i1k0_") == true);
             Cashier.AddPayment(order, "Cash", 50);
