@@ -794,11 +794,10 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
             {
                 Thread.Sleep(1000);
                 state = GetState(data.orderId, data.response);
-                if (state?.order_state == "PAID")
+                if (state?.order_state != "PAID")
                 {
-                    continue;
+                    break;
                 }
-                break;
             }
 
             // Success means the state is REFUNDED, or the cancel returned the expected code, which
