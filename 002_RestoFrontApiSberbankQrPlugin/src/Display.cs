@@ -1,7 +1,7 @@
 /*
  * Drives a serial customer display. Instance opens the port named in settings at 2400 baud on
  * first use and keeps it open. A background task logs every line the device sends. Each command is
- * sent as newline-terminated text, written only once the incoming buffer is empty.
+ * sent as newline-terminated text, written once the incoming buffer is empty, or after a second.
  */
 using System.IO.Ports;
 using System.Threading.Tasks;
@@ -34,8 +34,10 @@ namespace Resto.Front.Api.SberbankQrPlugin
 
       private void Send(string command)
       {
-         // Checks every 100 ms until no received bytes remain unread.
-         while (sp.BytesToRead > 0)
+         // Checks every 100 ms until no received bytes remain unread, for at most a second, so a
+         // device that keeps talking or sends a line with no end does not hold the send.
+         var until = System.DateTime.Now.AddSeconds(1);
+         while (sp.BytesToRead > 0 && System.DateTime.Now < until)
          {
             System.Threading.Thread.Sleep(100);
          }

@@ -160,8 +160,10 @@ namespace Resto.Front.Api.WebMoneyPlugin
         private void Send(string command)
         {
             // Each command waits in 100 ms steps until no unread input remains, which the
-            // background reader drains.
-            while (sp.BytesToRead > 0)
+            // background reader drains, for at most a second, so a device that keeps talking does
+            // not hold the send.
+            var until = DateTime.Now.AddSeconds(1);
+            while (sp.BytesToRead > 0 && DateTime.Now < until)
                 Thread.Sleep(100);
             _logger.Info($"Com write: {command}", "Send");
             sp.Write(command + "\n");

@@ -50,9 +50,10 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         private void Send(string command)
         {
 
-            // Waits until incoming bytes are drained by the reader loop before writing. If the
-            // display keeps sending, this loop never ends.
-            while (sp.BytesToRead > 0)
+            // Waits until incoming bytes are drained by the reader loop before writing, for at most
+            // a second, so a display that keeps sending does not hold the send.
+            var until = System.DateTime.Now.AddSeconds(1);
+            while (sp.BytesToRead > 0 && System.DateTime.Now < until)
             {
                 System.Threading.Thread.Sleep(100);
             }

@@ -136,15 +136,17 @@ namespace Enterprise.Tests
 
     /// <summary>
     /// The stand-in of a serial customer display: a socat pseudo-terminal pair; Port is given to the plug-in as its
-    /// COM port, the other end is read here as the device would read it.
+    /// COM port, the other end is read here as the device would read it. A talking one also keeps sending status text
+    /// with no line end, as long as it lives.
     /// </summary>
     public sealed class SerialDevice : IDisposable
     {
         private readonly Process socat;
         private readonly MemoryStream received = new MemoryStream();
+        private volatile bool disposed;
         public string Port { get; }
 
-        public SerialDevice(string folder)
+        public SerialDevice(string folder, bool talking = false)
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
@@ -155,7 +157,7 @@ namespace Enterprise.Tests
             try
             {
                 TestHost.WaitUntil(() => File.Exists(Port) && File.Exists(device), 10);
-                stream = new FileStream(device, FileMode.Open, FileAccess.Read);
+                stream = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (Exception)
             {
@@ -176,6 +178,17 @@ namespace Enterprise.Tests
                     // socat ended
                 }
             }) { IsBackground = true }.Start();
+            if (talking)
+                new Thread(() =>
+                {
+                    var status = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("status ", 512)));
+                    using (var output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                        while (!disposed)
+                        {
+                            output.Write(status, 0, status.Length);
+                            output.Flush();
+                        }
+                }) { IsBackground = true }.Start();
         }
 
         /// <summary>What a display of this type (1 Display, 3 Mertech, 4 Qr3) gets to show the QR.</summary>
@@ -209,6 +222,7 @@ namespace Enterprise.Tests
 
         public void Dispose()
         {
+            disposed = true;
             if (!socat.HasExited) socat.Kill();
             socat.Dispose();
         }
