@@ -86,14 +86,14 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                     if (qr == null)
                     {
                         PluginContext.Log.Info(paymentItem.Type.Name);
-                        operationService.ChangePaymentItemSum(order.ResultSum, 0M, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("<PIN>"));
+                        operationService.ChangePaymentItemSum(order.ResultSum, 0M, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(Properties.Settings.Default.default_pin));
 
                     } else
                     {
                         PluginContext.Log.Info(paymentItem.Type.Name);
                         // Uses the stored sum so the payment item matches the amount the QR was
                         // made for.
-                        operationService.ChangePaymentItemSum(qr.sum, 0M, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("<PIN>"));
+                        operationService.ChangePaymentItemSum(qr.sum, 0M, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(Properties.Settings.Default.default_pin));
                     }
                     break;
                 } catch (EntityModifiedException)

@@ -156,5 +156,14 @@ namespace Resto.Front.Api.TinkoffSBPPlugin.Properties {
                 return ((bool)(this["fz_54"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<PIN>")]
+        public string default_pin {
+            get {
+                return ((string)(this["default_pin"]));
+            }
+        }
     }
 }
