@@ -182,12 +182,19 @@ namespace Enterprise.Tests
                 new Thread(() =>
                 {
                     var status = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("status ", 512)));
-                    using (var output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
-                        while (!disposed)
-                        {
-                            output.Write(status, 0, status.Length);
-                            output.Flush();
-                        }
+                    try
+                    {
+                        using (var output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                            while (!disposed)
+                            {
+                                output.Write(status, 0, status.Length);
+                                output.Flush();
+                            }
+                    }
+                    catch (IOException)
+                    {
+                        // socat ended
+                    }
                 }) { IsBackground = true }.Start();
         }
 
