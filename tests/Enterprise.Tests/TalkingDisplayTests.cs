@@ -17,8 +17,7 @@ namespace Enterprise.Tests
                 case "002": return SberbankQr.SberbankQrProcessTests.Front("talking-display", 28202, display);
                 case "005": return new FrontProcess("webmoney-talking-display", "Resto.Front.Api.WebMoneyPlugin.Properties.Settings", "plugins=Resto.Front.Api.WebMoneyPlugin",
                     "service:WebMoney=http://127.0.0.1:28205/", "server=http://127.0.0.1:28205", display[0], display[1]);
-                case "006": return new FrontProcess("talviza-talking-display", "Resto.Front.Api.TalviZa.Properties.Settings", "plugins=Resto.Front.Api.TalviZa",
-                    "service:Alronor=http://127.0.0.1:28206/", "server=http://127.0.0.1:28206/", display[0], display[1]);
+                case "006": return new FrontProcess("talviza-talking-display", TalviZa.TalviZaProcessTests.Section, TalviZa.TalviZaProcessTests.Settings(28206, display));
                 case "007": return new SberbankQrV3.SberbankQrV3Front("sberbank-qr-v3-talking-display", 28207, display).Process;
                 default: return new FrontProcess("tinkoff-talking-display", Tinkoff.TinkoffTestData.Section, "plugins=Resto.Front.Api.TinkoffSBPPlugin",
                     "service:TinkoffBank=http://127.0.0.1:28208/v2/", "server=http://127.0.0.1:28208/v2/", display[0], display[1]);

@@ -9,9 +9,9 @@ namespace Enterprise.Tests.TalviZa
     /// <summary>006 with settings read once per process (serial display, printing, returns): a FrontHost process each.</summary>
     public class TalviZaProcessTests
     {
-        private const string Section = "Resto.Front.Api.TalviZa.Properties.Settings";
+        internal const string Section = "Resto.Front.Api.TalviZa.Properties.Settings";
 
-        private static string[] Settings(int port, params string[] more) =>
+        internal static string[] Settings(int port, params string[] more) =>
             new[] { "plugins=Resto.Front.Api.TalviZa", $"service:Alronor=http://127.0.0.1:{port}/", $"server=http://127.0.0.1:{port}/" }.Concat(more).ToArray();
 
         // 1 Display, the QR on the report printer; 3 Mertech, printed nowhere; 4 Qr3, in the bill's footer.
