@@ -65,6 +65,9 @@ namespace Enterprise.Tests
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["LD_PRELOAD"] = modemLines.Value;
+            // Its plug-ins' user settings (token caches) go to its own folder, made new above, not to one an earlier
+            // run or process left: also when no test has started TestHost yet.
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Folder, "user-data");
             foreach (var pair in given.Where(p => p.Key.StartsWith("env:")))
                 start.EnvironmentVariables[pair.Key.Substring(4)] = pair.Value;
             process = Process.Start(start);
