@@ -119,7 +119,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                {
                   // Stored link records belong to the previous session, so all of them are dropped
                   // and the emptied store is written.
-                  Storage.RemoveAllata();
+                  Storage.RemoveAllData();
                   Storage.Save();
                }));
 

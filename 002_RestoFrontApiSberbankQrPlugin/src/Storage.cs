@@ -76,7 +76,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
         /// <summary>
         /// Replaces the list in memory only; Save must follow to clear the file.
         /// </summary>
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<SberbankData>();
         }
