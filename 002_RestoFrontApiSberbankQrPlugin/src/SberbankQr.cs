@@ -387,22 +387,22 @@ namespace Resto.Front.Api.SberbankQrPlugin
 
                         if (item is Data.Orders.IOrderCompoundItem)
                         {
-                            var compundItem = item as Data.Orders.IOrderCompoundItem;
+                            var compoundItem = item as Data.Orders.IOrderCompoundItem;
                             // Primary and secondary components are each optional. A component's
                             // count comes from the compound item's Amount, and its sum from the
                             // component's Price rather than a result sum.
-                            if (compundItem.PrimaryComponent != null)
+                            if (compoundItem.PrimaryComponent != null)
                             {
-                                var pc = compundItem.PrimaryComponent;
+                                var pc = compoundItem.PrimaryComponent;
                                 request.order_params_type.Add(new Item()
                                 {
                                     position_name = pc.Product.Name,
-                                    position_count = (int)compundItem.Amount,
+                                    position_count = (int)compoundItem.Amount,
                                     position_sum = (int)(pc.Price * 100),
                                     position_description = ""
                                 });
 
-                                foreach (var modifier in compundItem.PrimaryComponent.Modifiers)
+                                foreach (var modifier in compoundItem.PrimaryComponent.Modifiers)
                                 {
                                     request.order_params_type.Add(new Item()
                                     {
@@ -414,18 +414,18 @@ namespace Resto.Front.Api.SberbankQrPlugin
                                 }
                             }
 
-                            if (compundItem.SecondaryComponent != null)
+                            if (compoundItem.SecondaryComponent != null)
                             {
-                                var pc = compundItem.SecondaryComponent;
+                                var pc = compoundItem.SecondaryComponent;
                                 request.order_params_type.Add(new Item()
                                 {
                                     position_name = pc.Product.Name,
-                                    position_count = (int)compundItem.Amount,
+                                    position_count = (int)compoundItem.Amount,
                                     position_sum = (int)(pc.Price * 100),
                                     position_description = ""
                                 });
 
-                                foreach (var modifier in compundItem.SecondaryComponent.Modifiers)
+                                foreach (var modifier in compoundItem.SecondaryComponent.Modifiers)
                                 {
                                     request.order_params_type.Add(new Item()
                                     {
