@@ -212,12 +212,12 @@ namespace Resto.Front.Api.SberbankQrPlugin
         }
 
         /// <summary>
-        /// Posts a form-encoded client_credentials grant for the scope given in type to the token
+        /// Posts a form-encoded client_credentials grant for the given scope to the token
         /// server. Authentication is Basic, built from the client id and secret. Returns the
         /// deserialized TokenResponse, or null on any failure, after logging the request and the
         /// masked reply. GetToken is the caller that caches the result.
         /// </summary>
-        public static TokenResponse GenerateToken(string type, string server = null)
+        public static TokenResponse GenerateToken(string scope, string server = null)
         {
             try
             {
@@ -227,7 +227,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
                     server = Settings.Default.server_scope;
                 }
 
-                _logger.Info($"GenerateToken: type = {type}, server = {server}", "GenerateToken");
+                _logger.Info($"GenerateToken: type = {scope}, server = {server}", "GenerateToken");
                 // The certificate is loaded from file with its password on every call. A missing
                 // file or wrong password throws here, and the general catch below turns that into
                 // a null result.
@@ -245,7 +245,7 @@ namespace Resto.Front.Api.SberbankQrPlugin
 
                     var parameters = new NameValueCollection();
                     parameters.Add("grant_type", "client_credentials");
-                    parameters.Add("scope", type);
+                    parameters.Add("scope", scope);
 
                     // Every header is logged, but the Authorization value is replaced by "***";
                     // the name comparison ignores case.
