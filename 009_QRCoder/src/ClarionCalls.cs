@@ -86,7 +86,7 @@ namespace QRCoder
         {
             string fecha_calendar ="";
                           
-            claendar form = new claendar();
+            Calendar form = new Calendar();
             form.ShowDialog();
             fecha_calendar=fecha;
             MessageBox.Show(fecha_calendar);

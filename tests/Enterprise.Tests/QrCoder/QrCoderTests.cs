@@ -130,7 +130,7 @@ namespace Enterprise.Tests.QrCoder
             string date = null;
             ActAsUser(form =>
             {
-                if (form is claendar)
+                if (form is Calendar)
                     ((MonthCalendar)form.Controls[0]).SetDate(new DateTime(2024, 2, 29));
                 else
                     form.Close(); // the message box that shows the date

@@ -6,12 +6,12 @@ using System.Windows.Forms;
 
 namespace QRCoder
 {
-    public class claendar : Form
+    public class Calendar : Form
     {
         private MonthCalendar monthCalendar1;
         private IContainer components = null;
 
-        public claendar()
+        public Calendar()
         {
             InitializeComponent();
         }
@@ -55,13 +55,13 @@ namespace QRCoder
             this.monthCalendar1.TabIndex = 0;
             this.monthCalendar1.DateChanged += new DateRangeEventHandler(this.monthCalendar1_DateChanged);
             // 
-            // claendar
+            // Calendar
             // 
             this.AutoScaleDimensions = new SizeF(11F, 24F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(406, 320);
             this.Controls.Add(this.monthCalendar1);
-            this.Name = "claendar";
+            this.Name = "Calendar";
             this.Text = "claendar";
             this.ResumeLayout(false);
         }
