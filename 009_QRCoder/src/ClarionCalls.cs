@@ -104,7 +104,7 @@ namespace QRCoder
         {
             string colr = "";
 
-            colorp form = new colorp();
+            ColorPicker form = new ColorPicker();
             form.ShowDialog();
             // This is the Win32 colour value as decimal text; for example, pure blue gives
             // 16711680.

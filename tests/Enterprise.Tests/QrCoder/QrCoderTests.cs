@@ -144,9 +144,9 @@ namespace Enterprise.Tests.QrCoder
             string colour = null;
             ActAsUser(form =>
             {
-                if (form is colorp)
+                if (form is ColorPicker)
                 {
-                    var dialog = (ColorDialog)typeof(colorp).GetField("colorDialog1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    var dialog = (ColorDialog)typeof(ColorPicker).GetField("colorDialog1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                     dialog.Color = Color.FromArgb(0x12, 0x34, 0x56);
                     ((Button)form.Controls[0]).PerformClick();
                 }

@@ -5,13 +5,13 @@ using System.Windows.Forms;
 
 namespace QRCoder
 {
-    public class colorp : Form
+    public class ColorPicker : Form
     {
         private ColorDialog colorDialog1;
         private Button button1;
         private IContainer components = null;
 
-        public colorp()
+        public ColorPicker()
         {
             InitializeComponent();
         }
@@ -55,13 +55,13 @@ namespace QRCoder
             this.button1.UseVisualStyleBackColor = true;
             this.button1.Click += new EventHandler(this.button1_Click);
             // 
-            // colorp
+            // ColorPicker
             // 
             this.AutoScaleDimensions = new SizeF(11F, 24F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(506, 321);
             this.Controls.Add(this.button1);
-            this.Name = "colorp";
+            this.Name = "ColorPicker";
             this.Text = "colorp";
             this.ResumeLayout(false);
         }
