@@ -40,7 +40,7 @@ namespace QRCoder
                 Color colorwhite = ColorTranslator.FromHtml(pColorwhite );
                 // Pixels per module, 20 when omitted. Text that is not an integer throws here, and
                 // the caller gets the exception: no file is written.
-                int pixelse = pPixel == null ? 20 : int.Parse(pPixel);
+                int pixelsPerModule = pPixel == null ? 20 : int.Parse(pPixel);
                 using QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 // Level Q recovers roughly a quarter of damaged codewords.
                 using QRCodeData qrCodeData = qrGenerator.CreateQrCode(pText, QRCodeGenerator.ECCLevel.Q);
@@ -49,12 +49,11 @@ namespace QRCoder
                 
                 // With the quiet zone drawn, a 21-module code plus 4 modules on each side at 10
                 // pixels gives 290×290.
-                using Bitmap qrCodeImage = qrCode.GetGraphic(pixelse, colordark, colorwhite, true);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(pixelsPerModule, colordark, colorwhite, true);
                 qrCodeImage.Save(pFilePath,imgformat);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string _error = ex.Message;
                 throw;
             }
           
@@ -66,7 +65,7 @@ namespace QRCoder
             string asciicode = "";
             try
             {
-                int pixelse = pixel == null ? 1 : int.Parse(pixel);
+                int pixelsPerModule = pixel == null ? 1 : int.Parse(pixel);
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 QRCodeData qrCodeData = qrGenerator.CreateQrCode(Text, QRCodeGenerator.ECCLevel.Q);
                 AsciiQRCode qrCode = new AsciiQRCode(qrCodeData);
