@@ -69,8 +69,7 @@ namespace QRCoder
                 QRCodeGenerator qrGenerator = new QRCodeGenerator();
                 QRCodeData qrCodeData = qrGenerator.CreateQrCode(Text, QRCodeGenerator.ECCLevel.Q);
                 AsciiQRCode qrCode = new AsciiQRCode(qrCodeData);
-                string qrCodeAsAsciiArt = qrCode.GetGraphic(1);
-                asciicode = qrCodeAsAsciiArt;
+                asciicode = qrCode.GetGraphic(1);
             }
             catch (Exception ex)
             {
@@ -101,14 +100,11 @@ namespace QRCoder
         [return: MarshalAs(UnmanagedType.BStr)]
         public static string colorp()
         {
-            string colr = "";
-
             ColorPicker form = new ColorPicker();
             form.ShowDialog();
             // This is the Win32 colour value as decimal text; for example, pure blue gives
             // 16711680.
-            colr = color.ToString();
-            return colr;
+            return color.ToString();
         }
 
     }

@@ -12,8 +12,6 @@ public class QRCode2PosPrinter
 
     public string GetLogo(string filename)
     {
-			string resultString = "";
-
         if (!File.Exists(filename))
         {
             return null;
@@ -25,7 +23,7 @@ public class QRCode2PosPrinter
 
         int offset = 0;
         MemoryStream stream = new MemoryStream();
-        BinaryWriter writer = new BinaryWriter((Stream)stream);
+        BinaryWriter writer = new BinaryWriter(stream);
 
         //reset to default line spacing.
         writer.Write((char)27);
@@ -82,7 +80,7 @@ public class QRCode2PosPrinter
         byte[] bytes = stream.ToArray();
         // One char a byte: through the system code page where it is single-byte, else (UTF-8 on
         // Mono) through Latin-1, each char the byte's own value, so no byte is lost.
-        return resultString + (Encoding.Default.IsSingleByte ? Encoding.Default : Encoding.GetEncoding(28591)).GetString(bytes);
+        return (Encoding.Default.IsSingleByte ? Encoding.Default : Encoding.GetEncoding(28591)).GetString(bytes);
     }
 
 		//图像数据加载
