@@ -94,17 +94,17 @@ public class QRCode2PosPrinter
 						// Scale factor to fit 570 dots; for a 285-pixel-wide image s is 2, so each
 						// source pixel fills 2x2 dots.
 						double s = w / bitmap.Width;
-            int h = (int)(bitmap.Height*s);
-            int t = (int)(bitmap.Width * s);
+            int height = (int)(bitmap.Height*s);
+            int width = (int)(bitmap.Width * s);
             //得到一维位存储的数据
-            BitArray dots = new BitArray(h * t);
-            for (int y = 0; y < h; y++)
+            BitArray dots = new BitArray(height * width);
+            for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < t; x++)
+                for (int x = 0; x < width; x++)
                 {
-                    int r = (int)(((float)x) / s);
-                    int c = (int)(((float)y) / s);
-                    Color color = bitmap.GetPixel(r, c);
+                    int srcX = (int)(((float)x) / s);
+                    int srcY = (int)(((float)y) / s);
+                    Color color = bitmap.GetPixel(srcX, srcY);
                     // Weighted luminance; pixels darker than 127 print as black dots.
                     int gray = (int)(color.R * 0.3 + color.G * 0.59 + color.B * 0.11);
                     dots[index] = (gray < threshold);
