@@ -2,7 +2,7 @@ using System;
 
 namespace Resto.Front.Api.callaTix.Extensions
 {
-    public static class GuidExtensionscs
+    public static class GuidExtensions
     {
         /// <summary>
         /// Shortens a GUID for logs, e.g. 8 gives the first 8 characters, "..", then the last 8.
