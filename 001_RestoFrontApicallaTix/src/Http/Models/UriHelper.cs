@@ -8,17 +8,15 @@ namespace Resto.Front.Api.callaTix.Http.Models
         /// Joins with exactly one slash, e.g. "a/" + "/b" gives "a/b". A null relative path throws
         /// NullReferenceException.
         /// </summary>
-        public static Uri CombineUri(string baseUrl, string realativePath)
+        public static Uri CombineUri(string baseUrl, string relativePath)
         {
             if (baseUrl == null)
                 throw new ArgumentNullException(nameof(baseUrl));
 
             string prefixUrl = baseUrl.TrimEnd('/');
-            string suffixUrl = realativePath.TrimStart('/');
+            string suffixUrl = relativePath.TrimStart('/');
 
-            var newUri = new Uri((prefixUrl + "/" + suffixUrl));
-
-            return newUri;
+            return new Uri(prefixUrl + "/" + suffixUrl);
         }
     }
 }

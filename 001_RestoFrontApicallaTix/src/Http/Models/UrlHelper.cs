@@ -7,17 +7,15 @@ namespace Resto.Front.Api.callaTix.Http.Models
         /// <summary>
         /// Same joining as CombineUri but returns a string without checking it is a valid URI.
         /// </summary>
-        public static string CombineUrl(string baseUrl, string realativePath)
+        public static string CombineUrl(string baseUrl, string relativePath)
         {
             if (baseUrl == null)
                 throw new ArgumentNullException(nameof(baseUrl));
 
             string prefixUrl = baseUrl.TrimEnd('/');
-            string suffixUrl = realativePath.TrimStart('/');
+            string suffixUrl = relativePath.TrimStart('/');
 
-            var newUrl = prefixUrl + "/" + suffixUrl;
-
-            return newUrl;
+            return prefixUrl + "/" + suffixUrl;
         }
     }
 }
