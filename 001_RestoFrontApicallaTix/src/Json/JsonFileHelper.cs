@@ -29,7 +29,7 @@ namespace Resto.Front.Api.callaTix.Json
         /// <param name="log">Логировать</param>
         /// <param name="serializerSettings">Настройк сериализатора</param>
         /// <param name="throwException">Выбрасывать ошибку</param>
-        public static void SerilizeToFile(string filePath, object data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false)
+        public static void SerializeToFile(string filePath, object data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false)
         {
             // A missing path always throws, whatever throwException says.
             if (string.IsNullOrEmpty(filePath))
@@ -46,7 +46,7 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
+                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerializeToFile));
                 if (throwException)
                     throw;
                 return;
@@ -59,14 +59,14 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerilizeToFile));
+                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerializeToFile));
                 if (throwException)
                     throw;
             }
 
             // The whole JSON text goes into the log, so large objects make large log entries.
             if (log)
-                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerilizeToFile));
+                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerializeToFile));
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Resto.Front.Api.callaTix.Json
         /// <param name="log">Логировать</param>
         /// <param name="serializerSettings">Настройк сериализатора</param>
         /// <param name="throwException">Выбрасывать ошибку</param>
-        public static void SerilizeToFile<T>(string filePath, T data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
+        public static void SerializeToFile<T>(string filePath, T data, bool log = false, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
         {
             if (string.IsNullOrEmpty(filePath))
                 throw new ArgumentNullException(nameof(filePath));
@@ -93,7 +93,7 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerilizeToFile));
+                _logger.Error($"Error on serilize data for save in file '{filePath}'", exception, nameof(SerializeToFile));
                 if (throwException)
                     throw;
                 return;
@@ -105,13 +105,13 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerilizeToFile));
+                _logger.Error($"Error on write serilized data '{json}' to file '{filePath}'", exception, nameof(SerializeToFile));
                 if (throwException)
                     throw;
             }
 
             if (log)
-                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerilizeToFile));
+                _logger.Info($"Data '{json}' saved to file '{filePath}'", nameof(SerializeToFile));
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace Resto.Front.Api.callaTix.Json
         /// <param name="filePath">Путь к файлу</param>
         /// <param name="serializerSettings">Настройк сериализатора</param>
         /// <param name="throwException">Выбрасывать ошибку</param>
-        public static T DeserilizeFromFile<T>(string filePath, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
+        public static T DeserializeFromFile<T>(string filePath, JsonSerializerSettings serializerSettings = null, bool throwException = false) where T : class
         {
             if (string.IsNullOrEmpty(filePath))
                 throw new ArgumentNullException(nameof(filePath));
@@ -138,7 +138,7 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on read data from file '{filePath}'", exception, nameof(DeserilizeFromFile));
+                _logger.Error($"Error on read data from file '{filePath}'", exception, nameof(DeserializeFromFile));
                 if (throwException)
                     throw;
             }
@@ -155,7 +155,7 @@ namespace Resto.Front.Api.callaTix.Json
             }
             catch (Exception exception)
             {
-                _logger.Error($"Error on deserialize data from file '{filePath}' to object '{typeof(T).Name}'", exception, nameof(DeserilizeFromFile));
+                _logger.Error($"Error on deserialize data from file '{filePath}' to object '{typeof(T).Name}'", exception, nameof(DeserializeFromFile));
                 if (throwException)
                     throw;
             }
