@@ -405,13 +405,13 @@ namespace Resto.Front.Api.callaTix.Http
             // No data means no body, so GET and DELETE send no content.
             if (requestInfo.Data == null) return null;
 
-            var stringContent = string.IsNullOrEmpty(json) ? Array.Empty<byte>() : Encoding.UTF8.GetBytes(json);
+            var jsonBytes = string.IsNullOrEmpty(json) ? Array.Empty<byte>() : Encoding.UTF8.GetBytes(json);
 
             // Content-Length is the UTF-8 byte count, not the character count, e.g. "é" is 2
             // bytes.
             return new StringContent(json, Encoding.UTF8, "application/json")
             {
-                Headers = { ContentLength = stringContent.Length }
+                Headers = { ContentLength = jsonBytes.Length }
             };
         }
         private static readonly PluginLogger _logger = new PluginLogger(nameof(BaseHttpClient));
