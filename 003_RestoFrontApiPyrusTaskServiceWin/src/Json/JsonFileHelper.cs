@@ -25,7 +25,7 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
         /// <param name="log">Логировать результат</param>
         /// <param name="serializerSettings">Параметры сериализации</param>
         /// <param name="throwException">Выбросить исключения после их перехвата?</param>
-        public static void SerilizeToFile(string filePath, object data, bool log = false,
+        public static void SerializeToFile(string filePath, object data, bool log = false,
             JsonSerializerSettings serializerSettings = null, bool throwException = false)
         {
             // An empty path is treated the same as null and always throws, whatever throwException
@@ -88,7 +88,7 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
         /// <param name="log">Логировать результат</param>
         /// <param name="serializerSettings">Параметры сериализации</param>
         /// <param name="throwException">Выбросить исключения после их перехвата?</param>
-        public static void SerilizeToFile<T>(string filePath, T data, bool log = false,
+        public static void SerializeToFile<T>(string filePath, T data, bool log = false,
             JsonSerializerSettings serializerSettings = null, bool throwException = false)
             where T : class
         {
@@ -148,7 +148,7 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
         /// <param name="serializerSettings">Параметры десериализации</param>
         /// <param name="throwException">Выбросить исключения после их перехвата?</param>
         /// <returns>Результат десериализации или null в случае ошибки</returns>
-        public static T DeserilizeFromFile<T>(string filePath, JsonSerializerSettings serializerSettings = null,
+        public static T DeserializeFromFile<T>(string filePath, JsonSerializerSettings serializerSettings = null,
             bool throwException = false) where T : class
         {
             if (string.IsNullOrEmpty(filePath))
