@@ -30,10 +30,10 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
         /// </summary>
         /// <param name="obj">Объект для сериализации</param>
         /// <param name="enumAsString">Признак, перечисления сохраняются в атрибутах или в строках.</param>
-        /// <param name="intended">Признак, что будет задано Formatting.Indented.</param>
+        /// <param name="indented">Признак, что будет задано Formatting.Indented.</param>
         /// <param name="serializeSettings">Дополнительные настройки сериализатора (необязательно)</param>
         /// <returns>Объект в строке в формате JSON.</returns>
-        public static string ToJson(this object obj, bool enumAsString, bool intended,
+        public static string ToJson(this object obj, bool enumAsString, bool indented,
             JsonSerializerSettings serializeSettings = null)
         {
             if (serializeSettings == null)
@@ -44,8 +44,8 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin.Json
             if (enumAsString)
                 serializeSettings = JsonSettings.WithEnumAsString(serializeSettings);
 
-            // The parameter name is kept as it stands; it turns on indented output.
-            if (intended)
+            // Turns on indented output.
+            if (indented)
                 serializeSettings = JsonSettings.WithFormatting(serializeSettings, Formatting.Indented);
 
             return JsonConvert.SerializeObject(obj, serializeSettings);
