@@ -52,9 +52,9 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin
         /// Returns null when there is no data or the template is null or empty; placeholders
         /// missing from the template are simply left out.
         /// </summary>
-        private string BuildQRLink(QRData qRData)
+        private string BuildQRLink(QRData qrData)
         {
-            if (qRData == null)
+            if (qrData == null)
                 return null;
 
             var template = _qrTemplate;
@@ -62,10 +62,10 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin
             if (string.IsNullOrEmpty(template))
                 return null;
 
-            template = template.Replace("{taskId}", qRData.taskId.ToString());
+            template = template.Replace("{taskId}", qrData.taskId.ToString());
             // Only the account name is URL-escaped; a null name becomes an empty value. For
             // example, "Cafe 1" becomes "Cafe%201".
-            template = template.Replace("{accountName}", Uri.EscapeDataString(qRData.accountName ?? string.Empty));
+            template = template.Replace("{accountName}", Uri.EscapeDataString(qrData.accountName ?? string.Empty));
 
             return template;
         }
