@@ -132,13 +132,10 @@ namespace Resto.Front.Api.PyrusTaskServiceWindowPlugin
                     return null;
                 }
 
-                var taskId = task.Id;
-                var accountName = task.AccountName;
-
                 var qrData = new QRData
                 {
-                    accountName = accountName,
-                    taskId = taskId
+                    accountName = task.AccountName,
+                    taskId = task.Id
                 };
 
                 // Saving and swapping the link under one lock keeps the file and _currentQR in
