@@ -47,7 +47,7 @@ namespace Resto.Front.Api.TalviZa
             storage.Save();
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
