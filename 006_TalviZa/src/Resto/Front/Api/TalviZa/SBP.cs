@@ -35,16 +35,16 @@ namespace Resto.Front.Api.TalviZa
             };
         }
 
-        public static StateResponse GetState(QrResponse request)
+        public static StateResponse GetState(QrResponse qr)
         {
             // A failed request makes Send return null, which deserializes to null, so callers must
             // handle a null state.
             return Newtonsoft.Json.JsonConvert.DeserializeObject<StateResponse>(
                 Send(new
                 {
-                    checkId = request.checkId,
-                    timestamp = request.timestamp,
-                    sum = request.sum,
+                    checkId = qr.checkId,
+                    timestamp = qr.timestamp,
+                    sum = qr.sum,
                     merchantCode = Properties.Settings.Default.merchantCode,
                 }, "POST", "/api/QRPayment/GetPaymentState"));
         }
@@ -100,13 +100,13 @@ namespace Resto.Front.Api.TalviZa
             }
         }
 
-        public static Data Cancel(QrResponse qr, StateResponse request)
+        public static Data Cancel(QrResponse qr, StateResponse state)
         {
             return Newtonsoft.Json.JsonConvert.DeserializeObject<Data>(
                 Send(new
                 {
                     checkId = qr.checkId,
-                    transactionId = request.data.transactionId,
+                    transactionId = state.data.transactionId,
                     sum = qr.sum
                 }, "POST", "/api/QRPayment/Refund "));
         }
