@@ -59,26 +59,26 @@ namespace Resto.Front.Api.TalviZa
             error = null;
             try
             {
-                var p = TalviZa.Storage.GetData(id);
-                if (p == null)
+                var data = TalviZa.Storage.GetData(id);
+                if (data == null)
                 {
                     return false;
                 }
-                if (p.response == null)
+                if (data.response == null)
                 {
                     return false;
                 }
-                if (p.status == OrderStatusEnum.CANCELED)
+                if (data.status == OrderStatusEnum.CANCELED)
                 {
                     return true;
                 }
-                if (p.state == null)
+                if (data.state == null)
                 {
-                    p.status = OrderStatusEnum.CANCELED;
+                    data.status = OrderStatusEnum.CANCELED;
                     TalviZa.Storage.Save();
                     return true;
                 }
-                var response = Cancel(p.response, p.state);
+                var response = Cancel(data.response, data.state);
                 // A refund counts only when the bank returns a transaction id. A null response
                 // also ends up here, so the later null checks are always true.
                 if (string.IsNullOrEmpty(response?.transactionId))
@@ -88,7 +88,7 @@ namespace Resto.Front.Api.TalviZa
                 }
                 if (response != null)
                 {
-                    p.status = OrderStatusEnum.CANCELED;
+                    data.status = OrderStatusEnum.CANCELED;
                     TalviZa.Storage.Save();
                 }
                 return (response != null);
