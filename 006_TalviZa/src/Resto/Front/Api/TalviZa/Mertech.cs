@@ -54,13 +54,12 @@ namespace Resto.Front.Api.TalviZa
                 // bytes. A 300-byte QR gives 0x01 0x2C, and lengths over 65535 are truncated to
                 // their low 16 bits.
                 m.Add((byte)((qr_message.Length >> 8) & 0xFF));
-                m.Add((byte)((qr_message.Length & 0xFF)));
+                m.Add((byte)(qr_message.Length & 0xFF));
                 m.AddRange(qr_message);
                 m.Add(0x02);
                 m.Add(0xF2);
                 m.Add(0x03);
-                var message = m.ToArray();
-                Send(message);
+                Send(m.ToArray());
             }
 
             catch (Exception sendException)

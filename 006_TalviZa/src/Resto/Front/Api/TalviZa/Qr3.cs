@@ -58,10 +58,7 @@ namespace Resto.Front.Api.TalviZa
         {
             try
             {
-                List<byte> m = new List<byte>();
-                m.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-                var message = m.ToArray();
-                Send(message);
+                Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
             }
             catch (Exception sendException)
             {
@@ -73,10 +70,7 @@ namespace Resto.Front.Api.TalviZa
         {
             try
             {
-                List<byte> m = new List<byte>();
-                m.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                var message = m.ToArray();
-                Send(message);
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (Exception sendException)
             {
@@ -88,10 +82,7 @@ namespace Resto.Front.Api.TalviZa
         {
             try
             {
-                List<byte> m = new List<byte>();
-                m.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                var message = m.ToArray();
-                Send(message);
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (Exception sendException)
             {
@@ -103,10 +94,7 @@ namespace Resto.Front.Api.TalviZa
         {
             try
             {
-                List<byte> m = new List<byte>();
-                m.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                var message = m.ToArray();
-                Send(message);
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (Exception sendException)
             {
