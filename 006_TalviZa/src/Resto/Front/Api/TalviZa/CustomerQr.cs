@@ -30,7 +30,7 @@ namespace Resto.Front.Api.TalviZa
                 client.Encoding = System.Text.Encoding.UTF8;
                 client.Headers.Add("Content-Type", "application/json");
                 // The response is not checked; network and HTTP errors are only logged.
-                string resp = client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/show", req);
+                client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/show", req);
             }
             catch (Exception e)
             {
@@ -53,7 +53,7 @@ namespace Resto.Front.Api.TalviZa
                 using WebClient client = new WebClient();
                 // Unlike Show, no UTF-8 encoding is set on this client.
                 client.Headers.Add("Content-Type", "application/json");
-                string resp = client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/hide", req);
+                client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/hide", req);
             }
             catch (Exception e)
             {
