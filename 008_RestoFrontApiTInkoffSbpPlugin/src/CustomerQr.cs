@@ -3,7 +3,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 
-namespace Resto.Front.Api.TInkoffSbpPlugin
+namespace Resto.Front.Api.TinkoffSBPPlugin
 {
     public static class CustomerQr
     {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using Resto.Front.Api.TInkoffSbpPlugin;
 
 namespace Resto.Front.Api.TinkoffSBPPlugin
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 
-namespace Resto.Front.Api.TInkoffSbpPlugin
+namespace Resto.Front.Api.TinkoffSBPPlugin
 {
     public class Mertech
     {

@@ -4,7 +4,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Resto.Front.Api.TInkoffSbpPlugin
+namespace Resto.Front.Api.TinkoffSBPPlugin
 {
     public class Qr3
     {

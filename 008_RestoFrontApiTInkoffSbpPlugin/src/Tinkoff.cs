@@ -8,9 +8,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.TinkoffSBPPlugin;
 
-namespace Resto.Front.Api.TInkoffSbpPlugin
+namespace Resto.Front.Api.TinkoffSBPPlugin
 {
     public static class Tinkoff
     {

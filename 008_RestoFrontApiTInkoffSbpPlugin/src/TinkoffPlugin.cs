@@ -28,7 +28,6 @@ using Resto.Front.Api.Data.Security;
 using System.Runtime.InteropServices;
 using System.Reactive;
 using Newtonsoft.Json;
-using Resto.Front.Api.TInkoffSbpPlugin;
 
 namespace Resto.Front.Api.TinkoffSBPPlugin
 {

@@ -13,7 +13,6 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
-using Resto.Front.Api.TInkoffSbpPlugin;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.XmlModel;
 using Newtonsoft.Json;

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 
-namespace Resto.Front.Api.TInkoffSbpPlugin
+namespace Resto.Front.Api.TinkoffSBPPlugin
 {
     public partial class WaitWindow
     {

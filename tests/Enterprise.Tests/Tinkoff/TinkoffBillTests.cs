@@ -74,7 +74,7 @@ namespace Enterprise.Tests.Tinkoff
             {
                 var r = Activator.CreateInstance(plugin.GetType("Resto.Front.Api.TinkoffSBPPlugin." + request));
                 foreach (var (name, value) in values) r.GetType().GetProperty(name).SetValue(r, value);
-                return (string)plugin.GetType("Resto.Front.Api.TInkoffSbpPlugin.Tinkoff")
+                return (string)plugin.GetType("Resto.Front.Api.TinkoffSBPPlugin.Tinkoff")
                     .GetMethod("GenerateToken", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { r });
             }
 
