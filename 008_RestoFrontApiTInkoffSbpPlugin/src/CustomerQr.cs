@@ -15,12 +15,12 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 // {0} placeholder, and the QR bytes are sent as a base64 data URI labelled GIF.
                 var json = JsonConvert.SerializeObject(new
                 {
-                    qr_type = TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_type,
+                    qr_type = Properties.Settings.Default.customer_qr_type,
                     data = new
                     {
                         info = text,
-                        sum = string.Format(TinkoffSBPPlugin.Properties.Settings.Default.customer_sum_format, sum),
-                        hide_advertise = TinkoffSBPPlugin.Properties.Settings.Default.hideAdvertise,
+                        sum = string.Format(Properties.Settings.Default.customer_sum_format, sum),
+                        hide_advertise = Properties.Settings.Default.hideAdvertise,
                         qr = "data:image/gif;base64," + Convert.ToBase64String(qr)
                     }
                 });
@@ -29,7 +29,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 // leaves the default encoding.
                 using var wc = new WebClient { Encoding = Encoding.UTF8, Headers = { { "Content-Type", "application/json" } } };
                 wc.UploadString(
-                    $"{TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_url}/api/qr/show",
+                    $"{Properties.Settings.Default.customer_qr_url}/api/qr/show",
                     json
                 );
             }
@@ -49,14 +49,14 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 var json = JsonConvert.SerializeObject(
                     new
                     {
-                        qr_type = TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_type,
+                        qr_type = Properties.Settings.Default.customer_qr_type,
                         data = new { }
                     }
                 );
                 PluginContext.Log.Info(json);
                 using var wc = new WebClient { Headers = { { "Content-Type", "application/json" } } };
                 wc.UploadString(
-                    $"{TinkoffSBPPlugin.Properties.Settings.Default.customer_qr_url}/api/qr/hide",
+                    $"{Properties.Settings.Default.customer_qr_url}/api/qr/hide",
                     json
                 );
             }

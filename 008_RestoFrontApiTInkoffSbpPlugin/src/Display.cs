@@ -29,7 +29,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
             {
                 // Lazy creation without locking; a failed Open leaves _instance null, so the next
                 // access tries again.
-                if (_instance == null) _instance = new Display(TinkoffSBPPlugin.Properties.Settings.Default.qr_display_com);
+                if (_instance == null) _instance = new Display(Properties.Settings.Default.qr_display_com);
                 return _instance;
             }
         }

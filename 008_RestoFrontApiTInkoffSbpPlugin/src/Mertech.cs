@@ -30,7 +30,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
             {
                 // This class uses the same qr_display_com setting as Display and Qr3, so only one
                 // of them can hold the port at a time.
-                if (_instance == null) _instance = new Mertech(TinkoffSBPPlugin.Properties.Settings.Default.qr_display_com);
+                if (_instance == null) _instance = new Mertech(Properties.Settings.Default.qr_display_com);
                 return _instance;
             }
         }

@@ -30,7 +30,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
         {
             get
             {
-                if (_instance == null) _instance = new Qr3(TinkoffSBPPlugin.Properties.Settings.Default.qr_display_com);
+                if (_instance == null) _instance = new Qr3(Properties.Settings.Default.qr_display_com);
                 return _instance;
             }
         }

@@ -54,7 +54,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 dictionary.Add(property.Name, property.GetValue(request)?.ToString());
             }
 
-            dictionary.Add("Password", TinkoffSBPPlugin.Properties.Settings.Default.password);
+            dictionary.Add("Password", Properties.Settings.Default.password);
 
             var list = dictionary.ToList();
             // Keys are compared with culture-sensitive CompareTo, not ordinal comparison.
@@ -78,12 +78,12 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
             {
                 // TerminalKey is set before the token is generated, so it is included in the hash
                 // whenever it carries TokenAttribute.
-                request.TerminalKey = TinkoffSBPPlugin.Properties.Settings.Default.terminal;
+                request.TerminalKey = Properties.Settings.Default.terminal;
                 request.Token = GenerateToken(request);
                 var dataString = JsonConvert.SerializeObject(request);
                 // Trimming the slashes gives exactly one "/" between the server address and the
                 // method name.
-                var url = TinkoffSBPPlugin.Properties.Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
+                var url = Properties.Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
 
                 using var wc = new WebClient();
                 wc.Headers.Add("Content-Type", "application/json");
