@@ -71,7 +71,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
         /// <summary>
         /// Clears memory only; data.json keeps the old entries until the next Save.
         /// </summary>
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<TinkoffData>();
         }

@@ -83,7 +83,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(x =>
                 {
                     // Stored payment records are cleared at each cafe session opening.
-                    Storage.RemoveAllata();
+                    Storage.RemoveAllData();
                     Storage.Save();
 
                 }));
