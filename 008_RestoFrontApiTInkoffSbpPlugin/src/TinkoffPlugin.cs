@@ -653,19 +653,19 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
             var order = PluginContext.Operations.GetOrderById(orderId);
 
             IEditSession es = operations.CreateEditSession();
-            var index = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
-            if (index != null)
+            var paymentItem = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
+            if (paymentItem != null)
             {
                 if (sum == 0)
                 {
-                    PluginContext.Log.InfoFormat("Delete type {0}", index.Type.Name);
-                    es.DeletePaymentItem(index as IPaymentItemStub, order);
+                    PluginContext.Log.InfoFormat("Delete type {0}", paymentItem.Type.Name);
+                    es.DeletePaymentItem(paymentItem as IPaymentItemStub, order);
                 }
 
                 else
                 {
-                    PluginContext.Log.InfoFormat("Change type {0}", index.Type.Name);
-                    es.ChangePaymentItemSum(sum, min, max, index as IPaymentItemStub, order);
+                    PluginContext.Log.InfoFormat("Change type {0}", paymentItem.Type.Name);
+                    es.ChangePaymentItemSum(sum, min, max, paymentItem as IPaymentItemStub, order);
 
                 }
                 operations.SubmitChanges(es, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
