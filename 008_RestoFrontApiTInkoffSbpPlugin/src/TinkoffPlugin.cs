@@ -608,7 +608,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 // Each line amount is scaled from its order-level share to the QR sum: for example
                 // 50000 kopecks on a 1000.00 order with a 400.00 QR sum becomes 50000 * 400 / 1000
                 // = 20000. Truncation to int can leave the total a few kopecks short.
-                a.Amount = (int)((decimal)(a.Amount) * sum / order.ResultSum);
+                a.Amount = (int)(a.Amount * sum / order.ResultSum);
                 s += a.Amount;
             }
 
@@ -659,13 +659,13 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 if (sum == 0)
                 {
                     PluginContext.Log.InfoFormat("Delete type {0}", paymentItem.Type.Name);
-                    es.DeletePaymentItem(paymentItem as IPaymentItemStub, order);
+                    es.DeletePaymentItem(paymentItem, order);
                 }
 
                 else
                 {
                     PluginContext.Log.InfoFormat("Change type {0}", paymentItem.Type.Name);
-                    es.ChangePaymentItemSum(sum, min, max, paymentItem as IPaymentItemStub, order);
+                    es.ChangePaymentItemSum(sum, min, max, paymentItem, order);
 
                 }
                 operations.SubmitChanges(es, operations.AuthenticateByPin("PIN_PLACEHOLDER"));
@@ -685,7 +685,7 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                         {
                             if (order.Guests?.Count > reserve.GuestsCount)
                             {
-                                es.ChangeReserveGuestsCount(order.Guests.Count, reserve as IReserveStub);
+                                es.ChangeReserveGuestsCount(order.Guests.Count, reserve);
                             }
                             else
                             {
