@@ -74,8 +74,8 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                     using var gen = new QRCoder.QRCodeGenerator();
                     // ECC level Q and 20 pixels per module; the GIF bytes go to the customer
                     // screen.
-                    using var Qrc = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
-                    using var qrCode = new QRCoder.QRCode(Qrc);
+                    using var qrCodeData = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
+                    using var qrCode = new QRCoder.QRCode(qrCodeData);
                     using var qrCodeImage = qrCode.GetGraphic(20);
                     using var ms = new System.IO.MemoryStream();
                     qrCodeImage.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);

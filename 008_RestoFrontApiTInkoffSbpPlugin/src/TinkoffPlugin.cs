@@ -141,10 +141,10 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 {
                     PluginContext.Log.Info($"SmartGetSbpPaymentUrl");
                     var id = context.orderId;
-                    var payed_data = Storage.GetData(id, OrderStatusEnum.PAID);
-                    if (payed_data != null)
+                    var paid_data = Storage.GetData(id, OrderStatusEnum.PAID);
+                    if (paid_data != null)
                     {
-                        return payed_data.response?.Data;
+                        return paid_data.response?.Data;
                     }
                     // Unlike GetSbpPaymentUrl, this creates the QR code synchronously if none
                     // exists. BillCheque returns early when the order has no unpaid sum, which
@@ -162,12 +162,12 @@ namespace Resto.Front.Api.TinkoffSBPPlugin
                 {
                     PluginContext.Log.Info($"GetSbpPrepaymentPaymentUrl {ctx.orderId}");
                     // The orderId argument carries a JSON QrRequest here, not a plain id.
-                    var d = JsonConvert.DeserializeObject<QrRequest>(ctx.orderId);
+                    var request = JsonConvert.DeserializeObject<QrRequest>(ctx.orderId);
                     // The prepayment sum is put on the order as this plugin's payment first, so
                     // GetSum in BillCheque returns exactly that sum.
-                    SetType(PaymentType, d.orderId, d.sum, d.sum, d.sum, PluginContext.Operations);
-                    BillCheque(d.orderId);
-                    var data = Storage.GetData(d.orderId);
+                    SetType(PaymentType, request.orderId, request.sum, request.sum, request.sum, PluginContext.Operations);
+                    BillCheque(request.orderId);
+                    var data = Storage.GetData(request.orderId);
                     if (data != null)
                         data.prepayment = true;
                     Storage.Save();
