@@ -98,8 +98,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
                         using (var ms = new MemoryStream())
                         {
                             bitmap.Save(ms, ImageFormat.Gif);
-                            var bt = ms.ToArray();
-                            CustomerQr.Show(Settings.Default.PrechequeText, sum, bt);
+                            var gif = ms.ToArray();
+                            CustomerQr.Show(Settings.Default.PrechequeText, sum, gif);
                         }
                     }
                     if (Settings.Default.qr_display_type == 3)

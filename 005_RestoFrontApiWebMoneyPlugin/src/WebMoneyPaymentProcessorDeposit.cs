@@ -148,11 +148,11 @@ namespace Resto.Front.Api.WebMoneyPlugin
                         // is sent to GetQrCode. Every entry must contain a pipe, or Split('|')[1]
                         // throws.
                         var types = Settings.Default.PTypes.Cast<string>().Select(a => a.Split('|')[1]).ToList();
-                        var paymentType =
+                        var typeIndex =
                             viewManager.ShowChooserPopup("Выберите тип оплаты", types);
-                        if (paymentType < 0)
+                        if (typeIndex < 0)
                             throw new PaymentActionFailedException("Действие отменено", false);
-                        var type = Settings.Default.PTypes.Cast<string>().Select(a => a.Split('|')[0]).ToList()[paymentType];
+                        var type = Settings.Default.PTypes.Cast<string>().Select(a => a.Split('|')[0]).ToList()[typeIndex];
                         // The provider number is the current time as 12 digits (ddMMyyyyHHmm)
                         // followed by the order number, with leading zeros trimmed. On days 01 to
                         // 09 the day's zero is dropped, so the time prefix is 11 digits; for order
@@ -308,45 +308,45 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 return;
             }
 
-            string qr = null;
+            string number = null;
             // A record that already holds a qr, stored by an earlier Pay for the same sum, goes
             // straight to polling with its stored number, so retrying Pay does not create a second
             // code.
             if (data?.qr == null)
             {
-                int webmoney = -1;
+                int action = -1;
                 // Fast-food mode lets the cashier choose between issuing a QR (0) and scanning the
                 // customer's code (1). The number is built as in CollectData: time digits plus
                 // order number, leading zeros trimmed. Any other mode always takes the scan path.
                 if (Settings.Default.IsFastfood == true)
                 {
-                    qr = DateTime.Now.ToString("ddMMyyyyHHmm") + order.Number;
-                    qr = qr.TrimStart('0');
-                    webmoney = viewManager.ShowChooserPopup("Выберите действие",
+                    number = DateTime.Now.ToString("ddMMyyyyHHmm") + order.Number;
+                    number = number.TrimStart('0');
+                    action = viewManager.ShowChooserPopup("Выберите действие",
                         new List<string> {"Оплата по QR коду", "Оплата по коду клиента"});
                 }
                 else
                 {
                     _logger.InfoOrder("Pay :: Fast_food is disabled.", order, "Pay");
-                    webmoney = 1;
+                    action = 1;
                 }
 
-                if (webmoney < 0)
+                if (action < 0)
                     throw new PaymentActionFailedException("Действие отменено", false);
                 // Issues the QR for exactly the sum being paid, using the number built above, and
                 // stores the code in qr so that a retried Pay reuses it.
-                if (webmoney == 0)
+                if (action == 0)
                 {
                     _logger.InfoOrder("Pay :: Action for not fast_food webmoney.", order, "Pay");
                     var types = Settings.Default.PTypes.Cast<string>().Select(a => a.Split('|')[1]).ToList();
-                    var paymentType =
+                    var typeIndex =
                         viewManager.ShowChooserPopup("Выберите тип оплаты", types);
-                    if (paymentType < 0)
+                    if (typeIndex < 0)
                         throw new PaymentActionFailedException("Действие отменено", false);
                     var type = Settings.Default.PTypes.Cast<string>().Select(a => a.Split('|')[0]).ToList()[
-                        paymentType];
+                        typeIndex];
                     Storage.RejectData(order.Id);
-                    var dataQr = WebMoney.GetQrCode(order.Id, sum, type, qr);
+                    var qr = WebMoney.GetQrCode(order.Id, sum, type, number);
                     // Without a record, a new one is created. Otherwise it is made the new code's
                     // open request: number, qr, sum, type and status are overwritten on the object
                     // Storage returned. Either way Storage.Save runs before the code is printed or
@@ -355,35 +355,35 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     {
                         data = new WebmoneyData
                         {
-                            number = qr,
+                            number = number,
                             orderId = order.Id,
                             status = OrderStatusEnum.New,
                             sum = sum,
                             type = type,
-                            qr = dataQr
+                            qr = qr
                         };
                         Storage.AddData(data);
                     }
                     else
                     {
-                        data.number = qr;
+                        data.number = number;
                         data.status = OrderStatusEnum.New;
-                        data.qr = dataQr;
+                        data.qr = qr;
                         data.sum = sum;
                         data.type = type;
                     }
 
                     Storage.Save();
                     var slip = new ReceiptSlip();
-                    _logger.InfoOrder(dataQr, order, "Pay");
-                    slip.Doc = new XElement("qrcode", dataQr);
-                    _logger.InfoOrder(dataQr, order, "Pay");
+                    _logger.InfoOrder(qr, order, "Pay");
+                    slip.Doc = new XElement("qrcode", qr);
+                    _logger.InfoOrder(qr, order, "Pay");
                     if (Settings.Default.print_on_slip == true)
                         printer.Print(slip);
-                    Helper.Show(dataQr, sum);
+                    Helper.Show(qr, sum);
                 }
 
-                if (webmoney == 1)
+                if (action == 1)
                 {
                     // Outside fast-food mode, a Paid record found at this point ends the payment
                     // without scanning. The lookup overwrites data, so a New record from
@@ -411,11 +411,11 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     // The provider's order id from the token_payment response becomes the record's
                     // number, which the polling below checks. If the response or that element is
                     // missing, the payment fails at once.
-                    qr = WebMoney.TokenPayment(track, sum)?.TokenPayment?.Orderid
+                    number = WebMoney.TokenPayment(track, sum)?.TokenPayment?.Orderid
                          ?? throw new PaymentActionFailedException("Не удалось разобрать ответ");
                     data = new WebmoneyData
                     {
-                        number = qr,
+                        number = number,
                         orderId = order.Id,
                         status = OrderStatusEnum.New,
                         sum = sum,
@@ -464,18 +464,18 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 {
                     // CheckPayment also receives the window. A non-zero sum ends the payment
                     // successfully, after the window is closed on the UI thread.
-                    var sum1 = WebMoney.CheckPayment(order.Id, data.number, viewManager, context, card);
-                    _logger.InfoOrder($"Pay :: while cycle : {sum1}.", order, "Pay");
-                    if (sum1 != decimal.Zero)
+                    var paidSum = WebMoney.CheckPayment(order.Id, data.number, viewManager, context, card);
+                    _logger.InfoOrder($"Pay :: while cycle : {paidSum}.", order, "Pay");
+                    if (paidSum != decimal.Zero)
                     {
                         Application.Current.Dispatcher.Invoke(() => { card?.Close(); });
-                        _logger.InfoOrder($"Pay :: payment successful. Sum : {sum1}", order, "Pay");
+                        _logger.InfoOrder($"Pay :: payment successful. Sum : {paidSum}", order, "Pay");
                         return;
                     }
                     
                     // A zero sum is raised as an exception so that unpaid results and real errors
                     // share the catch below: both are logged and retried.
-                    throw new Exception($"Pay :: payment not suceesful. Sum : {sum1}");
+                    throw new Exception($"Pay :: payment not suceesful. Sum : {paidSum}");
                 }
                 catch (Exception e)
                 {
@@ -529,16 +529,16 @@ namespace Resto.Front.Api.WebMoneyPlugin
             // number of the order's Paid record.
             var webOrder = Storage.GetData(orderId.Value, OrderStatusEnum.Paid);
             // Provider response saved as rollback data in the payment context, if any.
-            var silentEmergencyCancel = context.GetRollbackData<W3sresponse>();
+            var rollbackData = context.GetRollbackData<W3sresponse>();
             // When there is no Paid record with a number, the invoice order id from that response
             // is used instead, wrapped in a temporary record for the requested sum.
             if (webOrder == null || string.IsNullOrEmpty(webOrder.number))
             {
-                if (silentEmergencyCancel != null)
+                if (rollbackData != null)
                 {
                     _logger.InfoOrder("Data from context", orderId.Value, "ReturnPayment");
                     webOrder = new WebmoneyData
-                        {number = silentEmergencyCancel.Invoices.Orderid, status = OrderStatusEnum.New, sum = sum, orderId = orderId.Value};
+                        {number = rollbackData.Invoices.Orderid, status = OrderStatusEnum.New, sum = sum, orderId = orderId.Value};
                 }
             }
             // With neither a Paid record nor a saved response there is nothing to refund against,

@@ -210,7 +210,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
         /// Static because PaymentType and the static print methods need its PaymentSystemKey. It is
         /// assigned in the constructor before anything uses it.
         /// </summary>
-        private static WebMoneyPaymentProcessorDeposit paymentSystem1;
+        private static WebMoneyPaymentProcessorDeposit paymentSystem;
         private System.Threading.Timer timer;
         /// <summary>
         /// Set when InitializeUiDispatcher started the WPF Application, the only one Dispose may shut down.
@@ -221,7 +221,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
         /// Looked up on every access. It is the first active payment type for this system's key, or
         /// null if there is none.
         /// </summary>
-        public static IPaymentType PaymentType => PluginContext.Operations.GetActivePaymentTypes(paymentSystem1.PaymentSystemKey).FirstOrDefault();
+        public static IPaymentType PaymentType => PluginContext.Operations.GetActivePaymentTypes(paymentSystem.PaymentSystemKey).FirstOrDefault();
 
         /// <summary>
         /// Stops the UI dispatcher thread first, then unsubscribes, newest subscription first.
@@ -241,7 +241,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
         public WebMoneyPlugin()
         {
             subscriptions = new Stack<IDisposable>();
-            paymentSystem1 = new WebMoneyPaymentProcessorDeposit();
+            paymentSystem = new WebMoneyPaymentProcessorDeposit();
             // Chains a handler onto any existing callback instead of replacing it. With a
             // multicast delegate, only the last handler's return value counts.
             var cb = ServicePointManager.ServerCertificateValidationCallback;
@@ -261,7 +261,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             try
             {
                 subscriptions.Push(
-                    PluginContext.Operations.RegisterPaymentSystem(paymentSystem1)
+                    PluginContext.Operations.RegisterPaymentSystem(paymentSystem)
                 );
             }
             catch (LicenseRestrictionException ex)
@@ -272,7 +272,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             }
             catch (PaymentSystemRegistrationException ex)
             {
-                _logger.Warn("Payment system '" + paymentSystem1.PaymentSystemKey + "': '" + paymentSystem1.PaymentSystemName + "' wasn't registered. Reason: " + ((Exception)ex).Message, ex);
+                _logger.Warn("Payment system '" + paymentSystem.PaymentSystemKey + "': '" + paymentSystem.PaymentSystemName + "' wasn't registered. Reason: " + ((Exception)ex).Message, ex);
                 PluginContext.Shutdown("Not inited");
                 return;
             }
@@ -293,7 +293,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             );
 
             // The payment processor is disposed together with the subscriptions.
-            subscriptions.Push(paymentSystem1);
+            subscriptions.Push(paymentSystem);
             if (!use_fz54)
             {
                 subscriptions.Push(
@@ -497,8 +497,8 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 WebmoneyData data = Storage.GetData(order.Id, OrderStatusEnum.New) ?? Storage.GetData(order.Id, OrderStatusEnum.Paid);
                 if (data != null && !string.IsNullOrEmpty(data.number))
                 {
-                    var sumD = WebMoney.CheckPayment(order.Id, data.number, null, null);
-                    if (sumD > decimal.Zero)
+                    var paidSum = WebMoney.CheckPayment(order.Id, data.number, null, null);
+                    if (paidSum > decimal.Zero)
                     {
                         _logger.InfoOrder("Order was paid", order);
                         // The timer and the payment screen can both reach this point. Returning
@@ -518,13 +518,13 @@ namespace Resto.Front.Api.WebMoneyPlugin
                             try
                             {
                                 _logger.InfoOrder("Add payment item", order);
-                                IPaymentItemStub newPaymentItemStub = editSession.AddPaymentItem(sumD, null, paymentType, (IOrderStub)order, null);
+                                IPaymentItemStub newPaymentItemStub = editSession.AddPaymentItem(paidSum, null, paymentType, (IOrderStub)order, null);
                                 _logger.InfoOrder("Add payment item done", order);
                                 // Sets the new item's sum fields to the paid amount before
                                 // submitting the edit session.
-                                editSession.ChangePaymentItemSum(sumD,
-                                    new decimal?(sumD),
-                                    new decimal?(sumD),
+                                editSession.ChangePaymentItemSum(paidSum,
+                                    new decimal?(paidSum),
+                                    new decimal?(paidSum),
                                     newPaymentItemStub,
                                     (IOrderStub)order);
 
@@ -584,10 +584,10 @@ namespace Resto.Front.Api.WebMoneyPlugin
 
                 // The number is the timestamp in ddMMyyyyHHmm form followed by the order number,
                 // with leading zeros trimmed. On the 5th day of a month, "05…" becomes "5…".
-                string str = DateTime.Now.ToString("ddMMyyyyHHmm") + order.Number.ToString();
-                str = str.TrimStart(new char[] { '0' });
+                string number = DateTime.Now.ToString("ddMMyyyyHHmm") + order.Number.ToString();
+                number = number.TrimStart(new char[] { '0' });
                 // The QR is built for the GetSum result, what is left to pay.
-                var qrString = GenerateQrString(order.Id, sum, str);
+                var qrString = GenerateQrString(order.Id, sum, number);
                 _logger.InfoOrder($"QR string is {qrString}", order);
                 doc.Add((object)new XElement("qrcode", qrString));
 
@@ -597,7 +597,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                     status = OrderStatusEnum.New,
                     sum = sum,
                     type = Settings.Default.PtypeDefault,
-                    number = str,
+                    number = number,
                     qr = qrString
                 });
 
@@ -643,24 +643,24 @@ namespace Resto.Front.Api.WebMoneyPlugin
         /// </summary>
         private static decimal GetSum(IOrder order)
         {
-            decimal num = order.ResultSum;
+            decimal rest = order.ResultSum;
             foreach (IPaymentItem paymentItem in order.Payments)
             {
                 if (paymentItem.Type.Id == WebMoneyPlugin.PaymentType.Id)
                 {
                     return paymentItem.Sum;
                 }
-                num -= paymentItem.Sum;
+                rest -= paymentItem.Sum;
             }
-            return num;
+            return rest;
         }
 
         /// <summary>
         /// Uses the PtypeDefault setting as the payment type for the code.
         /// </summary>
-        public static string GenerateQrString(Guid orderId, decimal sumD, string number)
+        public static string GenerateQrString(Guid orderId, decimal sum, string number)
         {
-            return WebMoney.GetQrCode(orderId, sumD, Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.PtypeDefault, number);
+            return WebMoney.GetQrCode(orderId, sum, Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.PtypeDefault, number);
         }
 
         /// <summary>
