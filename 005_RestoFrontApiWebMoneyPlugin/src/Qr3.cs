@@ -76,7 +76,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             {
                 List<byte> byteArrayList = new List<byte>();
                 // For a payload "abc" the bytes written are "[QR]abc" followed by CR and LF.
-                byteArrayList.AddRange((IEnumerable<byte>)Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
+                byteArrayList.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
                 Send(byteArrayList.ToArray());
             }
             catch (Exception ex)
@@ -90,7 +90,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             try
             {
                 List<byte> byteArrayList = new List<byte>();
-                byteArrayList.AddRange((IEnumerable<byte>)Encoding.UTF8.GetBytes("[V]\r\n"));
+                byteArrayList.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
                 Send(byteArrayList.ToArray());
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             try
             {
                 List<byte> byteArrayList = new List<byte>();
-                byteArrayList.AddRange((IEnumerable<byte>)Encoding.UTF8.GetBytes("[CQ]\r\n"));
+                byteArrayList.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
                 Send(byteArrayList.ToArray());
             }
             catch (Exception ex)
@@ -118,7 +118,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             try
             {
                 List<byte> byteArrayList = new List<byte>();
-                byteArrayList.AddRange((IEnumerable<byte>)Encoding.UTF8.GetBytes("[OFF]\r\n"));
+                byteArrayList.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
                 Send(byteArrayList.ToArray());
             }
             catch (Exception ex)

@@ -266,13 +266,13 @@ namespace Resto.Front.Api.WebMoneyPlugin
             }
             catch (LicenseRestrictionException ex)
             {
-                _logger.Warn(((Exception)ex).Message, ex);
+                _logger.Warn(ex.Message, ex);
                 PluginContext.Shutdown("Not inited");
                 return;
             }
             catch (PaymentSystemRegistrationException ex)
             {
-                _logger.Warn("Payment system '" + paymentSystem.PaymentSystemKey + "': '" + paymentSystem.PaymentSystemName + "' wasn't registered. Reason: " + ((Exception)ex).Message, ex);
+                _logger.Warn("Payment system '" + paymentSystem.PaymentSystemKey + "': '" + paymentSystem.PaymentSystemName + "' wasn't registered. Reason: " + ex.Message, ex);
                 PluginContext.Shutdown("Not inited");
                 return;
             }
@@ -280,7 +280,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             _logger.Info($"UseFZ54: {use_fz54}");
 
             subscriptions.Push(
-                PluginContext.Notifications.ScreenChanged.Subscribe((IObserver<IScreen>)this)
+                PluginContext.Notifications.ScreenChanged.Subscribe(this)
             );
 
             // A cancelled bill invalidates its QR, so the order's open requests are rejected or
@@ -306,7 +306,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // In fz54 mode, a close or delete of an order is caught here so leftover unpaid
                 // requests are rejected.
                 subscriptions.Push(
-                    PluginContext.Notifications.OrderChanged.Subscribe((IObserver<EntityChangedEventArgs<IOrder>>)this)
+                    PluginContext.Notifications.OrderChanged.Subscribe(this)
                 );
             }
 
@@ -315,7 +315,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
             );
 
             subscriptions.Push(
-                PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor() as IChequeTaskProcessor)
+                PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor())
             );
 
             // Opening the payment screen checks whether the latest request was already paid, so
@@ -470,7 +470,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
         {
             try
             {
-                if (Storage.GetData(orderId, OrderStatusEnum.New) != null && PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(a => ((IEntity)a.Type).Id == PaymentType.Id) == null)
+                if (Storage.GetData(orderId, OrderStatusEnum.New) != null && PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id) == null)
                 {
                     Storage.RejectData(orderId);
                     Storage.Save();
@@ -518,15 +518,15 @@ namespace Resto.Front.Api.WebMoneyPlugin
                             try
                             {
                                 _logger.InfoOrder("Add payment item", order);
-                                IPaymentItemStub newPaymentItemStub = editSession.AddPaymentItem(paidSum, null, paymentType, (IOrderStub)order, null);
+                                IPaymentItemStub newPaymentItemStub = editSession.AddPaymentItem(paidSum, null, paymentType, order, null);
                                 _logger.InfoOrder("Add payment item done", order);
                                 // Sets the new item's sum fields to the paid amount before
                                 // submitting the edit session.
                                 editSession.ChangePaymentItemSum(paidSum,
-                                    new decimal?(paidSum),
-                                    new decimal?(paidSum),
+                                    paidSum,
+                                    paidSum,
                                     newPaymentItemStub,
-                                    (IOrderStub)order);
+                                    order);
 
                                 operations.SubmitChanges(editSession, operations.AuthenticateByPin(SettingsSecretWrapper.Pin));
                             }
@@ -589,7 +589,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // The QR is built for the GetSum result, what is left to pay.
                 var qrString = GenerateQrString(order.Id, sum, number);
                 _logger.InfoOrder($"QR string is {qrString}", order);
-                doc.Add((object)new XElement("qrcode", qrString));
+                doc.Add(new XElement("qrcode", qrString));
 
                 Storage.AddData(new WebmoneyData()
                 {
