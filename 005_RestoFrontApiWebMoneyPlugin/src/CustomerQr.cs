@@ -44,7 +44,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // UTF-8 is set so a non-ASCII caption in bottomSign is sent intact.
                 client.Encoding = Encoding.UTF8;
                 client.Headers.Add("Content-Type", "application/json");
-                var result = client.UploadString(Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.customer_qr_url + "/api/qr/show", body);
+                client.UploadString(Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.customer_qr_url + "/api/qr/show", body);
             }
             catch (Exception ex)
             {
@@ -70,7 +70,7 @@ namespace Resto.Front.Api.WebMoneyPlugin
                 // kind to hide.
                 WebClient client = new WebClient();
                 client.Headers.Add("Content-Type", "application/json");
-                var result = client.UploadString(Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.customer_qr_url + "/api/qr/hide", body);
+                client.UploadString(Resto.Front.Api.WebMoneyPlugin.Properties.Settings.Default.customer_qr_url + "/api/qr/hide", body);
             }
             catch (Exception ex)
             {
