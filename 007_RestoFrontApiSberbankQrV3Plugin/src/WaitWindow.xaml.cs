@@ -4,7 +4,7 @@ using System.Windows.Input;
 namespace Resto.Front.Api.SberbankQrV3Plugin
 {
     /// <summary>
-    /// Логика взаимодействия для Wait.xaml
+    /// Логика взаимодействия для WaitWindow.xaml
     /// </summary>
     public partial class WaitWindow : Window
     {
