@@ -69,7 +69,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
             subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(args =>
             {
-                Storage.RemoveAllata();
+                Storage.RemoveAllData();
                 Storage.Save();
             }));
 
@@ -270,14 +270,14 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
         private static bool AnyPayment(IOrder order)
         {
-            var paySbsPay = false;
+            var paySbp = false;
             var payQr = false;
 
             if (Properties.Settings.Default.SBPQR)
             {
                 // The check compares by payment type id. With the setting on but no active type,
                 // the id is null and nothing matches.
-                paySbsPay = order.Payments.Any(a => a.Type.Id == PaymentType?.Id);
+                paySbp = order.Payments.Any(a => a.Type.Id == PaymentType?.Id);
             }
 
             if (Properties.Settings.Default.SberPayQR)
@@ -285,7 +285,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 payQr = order.Payments.Any(a => a.Type.Id == QrPaymentType?.Id);
             }
 
-            return paySbsPay || payQr;
+            return paySbp || payQr;
         }
 
         private static CashCheque CheckOrderAndReturn(Guid orderId)
@@ -417,11 +417,11 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                                 // the bank payment below can cover the full sum. A locked order
                                 // only logs and continues.
                                 if (resOrder is IDeliveryOrder currentDelivery && resOrder.Payments.Count > 0)
-                                    foreach (var VARIABLE in currentDelivery.Payments)
+                                    foreach (var payment in currentDelivery.Payments)
                                         try
                                         {
-                                            PluginContext.Log.Info("DeletePaymentItem " + VARIABLE.Type.Name);
-                                            PluginContext.Operations.DeletePaymentItem(VARIABLE, PluginContext.Operations.GetDeliveryOrderById(currentDelivery.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
+                                            PluginContext.Log.Info("DeletePaymentItem " + payment.Type.Name);
+                                            PluginContext.Operations.DeletePaymentItem(payment, PluginContext.Operations.GetDeliveryOrderById(currentDelivery.Id), PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.default_pin));
                                         }
                                         catch (EntityAlreadyInUseException)
                                         {
@@ -587,11 +587,11 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     return null;
 
                 var doc = new XElement("doc");
-                var responseRecieved = false;
+                var responseReceived = false;
 
                 PluginContext.Log.Info(
                     $"SberPayQR {Properties.Settings.Default.SberPayQR} SBPQR {Properties.Settings.Default.SBPQR} SberPayQR {Properties.Settings.Default.SberPayQR}");
-                PluginContext.Log.Info($"responseRecieved {responseRecieved}");
+                PluginContext.Log.Info($"responseRecieved {responseReceived}");
                 PluginContext.Log.Info("order.Payments " + JsonConvert.SerializeObject(order.Payments));
                 PluginContext.Log.Info($"order is delivery {order is IDeliveryOrder}");
 
@@ -611,19 +611,19 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                         {
                             // A page break ("np") separates the two codes when both are printed on
                             // one document.
-                            if (responseRecieved)
+                            if (responseReceived)
                             {
                                 doc.Add(new XElement("np"));
                             }
                             else
                             {
-                                responseRecieved = true;
+                                responseReceived = true;
                             }
 
                             doc.Add(new XElement("center", Properties.Settings.Default.text));
-                            var size = new XElement("qrcode", response.order_form_url);
-                            size.SetAttributeValue("size", Properties.Settings.Default.qrsize);
-                            doc.Add(size);
+                            var qrCode = new XElement("qrcode", response.order_form_url);
+                            qrCode.SetAttributeValue("size", Properties.Settings.Default.qrsize);
+                            doc.Add(qrCode);
                             Storage.AddData(new SberbankData
                             {
                                 orderId = orderId,
@@ -645,7 +645,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                             }
                             sbpData.printed = true;
 
-                            PluginContext.Log.Info($"result responseRecieved {responseRecieved}");
+                            PluginContext.Log.Info($"result responseRecieved {responseReceived}");
                         }
                     }
                 }
@@ -661,19 +661,19 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
 
                         if (response != null)
                         {
-                            if (responseRecieved)
+                            if (responseReceived)
                             {
                                 doc.Add(new XElement("np"));
                             }
                             else
                             {
-                                responseRecieved = true;
+                                responseReceived = true;
                             }
 
                             doc.Add(new XElement("center", Properties.Settings.Default.payQR_text));
-                            var size = new XElement("qrcode", response.order_form_url);
-                            size.SetAttributeValue("size", Properties.Settings.Default.qrsize);
-                            doc.Add(size);
+                            var qrCode = new XElement("qrcode", response.order_form_url);
+                            qrCode.SetAttributeValue("size", Properties.Settings.Default.qrsize);
+                            doc.Add(qrCode);
                             Storage.AddData(new SberbankData
                             {
                                 orderId = orderId,
@@ -693,13 +693,13 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                             }
                             sbpData.printed = true;
 
-                            PluginContext.Log.Info($"result responseRecieved {responseRecieved}");
+                            PluginContext.Log.Info($"result responseRecieved {responseReceived}");
                         }
                     }
                 }
                 // Printing goes to the report printer, to the bill footer, or to both, depending
                 // on the settings. With neither set, the code is created but only shown on screen.
-                if (responseRecieved)
+                if (responseReceived)
                 {
                     if (Properties.Settings.Default.print_on_receipt_printer)
                     {
@@ -732,23 +732,23 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
             // payment's own sum. Without any plugin payment, it returns 1000 − 300 = 700.
             var sum = order.ResultSum;
 
-            foreach (var variable in order.Payments)
+            foreach (var payment in order.Payments)
             {
                 if (Properties.Settings.Default.SBPQR)
                 {
-                    if (variable.Type.Id == PaymentType?.Id)
+                    if (payment.Type.Id == PaymentType?.Id)
                     {
-                        return variable.Sum;
+                        return payment.Sum;
                     }
                 }
                 if (Properties.Settings.Default.SberPayQR)
                 {
-                    if (variable.Type.Id == QrPaymentType?.Id)
+                    if (payment.Type.Id == QrPaymentType?.Id)
                     {
-                        return variable.Sum;
+                        return payment.Sum;
                     }
                 }
-                sum -= variable.Sum;
+                sum -= payment.Sum;
             }
 
             return sum;

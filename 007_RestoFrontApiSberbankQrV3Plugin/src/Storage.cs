@@ -92,7 +92,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
             return data.Where(a => a.status == status).ToList();
         }
 
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             // Clears memory only. The file keeps its old contents until the next Save.
             data = new List<SberbankData>();
