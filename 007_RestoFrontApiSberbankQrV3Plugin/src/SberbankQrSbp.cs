@@ -132,7 +132,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         /// Returns null on any exception, including HTTP error statuses, after logging the error
         /// body. When no server is given, the configured server plus the token path is used.
         /// </summary>
-        public static TokenResponse GenerateToken(string type, string server = null)
+        public static TokenResponse GenerateToken(string scope, string server = null)
         {
             try
             {
@@ -141,7 +141,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                     server = Settings.Default.server + "prod/tokens/v3/oauth";
                 }
                 PluginContext.Log.Info("Send request to " + server);
-                PluginContext.Log.Info("type: " + type + ", server: " + server);
+                PluginContext.Log.Info("type: " + scope + ", server: " + server);
 
                 var cert = new X509Certificate2(Settings.Default.certificate_path, Settings.Default.certificate_password);
                 var wc = new CertificateWebClient(cert);
@@ -154,7 +154,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 wc.Headers.Add("RqUID", Guid.NewGuid().ToString().Replace("-", ""));
                 var reqparm = new System.Collections.Specialized.NameValueCollection();
                 reqparm.Add("grant_type", "client_credentials");
-                reqparm.Add("scope", type);
+                reqparm.Add("scope", scope);
 
                 PluginContext.Log.Info("Headers:");
                 foreach (var h in wc.Headers.AllKeys)
