@@ -367,9 +367,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var response = wc.UploadString(server, req);
                 PluginContext.Log.Info("response: " + response);
 
-                var status = JsonConvert.DeserializeObject<Status>(response);
-
-                return status;
+                return JsonConvert.DeserializeObject<Status>(response);
             }
             catch (Exception ex)
             {
@@ -464,9 +462,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var responseStr = wc.UploadString(server, req);
                 PluginContext.Log.Info($"orderId {iikoOrderId} response: {responseStr}");
 
-                var status = JsonConvert.DeserializeObject<Status>(responseStr);
-
-                return status;
+                return JsonConvert.DeserializeObject<Status>(responseStr);
             }
             catch (Exception ex)
             {
@@ -530,9 +526,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var responseStr = wc.UploadString(server, req);
                 PluginContext.Log.Info("response: " + responseStr);
 
-                var status = JsonConvert.DeserializeObject<Status>(responseStr);
-
-                return status;
+                return JsonConvert.DeserializeObject<Status>(responseStr);
             }
             catch (Exception ex)
             {
@@ -604,9 +598,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var responseStr = wc.UploadString(server, req);
                 PluginContext.Log.Info("response: " + responseStr);
 
-                var status = JsonConvert.DeserializeObject<Status>(responseStr);
-
-                return status;
+                return JsonConvert.DeserializeObject<Status>(responseStr);
             }
             catch (Exception ex)
             {
@@ -872,9 +864,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var response = wc.UploadString(server, req);
                 PluginContext.Log.Info("response: " + response);
 
-                var status = JsonConvert.DeserializeObject<PaymentResponse>(response);
-
-                return status;
+                return JsonConvert.DeserializeObject<PaymentResponse>(response);
             }
             catch (Exception ex)
             {
