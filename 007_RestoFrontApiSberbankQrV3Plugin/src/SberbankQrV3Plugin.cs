@@ -581,7 +581,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
                 var sum = GetSum(order);
 
                 if (order is IDeliveryOrder)
-                    sum = (order as IDeliveryOrder).ResultSum;
+                    sum = order.ResultSum;
 
                 if (sum == 0)
                     return null;
