@@ -131,7 +131,7 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
     /// Same shape as Status, except order_operation_params holds a single object. PaymentResponse
     /// deserializes through this type.
     /// </summary>
-    public class Status2
+    public class PaymentStatus
     {
 
         public string rq_tm { get; set; }
@@ -160,14 +160,14 @@ namespace Resto.Front.Api.SberbankQrV3Plugin
         public Status status { get; set; }
     }
 
-    public class OrderResponse2
+    public class PaymentOrderResponse
     {
-        public Status2 status { get; set; }
+        public PaymentStatus status { get; set; }
     }
 
     public class PaymentResponse
     {
-        public OrderResponse2 PayRusClientQRRs { get; set; }
+        public PaymentOrderResponse PayRusClientQRRs { get; set; }
     }
 
     public class Item
