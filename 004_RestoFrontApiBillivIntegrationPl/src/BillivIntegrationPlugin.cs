@@ -30,7 +30,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
                 FoundSecondMonitor(ref _customerScreenPlugin);
 
                 BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenPlugin);
-                PluginButtonHelps pluginButtonHelptest = new PluginButtonHelps(_customerScreenPlugin);
+                PluginButtonHelper pluginButtonHelptest = new PluginButtonHelper(_customerScreenPlugin);
                 BillivScreen billivScreen = new BillivScreen(_customerScreenPlugin);
                 try
                 {

@@ -40,7 +40,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivChequeTaskProcessors
                 // Send logs its failures and answers an empty string; the last link stays.
                 if (string.IsNullOrEmpty(qrString))
                     return;
-                PluginButtonHelps.SaveQrString(qrString);
+                PluginButtonHelper.SaveQrString(qrString);
                 try
                 {
                     ShowQrCode(qrString);

@@ -58,9 +58,9 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Models
         {
 
             var order = PluginContext.Operations.TryGetOrderById(orderId);
-            var items = PluginItemHelp.GetOrderItems(order).ToList();
-            var payments = PluginPaymentHelp.GetPayments(order).ToList();
-            var prices = PluginPriceHelp.GetPrice(order);
+            var items = PluginItemHelper.GetOrderItems(order).ToList();
+            var payments = PluginPaymentHelper.GetPayments(order).ToList();
+            var prices = PluginPriceHelper.GetPrice(order);
 
             var restorant = PluginContext.Operations.GetHostRestaurant();
             // Built from the same sources as the registration Merchant, minus the id, so both

@@ -18,7 +18,7 @@ namespace Enterprise.Tests.Billiv
         private static Services.Billiv Service => Host.Services.Get<Services.Billiv>();
 
         private static string LastQrString =>
-            (string)typeof(PluginButtonHelps).GetField("_qrString", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            (string)typeof(PluginButtonHelper).GetField("_qrString", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         [Fact]
         public void PluginStartsOnTheSecondMonitorAndRegistersItsButton()

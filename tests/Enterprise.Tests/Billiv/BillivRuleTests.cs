@@ -28,7 +28,7 @@ namespace Enterprise.Tests.Billiv
         [Fact]
         public void TicketItemsAreTheLiveProductsWithModifiersInCentsAWeighedOneAsOneUnitAtItsLinePrice()
         {
-            var items = PluginItemHelp.GetOrderItems(SampleOrder()).ToList();
+            var items = PluginItemHelper.GetOrderItems(SampleOrder()).ToList();
 
             Assert.Equal(new[] { "Pizza", "Water" }, items.Select(i => i.Label));
             Assert.Equal(new[] { 1001, 280 }, items.Select(i => i.UnitPrice));
@@ -41,7 +41,7 @@ namespace Enterprise.Tests.Billiv
         [Fact]
         public void TicketPaymentsAreThePaymentItemsInCents()
         {
-            var payments = PluginPaymentHelp.GetPayments(SampleOrder()).ToList();
+            var payments = PluginPaymentHelper.GetPayments(SampleOrder()).ToList();
 
             Assert.Equal(new[] { ("Cash", 2000), ("Card", 381) }, payments.Select(p => (p.Label, p.Amount)));
         }
@@ -49,7 +49,7 @@ namespace Enterprise.Tests.Billiv
         [Fact]
         public void TicketPriceIsTheOrderSumWithABreakdownPerTaxRate()
         {
-            var price = PluginPriceHelp.GetPrice(SampleOrder());
+            var price = PluginPriceHelper.GetPrice(SampleOrder());
 
             // Pizza 2 x 10.005 + cheese 2 x 0.5 = 21.01 at 10%; water 1.4 x 2 = 2.80 without tax.
             Assert.Equal(2381, price.Taxed);

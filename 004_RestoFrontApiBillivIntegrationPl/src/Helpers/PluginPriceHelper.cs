@@ -8,7 +8,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
     /// <summary>
     /// The ticket's totals from an order. Amounts are sent in cents; item sums include tax.
     /// </summary>
-    static class PluginPriceHelp
+    static class PluginPriceHelper
     {
         internal static Price GetPrice(IOrder order)
         {

@@ -7,7 +7,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
     /// <summary>
     /// Handler for the menu button that shows the last QR receipt again.
     /// </summary>
-    sealed class PluginButtonHelps
+    sealed class PluginButtonHelper
     {
         private readonly CustomerScreenHelper _customerScreenPlugin;
         /// <summary>
@@ -21,7 +21,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
             _qrString = qrString;
         }
 
-        internal PluginButtonHelps(CustomerScreenHelper customerScreenPlugin)
+        internal PluginButtonHelper(CustomerScreenHelper customerScreenPlugin)
         {
             _customerScreenPlugin = customerScreenPlugin;
         }

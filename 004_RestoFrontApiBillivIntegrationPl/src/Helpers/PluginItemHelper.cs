@@ -11,7 +11,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
     /// Quantities and prices are integers (prices in cents): a whole amount is sent as it is, any
     /// other (a weighed item) as one unit at the line's price, price × amount.
     /// </summary>
-    static class PluginItemHelp
+    static class PluginItemHelper
     {
         internal static IEnumerable<Item> GetOrderItems(IOrder order)
         {
@@ -28,7 +28,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
 
         private static int ToUnitPrice(decimal price, decimal amount)
         {
-            return PluginPriceHelp.ToCents(amount == Math.Truncate(amount) ? price : price * amount);
+            return PluginPriceHelper.ToCents(amount == Math.Truncate(amount) ? price : price * amount);
         }
     }
 }

@@ -8,11 +8,11 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
     /// <summary>
     /// The ticket's payments from an order: one per payment item, labelled with its payment type.
     /// </summary>
-    static class PluginPaymentHelp
+    static class PluginPaymentHelper
     {
         internal static IEnumerable<Payment> GetPayments(IOrder order)
         {
-            return order.Payments.Select(p => new Payment { Amount = PluginPriceHelp.ToCents(p.Sum), Label = p.Type.Name });
+            return order.Payments.Select(p => new Payment { Amount = PluginPriceHelper.ToCents(p.Sum), Label = p.Type.Name });
         }
     }
 }
