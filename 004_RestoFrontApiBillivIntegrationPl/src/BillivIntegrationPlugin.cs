@@ -18,7 +18,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
     [PluginLicenseModuleId(21067801)]
     sealed class BillivIntegrationPlugin : IFrontPlugin
     {
-        private readonly CustomerScreenHelper _customerScreenPlugin;
+        private readonly CustomerScreenHelper _customerScreenHelper;
 
         private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
 
@@ -27,16 +27,16 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
             {
                 // The second monitor is looked for first, because all three helpers below share
                 // this instance.
-                FoundSecondMonitor(ref _customerScreenPlugin);
+                FoundSecondMonitor(ref _customerScreenHelper);
 
-                BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenPlugin);
-                PluginButtonHelper pluginButtonHelptest = new PluginButtonHelper(_customerScreenPlugin);
-                BillivScreen billivScreen = new BillivScreen(_customerScreenPlugin);
+                BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenHelper);
+                PluginButtonHelper pluginButtonHelper = new PluginButtonHelper(_customerScreenHelper);
+                BillivScreen billivScreen = new BillivScreen(_customerScreenHelper);
                 try
                 {
                     _subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                       Resource.ShowLastQrReceipt,
-                      x => pluginButtonHelptest.ShowLastQrReceipt(x.Item1, x.Item2)
+                      x => pluginButtonHelper.ShowLastQrReceipt(x.Item1, x.Item2)
                       ));
 
                     _subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(billivChequeTaskProcessor));
@@ -57,11 +57,11 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
             }
         }
 
-        private void FoundSecondMonitor(ref CustomerScreenHelper customerScreenPlugin)
+        private void FoundSecondMonitor(ref CustomerScreenHelper customerScreenHelper)
         {
             // Looked for once, so that the plugin also starts with one monitor: the cheques still
             // go to Billiv, and the menu button tells the cashier that no second monitor is there.
-            customerScreenPlugin = new CustomerScreenHelper();
+            customerScreenHelper = new CustomerScreenHelper();
         }
 
         public void Dispose()

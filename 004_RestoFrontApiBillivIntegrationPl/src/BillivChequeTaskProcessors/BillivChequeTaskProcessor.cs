@@ -19,12 +19,12 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivChequeTaskProcessors
     /// </summary>
     sealed class BillivChequeTaskProcessor : IChequeTaskProcessor
     {
-        private readonly CustomerScreenHelper _customerScreenPlugin;
+        private readonly CustomerScreenHelper _customerScreenHelper;
         private readonly BillivHttpClient _billivHttpClient = new BillivHttpClient();
 
-        internal BillivChequeTaskProcessor(CustomerScreenHelper customerScreenPlugin)
+        internal BillivChequeTaskProcessor(CustomerScreenHelper customerScreenHelper)
         {
-            _customerScreenPlugin = customerScreenPlugin;
+            _customerScreenHelper = customerScreenHelper;
         }
 
         public bool IsPrimary => false;
@@ -116,7 +116,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivChequeTaskProcessors
             // The customer-screen window belongs to the WPF dispatcher thread.
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                _customerScreenPlugin.UpdateQrCore(qrString);
+                _customerScreenHelper.UpdateQrCore(qrString);
             });
         }
     }

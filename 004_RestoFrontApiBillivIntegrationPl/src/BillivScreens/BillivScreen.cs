@@ -11,11 +11,11 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivScreens
     /// </summary>
     sealed class BillivScreen : IObserver<IScreen>
     {
-        private readonly CustomerScreenHelper _customerScreenPlugin;
+        private readonly CustomerScreenHelper _customerScreenHelper;
 
-        internal BillivScreen(CustomerScreenHelper customerScreenPlugin)
+        internal BillivScreen(CustomerScreenHelper customerScreenHelper)
         {
-            _customerScreenPlugin = customerScreenPlugin;
+            _customerScreenHelper = customerScreenHelper;
         }
 
         public void OnNext(IScreen screen)
@@ -36,7 +36,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivScreens
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                _customerScreenPlugin.CloseQrCore(Settings.Default.CloseQRCodeOrderScreenTimeOut);
+                _customerScreenHelper.CloseQrCore(Settings.Default.CloseQRCodeOrderScreenTimeOut);
             });
         }
     }

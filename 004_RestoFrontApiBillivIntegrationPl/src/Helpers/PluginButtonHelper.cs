@@ -9,7 +9,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
     /// </summary>
     sealed class PluginButtonHelper
     {
-        private readonly CustomerScreenHelper _customerScreenPlugin;
+        private readonly CustomerScreenHelper _customerScreenHelper;
         /// <summary>
         /// Static, so every instance sees the last saved link. It stays empty until SaveQrString is
         /// first called.
@@ -21,20 +21,20 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
             _qrString = qrString;
         }
 
-        internal PluginButtonHelper(CustomerScreenHelper customerScreenPlugin)
+        internal PluginButtonHelper(CustomerScreenHelper customerScreenHelper)
         {
-            _customerScreenPlugin = customerScreenPlugin;
+            _customerScreenHelper = customerScreenHelper;
         }
 
         internal void ShowLastQrReceipt(IViewManager vm, IReceiptPrinter printer)
         {
-            if (_customerScreenPlugin.IsSecondMonitorExists == true)
+            if (_customerScreenHelper.IsSecondMonitorExists == true)
             {
                 // The update is marshalled onto the WPF dispatcher thread, which owns the customer
                 // screen window.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _customerScreenPlugin.UpdateQrCore(_qrString);
+                    _customerScreenHelper.UpdateQrCore(_qrString);
                 });
 
             }
