@@ -62,12 +62,12 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Models
             var payments = PluginPaymentHelper.GetPayments(order).ToList();
             var prices = PluginPriceHelper.GetPrice(order);
 
-            var restorant = PluginContext.Operations.GetHostRestaurant();
+            var restaurant = PluginContext.Operations.GetHostRestaurant();
             // Built from the same sources as the registration Merchant, minus the id, so both
             // requests carry the same merchant data.
             var merchantInfo =
-                new MerchantInfo(restorant.CompanyName, restorant.LegalAddress, Settings.Default.MerchantLogoImgPathURLInfo ?? "",
-                Settings.Default.MerchantSiretInfo ?? "", Settings.Default.MerchantApeInfo ?? "", restorant.TaxId);
+                new MerchantInfo(restaurant.CompanyName, restaurant.LegalAddress, Settings.Default.MerchantLogoImgPathURLInfo ?? "",
+                Settings.Default.MerchantSiretInfo ?? "", Settings.Default.MerchantApeInfo ?? "", restaurant.TaxId);
             var messages = new Messages(Settings.Default.HeaderMessage, Settings.Default.FooterMessage);
             // Despite its name, this holds the bill number, which is sent as text, e.g. 42 becomes
             // "42".
