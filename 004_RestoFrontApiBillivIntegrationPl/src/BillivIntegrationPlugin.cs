@@ -27,7 +27,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
             {
                 // The second monitor is looked for first, because all three helpers below share
                 // this instance.
-                FoundSecondMonitor(ref _customerScreenHelper);
+                FindSecondMonitor(ref _customerScreenHelper);
 
                 BillivChequeTaskProcessor billivChequeTaskProcessor = new BillivChequeTaskProcessor(_customerScreenHelper);
                 PluginButtonHelper pluginButtonHelper = new PluginButtonHelper(_customerScreenHelper);
@@ -57,7 +57,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
             }
         }
 
-        private void FoundSecondMonitor(ref CustomerScreenHelper customerScreenHelper)
+        private void FindSecondMonitor(ref CustomerScreenHelper customerScreenHelper)
         {
             // Looked for once, so that the plugin also starts with one monitor: the cheques still
             // go to Billiv, and the menu button tells the cashier that no second monitor is there.

@@ -116,7 +116,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivChequeTaskProcessors
             // The customer-screen window belongs to the WPF dispatcher thread.
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                _customerScreenHelper.UpdateQrCore(qrString);
+                _customerScreenHelper.UpdateQrCode(qrString);
             });
         }
     }

@@ -36,7 +36,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.BillivScreens
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                _customerScreenHelper.CloseQrCore(Settings.Default.CloseQRCodeOrderScreenTimeOut);
+                _customerScreenHelper.CloseQrCode(Settings.Default.CloseQRCodeOrderScreenTimeOut);
             });
         }
     }

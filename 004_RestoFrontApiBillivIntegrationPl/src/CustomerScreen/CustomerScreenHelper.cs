@@ -40,7 +40,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.CustomerScreen
         /// Shows the link's QR code on the second monitor; called on the WPF dispatcher. The window
         /// closes after CloseQRCodeTimeOut. An empty link shows nothing.
         /// </summary>
-        internal void UpdateQrCore(string qrString)
+        internal void UpdateQrCode(string qrString)
         {
             CustomerScreenWindow.ShowQr(qrString, _bounds, Settings.Default.CloseQRCodeTimeOut);
         }
@@ -48,7 +48,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.CustomerScreen
         /// <summary>
         /// Closes the shown QR code after the given time; called on the WPF dispatcher.
         /// </summary>
-        internal void CloseQrCore(TimeSpan after)
+        internal void CloseQrCode(TimeSpan after)
         {
             CustomerScreenWindow.CloseAfter(after);
         }

@@ -34,7 +34,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Helpers
                 // screen window.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _customerScreenHelper.UpdateQrCore(_qrString);
+                    _customerScreenHelper.UpdateQrCode(_qrString);
                 });
 
             }
