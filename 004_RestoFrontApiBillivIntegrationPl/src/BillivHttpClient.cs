@@ -87,8 +87,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
                 if(result.IsSuccessStatusCode == false)
                     PluginContext.Log.Info("SendAsync :: errorResponse is " + result.StatusCode + " " + result.ReasonPhrase);
 
-                 var URLQR = result.Content.ReadAsStringAsync().Result.ToString().GetURL();
-                return URLQR;
+                return result.Content.ReadAsStringAsync().Result.GetURL();
             }
             catch (Exception exp)
             {

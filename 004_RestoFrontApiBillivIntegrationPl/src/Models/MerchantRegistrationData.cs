@@ -50,7 +50,7 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Models
         public IEnumerable<Location> CreateLocations(ICashRegisterInfo device)
         {
             // This is always a one-element list holding the given cash register.
-            var locations = new List<Location>()
+            return new List<Location>()
             {
             new Location()
             {
@@ -58,7 +58,6 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Models
                     Name = device.Name
                 }
             };
-            return locations;
         }
 
         /// <summary>

@@ -69,12 +69,10 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Models
                 new MerchantInfo(restaurant.CompanyName, restaurant.LegalAddress, Settings.Default.MerchantLogoImgPathURLInfo ?? "",
                 Settings.Default.MerchantSiretInfo ?? "", Settings.Default.MerchantApeInfo ?? "", restaurant.TaxId);
             var messages = new Messages(Settings.Default.HeaderMessage, Settings.Default.FooterMessage);
-            // Despite its name, this holds the bill number, which is sent as text, e.g. 42 becomes
-            // "42".
-            var time = billNumber;
+            // The bill number is sent as text, e.g. 42 becomes "42".
             // FinishedAt is the given dateTime converted by TimeToUnix. Currency comes from
             // settings, which default to "USD".
-            return new Ticket(time.ToString(), dateTime.TimeToUnix(), Settings.Default.CurrencyCode,
+            return new Ticket(billNumber.ToString(), dateTime.TimeToUnix(), Settings.Default.CurrencyCode,
                               merchantInfo, messages, items, payments, prices);
         }
     }
