@@ -75,10 +75,10 @@ namespace Resto.Front.Api.BillivIntegrationPlugin
             try
             {
                 PluginContext.Log.Info("SendAsync :: content is " + JsonConvert.SerializeObject(content, Formatting.Indented));
-                 var serializedOrder = JsonConvert.SerializeObject(content);
+                 var serializedContent = JsonConvert.SerializeObject(content);
                  var requestMessage = new HttpRequestMessage(method, _httpClient.BaseAddress.ToString() + url);
-                if(serializedOrder != null)
-                    requestMessage.Content = new StringContent(serializedOrder, Encoding.UTF8, APPLICATION_JSON);
+                if(serializedContent != null)
+                    requestMessage.Content = new StringContent(serializedContent, Encoding.UTF8, APPLICATION_JSON);
 
                  var result  = await _httpClient.SendAsync(requestMessage);
 
