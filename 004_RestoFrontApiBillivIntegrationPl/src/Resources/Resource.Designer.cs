@@ -95,9 +95,9 @@ namespace Resto.Front.Api.BillivIntegrationPlugin.Resources {
             }
         }
         
-        internal static string ResposneStatusCode {
+        internal static string ResponseStatusCode {
             get {
-                return ResourceManager.GetString("ResposneStatusCode", resourceCulture);
+                return ResourceManager.GetString("ResponseStatusCode", resourceCulture);
             }
         }
         
